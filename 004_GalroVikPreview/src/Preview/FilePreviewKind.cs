@@ -1,0 +1,10 @@
+namespace GalroVik.Preview.Preview;
+
+/// <summary>
+/// Kinds a file can be classified as for previewing.
+/// </summary>
+public enum FilePreviewKind
+{
+    Image,
+    Text,
+}

@@ -1,0 +1,69 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace GalroVik.Preview.Services;
+
+/// <summary>
+/// Magick.NET P/Invokes magick.exe directly and does not honor shell <c>SET</c> overrides that official
+/// portable <c>magick.bat</c> uses. Inject the same OpenCL/temp guards for child processes and in-proc calls.
+/// </summary>
+internal static class MagickCli
+{
+    /// <summary>
+    /// Every read creates the directory, so callers can write into it immediately.
+    /// </summary>
+    public static string TempDirectory
+    {
+        get
+        {
+            var baseName = PreviewBootstrap.IsConfigured
+                ? PreviewBootstrap.Options.StorageBaseName
+                : "GalroVik";
+
+            var dir = Path.Combine(Path.GetTempPath(), baseName, "imagemagick");
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+
+    /// <summary>Call before any in-proc <c>Magick.Cmd</c> invocation.</summary>
+    public static void ConfigureProcess()
+    {
+        // TempDirectory is read first so the folder exists before the variables point at it.
+        var temp = TempDirectory;
+        // These process-wide variables affect every later in-process Magick call and every child
+        // started without an explicit environment.
+        Environment.SetEnvironmentVariable("MAGICK_OCL_DEVICE", "OFF");
+        Environment.SetEnvironmentVariable("MAGICK_TEMPORARY_PATH", temp);
+        Environment.SetEnvironmentVariable("MAGICK_TMPDIR", temp);
+        LibraryMagickNetPreview.DisableOpenCl();
+    }
+
+    public static void ApplyEnvironment(ProcessStartInfo startInfo, string magickExePath)
+    {
+        var magickDir = Path.GetDirectoryName(magickExePath);
+        var temp = TempDirectory;
+
+        // UseShellExecute=false children do not inherit a parent "cd magick-home".
+        // magick.exe resolves delegates.xml and coders\*.xml from cwd/MAGICK_HOME; without
+        // MAGICK_HOME it tries C:\Program Files\... and exits non-zero (no PNG written).
+        startInfo.WorkingDirectory = temp;
+
+        startInfo.Environment["MAGICK_OCL_DEVICE"] = "OFF";
+        startInfo.Environment["MAGICK_TEMPORARY_PATH"] = temp;
+        startInfo.Environment["MAGICK_TMPDIR"] = temp;
+
+        // For a bare file name, only the temp and OpenCL settings are applied.
+        if (string.IsNullOrEmpty(magickDir))
+            return;
+
+        // Magick.NET P/Invoke path does not apply portable magick.bat SETs — delegates.xml must resolve here.
+        startInfo.Environment["MAGICK_HOME"] = magickDir;
+        startInfo.Environment["MAGICK_CONFIGURE_PATH"] = magickDir;
+
+        startInfo.Environment.TryGetValue("PATH", out var path);
+        // The magick directory is prepended so that its own DLLs and delegates are found before
+        // other copies on PATH.
+        startInfo.Environment["PATH"] = magickDir + Path.PathSeparator + (path ?? "");
+    }
+}

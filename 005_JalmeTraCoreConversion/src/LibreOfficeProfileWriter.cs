@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace JalmeTra.Core.Conversion;
+
+/// <summary>
+/// Writes a fresh office-suite user profile that sets print options and, when given, font
+/// replacement rules.
+/// </summary>
+public static class LibreOfficeProfileWriter
+{
+    public static void WriteProfile(string profileDirectory, IReadOnlyList<FontMappingEntry>? fontMappings)
+    {
+        var userDir = Path.Combine(profileDirectory, "user");
+        Directory.CreateDirectory(userDir);
+        var registryPath = Path.Combine(userDir, "registrymodifications.xcu");
+        var xml = BuildRegistryModifications(fontMappings);
+        // The whole file is replaced on each call, so rules from an earlier run never remain.
+        File.WriteAllText(registryPath, xml, Encoding.UTF8);
+    }
+
+    private static string BuildRegistryModifications(IReadOnlyList<FontMappingEntry>? fontMappings)
+    {
+        var sb = new StringBuilder();
+        sb.AppendLine("""
+            <?xml version="1.0" encoding="UTF-8"?>
+            <oor:items xmlns:oor="http://openoffice.org/2001/registry"
+                       xmlns:xs="http://www.w3.org/2001/XMLSchema"
+                       xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance">
+              <item oor:path="/org.openoffice.Office.Common/Print/Option">
+                <prop oor:name="ReduceTransparency" oor:op="fuse"><value>true</value></prop>
+              </item>
+              <item oor:path="/org.openoffice.Office.Common/Print">
+                <prop oor:name="PrintingModifiesDocument" oor:op="fuse"><value>false</value></prop>
+              </item>
+            """);
+
+        // The substitution switch is written only when at least one rule is passed; null or empty
+        // leaves replacement off.
+        if (fontMappings is { Count: > 0 })
+        {
+            sb.AppendLine("""
+              <item oor:path="/org.openoffice.Office.Common/Font/Substitution">
+                <prop oor:name="IsEnabled" oor:op="fuse"><value>true</value></prop>
+              </item>
+              """);
+
+            foreach (var mapping in fontMappings)
+            {
+                // Blank rows are skipped here too, since the list passed in may not have gone
+                // through Save.
+                if (string.IsNullOrWhiteSpace(mapping.SourceFont) || string.IsNullOrWhiteSpace(mapping.TargetFont))
+                    continue;
+
+                // Names are escaped because they go both into the oor:path attribute and into
+                // element text; "A&B" becomes "A&amp;B".
+                var source = EscapeXml(mapping.SourceFont.Trim());
+                var target = EscapeXml(mapping.TargetFont.Trim());
+                sb.AppendLine($"""
+              <item oor:path="/org.openoffice.Office.Common/Font/Substitution/{source}">
+                <prop oor:name="SubstituteFont" oor:op="fuse"><value>{target}</value></prop>
+                <prop oor:name="SubstituteFontStyleName" oor:op="fuse"><value></value></prop>
+                <prop oor:name="IsFontsize" oor:op="fuse"><value>false</value></prop>
+                <prop oor:name="FontHeight" oor:op="fuse"><value>0</value></prop>
+              </item>
+              """);
+            }
+        }
+
+        sb.AppendLine("</oor:items>");
+        return sb.ToString();
+    }
+
+    /// <summary>
+    /// Falls back to the raw value if Escape returns null.
+    /// </summary>
+    private static string EscapeXml(string value) =>
+        System.Security.SecurityElement.Escape(value) ?? value;
+}
