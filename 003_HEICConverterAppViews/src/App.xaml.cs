@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace HEICConverter.App;
+
+public partial class App : Application
+{
+}
