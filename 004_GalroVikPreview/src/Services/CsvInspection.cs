@@ -5,11 +5,11 @@ namespace GalroVik.Preview.Services;
 
 /// <summary>
 /// One cell in a rendered, already-parsed snippet row. Text is the cell's display value and
-/// <see cref="ColumnIndex"/> its column ordinal.
+/// <see cref="Tint"/> the colour band of its column (the column ordinal modulo six).
 /// </summary>
 internal sealed record CsvSnippetCell(
     string Text,
-    int ColumnIndex,
+    int Tint,
     bool IsMatch,
     bool IsHeader = false,
     bool IsEven = false);

@@ -1453,7 +1453,7 @@ internal sealed class LibraryIndexService : IDisposable
 
         var provider = PreviewBootstrap.Options.DocumentTextProvider;
         if (provider is null
-            || !provider.TryGetPreviewText(absolutePath, maxChars: 262144, out var text, out _)
+            || !provider.TryGetPreviewText(absolutePath, maxCharacters: 262144, out var text, out _)
             || string.IsNullOrWhiteSpace(text))
         {
             return null;
@@ -1492,6 +1492,9 @@ internal sealed class LibraryIndexService : IDisposable
         "document", "documents", "file", "files", "content", "excerpt", "excerpts", "library", "something", "anything", "everything", "nothing",
         "regarding", "related", "concerning"
     };
+
+    /// <summary>True for a word that carries no search weight (see FtsStopWords).</summary>
+    internal static bool IsFtsStopWord(string term) => FtsStopWords.Contains(term);
 
     /// <summary>
     /// Builds an FTS5 MATCH expression from free text. Quoted phrases become exact "phrase"

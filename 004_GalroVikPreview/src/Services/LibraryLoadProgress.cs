@@ -8,10 +8,13 @@ namespace GalroVik.Preview.Services;
 internal sealed record LibraryLoadProgress(
     LibraryLoadPhase Phase,
     string Detail,
-    double? Percent,
-    string ActivityLine,
+    double? Percent = null,
+    string? ActivityMessage = null,
     LibraryLoadMilestone Milestone = LibraryLoadMilestone.None)
 {
+    /// <summary>The line the load activity log shows.</summary>
+    public string? ActivityLine => ActivityMessage;
+
     /// <summary>
     /// Maps each phase to its localized label, read on every access. A phase with no case here,
     /// such as one added to the enum later, throws ArgumentOutOfRangeException instead of showing
@@ -20,11 +23,11 @@ internal sealed record LibraryLoadProgress(
     public string PhaseText =>
         Phase switch
         {
-            LibraryLoadPhase.ScanningFolders => Preview.Localization.LibraryStrings.Load_PhaseScanningFolders,
-            LibraryLoadPhase.PreparingIndex => Preview.Localization.LibraryStrings.Load_PhasePreparingIndex,
-            LibraryLoadPhase.Indexing => Preview.Localization.LibraryStrings.Load_PhaseIndexing,
-            LibraryLoadPhase.KnowledgeMap => Preview.Localization.LibraryStrings.Load_PhaseKnowledgeMap,
-            LibraryLoadPhase.BuildingFileTree => Preview.Localization.LibraryStrings.Load_PhaseBuildingFileTree,
+            LibraryLoadPhase.ScanningFolders => Localization.LibraryStrings.Load_PhaseScanningFolders,
+            LibraryLoadPhase.PreparingIndex => Localization.LibraryStrings.Load_PhasePreparingIndex,
+            LibraryLoadPhase.Indexing => Localization.LibraryStrings.Load_PhaseIndexing,
+            LibraryLoadPhase.KnowledgeMap => Localization.LibraryStrings.Load_PhaseKnowledgeMap,
+            LibraryLoadPhase.BuildingFileTree => Localization.LibraryStrings.Load_PhaseBuildingFileTree,
             _ => throw new ArgumentOutOfRangeException(nameof(Phase), Phase, null),
         };
 }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
-using GalroVik.Preview.Models;
 using System.Collections.Generic;
 namespace GalroVik.Preview.Services;
 

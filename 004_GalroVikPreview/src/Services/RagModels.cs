@@ -8,13 +8,13 @@ internal enum RawFileViewMode
 
 internal enum LibraryLoadPhase { ScanningFolders, PreparingIndex, Indexing, KnowledgeMap, BuildingFileTree }
 
-internal enum LibraryLoadMilestone { None, UsingCachedIndex, RebuildingIndex, CatchingUpIndex, BackfillingIndex }
+internal enum LibraryLoadMilestone { None, UsingCachedIndex, RebuildingIndex, CatchingUpIndex, BackfillingIndex, IndexingSearchIndex_Start, IndexingSearchIndex_EmbeddingProgress, IndexingSearchIndex_Ready }
 
 internal enum LibraryIndexOpenMode { None, Cached, IncrementalCatchUp, FullRebuild }
 
 internal enum LibraryTagEnrichmentState { None, InProgress, Completed, Failed }
 
-internal enum LibraryTagGraphDensity { Standard, Dense, Full }
+internal enum LibraryTagGraphDensity { Standard, Sparse = Standard, Dense, Full }
 
 /// <summary>
 /// Values are explicit; keep existing numbers unchanged so recorded events keep their meaning.

@@ -22,7 +22,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Application = System.Windows.Application;
-using PointConverter = GalroVik.Preview.PointConverter;
 using Clipboard = System.Windows.Clipboard;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;

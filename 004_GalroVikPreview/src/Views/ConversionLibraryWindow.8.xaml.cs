@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MetadataExtractor;
 using Microsoft.Win32;
-using GalroVik.Preview.Services.Indexing;
 using WpfButton = System.Windows.Controls.Button;
 using WpfTextBox = System.Windows.Controls.TextBox;
 

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using GalroVik.Preview.Localization;
-using GalroVik.Preview.NativeImport;
 using GalroVik.Preview.Services;
 
 namespace GalroVik.Preview.Views;

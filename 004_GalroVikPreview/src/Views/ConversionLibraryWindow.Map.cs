@@ -288,7 +288,7 @@ public partial class ConversionLibraryWindow
             ApplyLoadProgress(new LibraryLoadProgress(
                 LibraryLoadPhase.ScanningFolders,
                 libraryRoot,
-                detail: LibraryStrings.Format(LibraryStrings.Load_ActivityRoot, libraryRoot)));
+                ActivityMessage: LibraryStrings.Format(LibraryStrings.Load_ActivityRoot, libraryRoot)));
 
             // The folder walk runs off the UI thread. ConfigureAwait(true) brings the continuation
             // back to the dispatcher, because everything after it touches WPF controls.
@@ -303,7 +303,7 @@ public partial class ConversionLibraryWindow
             ApplyLoadProgress(new LibraryLoadProgress(
                 LibraryLoadPhase.PreparingIndex,
                 LibraryStrings.Load_FinishingConvertIndexing,
-                detail: LibraryStrings.Load_MergingConvertIndex));
+                ActivityMessage: LibraryStrings.Load_MergingConvertIndex));
 
             // Progress<T> created on the UI thread posts its callback back to that thread, so the
             // lambda may update controls directly. Blank lines are dropped so they never wipe the
@@ -318,7 +318,7 @@ public partial class ConversionLibraryWindow
                 ApplyLoadProgress(new LibraryLoadProgress(
                     LibraryLoadPhase.PreparingIndex,
                     line,
-                    detail: line));
+                    ActivityMessage: line));
                 ApplyLoadTrack(
                     LoadSearchProgressBar,
                     LoadSearchStatusText,
@@ -369,7 +369,7 @@ public partial class ConversionLibraryWindow
                 ApplyLoadProgress(new LibraryLoadProgress(
                     LibraryLoadPhase.KnowledgeMap,
                     LibraryStrings.Load_LoadingOkf,
-                    detail: LibraryStrings.Load_BuildingKnowledgeMap));
+                    ActivityMessage: LibraryStrings.Load_BuildingKnowledgeMap));
                 var (items, graph) = await Task.Run(() =>
                 {
                     var loaded = OkfKnowledgeMapCompiler.LoadBundle(okfRoot, BundleLoadBodyChars);
@@ -396,7 +396,7 @@ public partial class ConversionLibraryWindow
             ApplyLoadProgress(new LibraryLoadProgress(
                 LibraryLoadPhase.BuildingFileTree,
                 LibraryStrings.Format(LibraryStrings.Common_FileCount, files.Count),
-                detail: LibraryStrings.Load_PreparingFilesPanel));
+                ActivityMessage: LibraryStrings.Load_PreparingFilesPanel));
             await ApplyFilterAsync();
 
             await RebuildSearchIndexAsync(files, progress, ct);

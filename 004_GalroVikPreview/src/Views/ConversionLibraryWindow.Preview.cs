@@ -8,8 +8,6 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using GalroVik.Preview.Localization;
-using GalroVik.Preview.NativeConversion;
-using GalroVik.Preview.NativeImport;
 using GalroVik.Preview.Services;
 
 namespace GalroVik.Preview.Views;

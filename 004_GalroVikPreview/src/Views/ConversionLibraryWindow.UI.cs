@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using GalroVik.Preview.Bootstrap;
 using GalroVik.Preview.Localization;
-using GalroVik.Preview.Rag;
 using GalroVik.Preview.Services;
 
 namespace GalroVik.Preview.Views;

@@ -13,10 +13,8 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using GalroVik.Preview.Models;
 using GalroVik.Preview.Localization;
 using GalroVik.Preview.Services;
-using GalroVik.Preview.Tools;
 
 namespace GalroVik.Preview.Views;
 

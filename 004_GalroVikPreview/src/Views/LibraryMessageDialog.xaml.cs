@@ -7,13 +7,6 @@ using GalroVik.Preview.Localization;
 
 namespace GalroVik.Preview.Views;
 
-public enum LibraryMessageButtons
-{
-    Ok,
-    YesNo,
-    OkCancel
-}
-
 public partial class LibraryMessageDialog : Window
 {
     /// <summary>

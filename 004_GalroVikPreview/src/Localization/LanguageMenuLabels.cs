@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace JalmeTra.Core.Localization;
+namespace GalroVik.Preview.Localization;
 
 public static class LanguageMenuLabels
 {
