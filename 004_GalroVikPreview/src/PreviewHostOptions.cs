@@ -39,7 +39,10 @@ public sealed class PreviewHostOptions
     public IViewerEntitlement Entitlement { get; init; } = ViewerEntitlement.AlwaysEntitled;
 
     /// <summary>Asks for a folder (owner, initial folder); returns null when cancelled.</summary>
-    public Func<Window, string?, string?> FolderPicker { get; init; } = null!;
+    /// <remarks>No initializer: the constructor must not touch a WPF type, so hosts set it.</remarks>
+#pragma warning disable CS8618
+    public Func<Window, string?, string?> FolderPicker { get; init; }
+#pragma warning restore CS8618
 
     /// <summary>soffice to use for LibreOffice previews; null finds it.</summary>
     public string? SofficePath { get; init; }

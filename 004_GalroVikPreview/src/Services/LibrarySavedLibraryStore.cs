@@ -201,8 +201,8 @@ internal static class LibrarySavedLibraryStore
     {
         return LoadAll()
             .OrderByDescending(e => e.IsPinned)
-            .ThenBy(e => e.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ThenByDescending(e => e.LastOpenedUtc)
+            .ThenBy(e => e.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 }
