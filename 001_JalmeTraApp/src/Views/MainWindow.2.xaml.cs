@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         if (EnterLicenseKeyButton is not null)
         {
             EnterLicenseKeyButton.Content = Strings.Main_EnterKey;
-            PurchaseFlow.ApplyPurchaseUi(buyPlus: null, enterKey: EnterLicenseKeyButton);
+            PurchaseFlow.ApplyPurchaseUi(buy: null, enterKey: EnterLicenseKeyButton);
         }
     }
 

@@ -4,9 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using GalroVik.Purchasing;
-using GalroVik.Purchasing.Helpers;
 using GalroVik.Purchasing.Localization;
-using GalroVik.Purchasing.Services;
 
 namespace GalroVik.Purchasing.Views;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using GalroVik.Purchasing.Helpers;
 
 namespace GalroVik.Purchasing.Views;
 
