@@ -1,5 +1,3 @@
-using JalmeTra.Core.Spreadsheet;
-using JalmeTra.Core.Conversion.Output;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Writer;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;

@@ -2,9 +2,6 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using JalmeTra.Core.Acceleration;
-using JalmeTra.Core.Models;
-using JalmeTra.Core.Parsing;
 
 namespace JalmeTra.Core.Conversion;
 
@@ -639,8 +636,4 @@ public partial class ConversionService : IDisposable
         string InputPath,
         long SourceBytes,
         List<ParallelFormatJob> FormatJobs);
-
-    private readonly partial record struct LibreOfficeChunkAttemptResult(
-        List<LibreOfficeBatchItem> Remaining,
-        bool RetryChunk);
 }

@@ -4,10 +4,6 @@ using System.IO.Compression;
 using DocumentFormat.OpenXml.Packaging;
 using OpenMcdf;
 using UglyToad.PdfPig;
-using JalmeTra.Core.Documents;
-using JalmeTra.Core.Sam;
-using JalmeTra.Core.Text;
-using JalmeTra.Core.TextSource;
 
 namespace JalmeTra.Core.Conversion;
 

@@ -262,13 +262,6 @@ public static partial class WpdWriterLayoutPostProcessor
         return true;
     }
 
-    private readonly record struct Carrier(
-        XElement Paragraph,
-        XElement Style,
-        string Master,
-        bool HasBreak,
-        string PageNumber);
-
     private sealed class TabColumnRow
     {
         public required XElement Paragraph { get; init; }

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text;
 using System.Xml.Linq;
-using JalmeTra.Core.Commands;
 
 namespace JalmeTra.Core.Conversion;
 

@@ -1,4 +1,3 @@
-using JalmeTra.Core.Model;
 
 namespace JalmeTra.Core.Conversion.Wpd;
 
