@@ -1,0 +1,59 @@
+using System.Text.Json;
+using JalmeTra.Core.Conversion;
+
+namespace JalmeTra.Core.Licensing;
+
+/// <summary>
+/// The trial's file count, kept per product in a per-user JSON file beside the product's other
+/// per-user data.
+/// </summary>
+public sealed class TrialData
+{
+    public int FilesConverted { get; set; }
+    public DateTime TrialStartDate { get; set; }
+
+    private string _path = "";
+
+    private static string GetPath(ProductConfiguration product) =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), product.StorageBaseName, "trial.json");
+
+    /// <summary>The stored trial, or null when none is stored or it cannot be read.</summary>
+    public static TrialData? Load(ProductConfiguration product)
+    {
+        var path = GetPath(product);
+        try
+        {
+            if (!File.Exists(path))
+                return null;
+            var data = JsonSerializer.Deserialize<TrialData>(File.ReadAllText(path));
+            if (data != null)
+                data._path = path;
+            return data;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    public static TrialData CreateNew(ProductConfiguration product) =>
+        new() { TrialStartDate = DateTime.UtcNow, _path = GetPath(product) };
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        File.WriteAllText(_path, JsonSerializer.Serialize(this));
+    }
+
+    public void IncrementFileCount(int count)
+    {
+        FilesConverted += count;
+        Save();
+    }
+
+    public void SetFileCount(int count)
+    {
+        FilesConverted = count;
+        Save();
+    }
+}
