@@ -1,0 +1,147 @@
+using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using JalmeTra.Core.DataPerfect;
+using JalmeTra.Core.Localization;
+using JalmeTra.Core.Notebook;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace Program.Tests.Core;
+
+public sealed class FormatTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("fmt-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, true);
+    }
+
+    private static byte[] Name(string s) => [(byte)s.Length, .. Encoding.ASCII.GetBytes(s)];
+
+    /// <summary>PEOPLE.STR with one panel (Name A10, Age N, Notes T), PEOPLE.01 and PEOPLE.TXT.</summary>
+    private string WriteDataPerfect()
+    {
+        var str = new List<byte> { 1, 0 };
+        str.AddRange(Name("Persons"));
+        str.AddRange(new byte[] { 3, 0 });
+        str.AddRange(Name("Name")); str.AddRange(new byte[] { (byte)'A', 10, 0 });
+        str.AddRange(Name("Age")); str.AddRange(new byte[] { (byte)'N', 8, 0 });
+        str.AddRange(Name("Notes")); str.AddRange(new byte[] { (byte)'T', 3, 0 });
+        var record1 = new List<byte>(Encoding.ASCII.GetBytes("Ada       "));
+        record1.AddRange(new byte[] { 0x42, 0x36, 0, 0, 0, 0, 0, 0, 1, 0, 0 });
+        var record2 = new List<byte>(Encoding.ASCII.GetBytes("Bob       "));
+        record2.AddRange(new byte[] { 0x53, 0x10, 0x50, 0, 0, 0, 0, 0, 0, 0, 0 });
+        var text = new byte[64];
+        text[32] = 9;
+        Encoding.ASCII.GetBytes("Countess!").CopyTo(text, 34);
+        var path = Path.Combine(_dir, "PEOPLE.STR");
+        File.WriteAllBytes(path, str.ToArray());
+        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.01"), [.. record1, .. record2]);
+        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.TXT"), text);
+        return path;
+    }
+
+    /// <summary>A WPC header, then field names and two records with ^R / ^E merge codes.</summary>
+    private string WriteNotebook(string body)
+    {
+        var header = new byte[16];
+        header[0] = 0xFF; header[1] = (byte)'W'; header[2] = (byte)'P'; header[3] = (byte)'C';
+        header[4] = 16; header[8] = 1; header[9] = 10;
+        var path = Path.Combine(_dir, "contacts.nb");
+        var bytes = Encoding.ASCII.GetBytes(body.Replace("|", "\u0012\n").Replace("#", "\u0005\u000c"));
+        File.WriteAllBytes(path, [.. header, .. bytes]);
+        return path;
+    }
+
+    private static string[][] ReadXlsx(string path)
+    {
+        using var doc = SpreadsheetDocument.Open(path, false);
+        var sheet = doc.WorkbookPart!.WorksheetParts.First().Worksheet;
+        return sheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
+            .Select(r => r.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+    }
+
+    private static List<string> ReadSqlite(string path, string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "" : reader.GetString(i))));
+        return rows;
+    }
+
+    [Fact]
+    public void DataPerfect_export_writes_each_panel_to_csv_xlsx_and_sqlite()
+    {
+        var str = WriteDataPerfect();
+        var outDir = Path.Combine(_dir, "out");
+        var result = DataPerfectExporter.Export(str, outDir,
+            DataPerfectOutputFormat.Csv | DataPerfectOutputFormat.Xlsx | DataPerfectOutputFormat.Sqlite);
+
+        Assert.Equal((1, 2, 3), (result.PanelCount, result.RecordCount, result.OutputFiles.Count));
+        var csv = File.ReadAllText(Path.Combine(outDir, "PEOPLE.csv"));
+        Assert.Equal("Name,Age,Notes\r\nAda,36,Countess!\r\nBob,-105,\r\n", csv.TrimStart('\uFEFF'));
+        Assert.Equal(["Bob", "-105", ""], ReadXlsx(Path.Combine(outDir, "PEOPLE.xlsx"))[2]);
+        Assert.Equal(["Ada|36|Countess!", "Bob|-105|"],
+            ReadSqlite(Path.Combine(outDir, "PEOPLE.sqlite"), "SELECT Name, Age, Notes FROM Persons"));
+    }
+
+    [Fact]
+    public void DataPerfect_reports_missing_wrong_and_truncated_inputs()
+    {
+        var missing = Assert.Throws<FileNotFoundException>(() =>
+            DataPerfectExporter.Export(Path.Combine(_dir, "NONE.STR"), _dir, DataPerfectOutputFormat.Csv));
+        Assert.Equal(CoreStrings.DataPerfectInputNotFound(Path.Combine(_dir, "NONE.STR")), missing.Message);
+
+        var garbage = Path.Combine(_dir, "JUNK.STR");
+        File.WriteAllBytes(garbage, [5, 0, 0xFF, 1, 2]);
+        Assert.Equal(CoreStrings.DataPerfectOpenStr, Assert.Throws<InvalidDataException>(() =>
+            DataPerfectExporter.Export(garbage, _dir, DataPerfectOutputFormat.Csv)).Message);
+
+        var str = WriteDataPerfect();
+        using (var data = File.OpenWrite(Path.Combine(_dir, "PEOPLE.01")))
+            data.SetLength(21 + 5);
+        var result = DataPerfectExporter.Export(str, Path.Combine(_dir, "out"), DataPerfectOutputFormat.Csv);
+        Assert.Equal(1, result.RecordCount);
+        Assert.Contains(CoreStrings.DataPerfectEndedEarly, result.Warnings);
+    }
+
+    [Fact]
+    public void Notebook_export_writes_named_fields_to_csv_xlsx_and_sqlite()
+    {
+        var nb = WriteNotebook("Name|Phone|#Ann|555-1234|#Ben, Jr.|555-9876|#");
+        var outDir = NotebookExporter.ResolveOutputDirectory(Path.Combine(_dir, "mirror"), Path.Combine("sub", "contacts.nb"));
+        var result = NotebookExporter.Export(nb, outDir,
+            NotebookOutputFormat.Csv | NotebookOutputFormat.Xlsx | NotebookOutputFormat.Sqlite);
+
+        Assert.Equal(2, result.RecordCount);
+        Assert.Equal(Path.Combine(_dir, "mirror", "sub"), outDir);
+        Assert.Equal("Name,Phone\r\nAnn,555-1234\r\n\"Ben, Jr.\",555-9876\r\n",
+            File.ReadAllText(Path.Combine(outDir, "contacts.csv")).TrimStart('\uFEFF'));
+        Assert.Equal(["Ann", "555-1234"], ReadXlsx(Path.Combine(outDir, "contacts.xlsx"))[1]);
+        Assert.Equal(["Ben, Jr.|555-9876"], ReadSqlite(Path.Combine(outDir, "contacts.sqlite"), "SELECT * FROM contacts WHERE Name LIKE 'B%'"));
+    }
+
+    [Fact]
+    public void Notebook_reports_missing_foreign_and_empty_inputs()
+    {
+        var missing = Path.Combine(_dir, "none.nb");
+        Assert.Equal(CoreStrings.NotebookInputNotFound(missing),
+            Assert.Throws<FileNotFoundException>(() => NotebookExporter.Export(missing, _dir, NotebookOutputFormat.Csv)).Message);
+
+        var mathematica = Path.Combine(_dir, "calc.nb");
+        File.WriteAllText(mathematica, "Notebook[{Cell[\"x\"]}]");
+        Assert.Equal(CoreStrings.NotANotebook, Assert.Throws<InvalidDataException>(() =>
+            NotebookExporter.Export(mathematica, _dir, NotebookOutputFormat.Csv)).Message);
+
+        var empty = NotebookExporter.Export(WriteNotebook("Name|Phone|#"), _dir, NotebookOutputFormat.Csv);
+        Assert.Equal([CoreStrings.NotebookNoRecords], empty.Warnings);
+        Assert.Empty(empty.OutputFiles);
+    }
+}
