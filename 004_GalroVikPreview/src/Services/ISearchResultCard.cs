@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using GalroVik.Preview.Library;
 using GalroVik.Preview.Services;
 
 namespace GalroVik.Preview.Services;
