@@ -64,4 +64,14 @@ public sealed class ProductConfiguration
 
         return false;
     }
+
+    /// <summary>True when the file starts with one of <see cref="SignaturePrefixes"/>.</summary>
+    public bool MatchesSignature(string filePath)
+    {
+        if (SignaturePrefixes.Count == 0)
+            return false;
+
+        var head = LegacyContentSignatures.ReadHead(filePath, SignaturePrefixes.Max(p => p.Length));
+        return SignaturePrefixes.Any(prefix => prefix.Length > 0 && head.AsSpan().StartsWith(prefix));
+    }
 }
