@@ -49,7 +49,8 @@ public class HostTests
 
         string? lastDebited = null;
         var changes = 0;
-        SearchTrialStore.Changed += () => changes++;
+        Action counted = () => changes++;
+        SearchTrialStore.Changed += counted;
         SearchTrialDecision Run(string text)
         {
             var key = SearchTrialRules.NormalizeQueryKey(new LibrarySearchQuery { Text = text });
@@ -71,6 +72,7 @@ public class HostTests
         Assert.Equal(SearchTrialDecision.Block, Run("invoice"));
         Assert.Equal(SearchTrialDecision.RunWithoutDebit, Run("q3  plan"));
         Assert.Equal(2, SearchTrialStore.LoadUsed(options.StorageBaseName));
+        SearchTrialStore.Changed -= counted;
         Assert.Equal(2, changes);
     }
 
