@@ -1,0 +1,26 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+namespace Program.Tests;
+
+/// <summary>
+/// Runs before any test: per-user data (trial counts, history, stores) goes to a fresh folder instead
+/// of the user's own, and the stand-in programs of stubs/bin come first on PATH.
+/// </summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("program-tests-data").FullName);
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Program.slnx")))
+            dir = dir.Parent;
+        if (dir != null)
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+}
+
+/// <summary>Tests that change process-wide settings such as PATH run alone, after the others.</summary>
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public class EnvironmentCollection;
