@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using HEICConverter.Core.Conversion;
 using HEICConverter.Core.History;
+using QuestPDF.Fluent;
 
 namespace HEICConverter.App.Views;
 

@@ -1,0 +1,143 @@
+using System.Diagnostics;
+using HEICConverter.Core.Conversion;
+using HEICConverter.Core.History;
+using HEICConverter.Core.Licensing;
+using HEICConverter.Core.Preview;
+using JalmeTra.Core.Licensing;
+using Xunit;
+
+namespace Program.Tests.Heic;
+
+public class HeicCoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("heic").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Writes a real HEIC image of the given size with ImageMagick.</summary>
+    private string MakeHeic(string relativePath, int width = 64, int height = 32)
+    {
+        var path = Path.Combine(_dir, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var p = Process.Start("convert", new[] { "-size", $"{width}x{height}", "gradient:red-blue", path })!;
+        p.WaitForExit();
+        Assert.True(File.Exists(path), "ImageMagick could not write " + path);
+        return path;
+    }
+
+    private static (int W, int H) SizeOf(string path)
+    {
+        var psi = new ProcessStartInfo("identify", new[] { "-format", "%w %h", path + "[0]" }) { RedirectStandardOutput = true };
+        using var p = Process.Start(psi)!;
+        var parts = p.StandardOutput.ReadToEnd().Split(' ');
+        p.WaitForExit();
+        return (int.Parse(parts[0]), int.Parse(parts[1]));
+    }
+
+    [Fact]
+    public void Scanner_finds_heic_and_heif_with_and_without_subfolders()
+    {
+        MakeHeic("a.heic");
+        File.Copy(Path.Combine(_dir, "a.heic"), Path.Combine(_dir, "b.HEIF"));
+        File.WriteAllText(Path.Combine(_dir, "notes.txt"), "x");
+        MakeHeic("sub/c.heic");
+        var scanner = new DirectoryScanner();
+
+        Assert.Equal(new[] { "a.heic", "b.HEIF" }, scanner.ScanDirectory(_dir, false).Select(f => f.FileName).OrderBy(n => n));
+        Assert.Equal(3, scanner.ScanDirectory(_dir, true).Count());
+    }
+
+    [Fact]
+    public async Task Converts_in_mirror_mode_keeping_structure_and_honours_conflicts()
+    {
+        MakeHeic("in/one.heic", 64, 32);
+        MakeHeic("in/deep/two.heic", 40, 20);
+        File.WriteAllBytes(Path.Combine(_dir, "in", "broken.heic"), new byte[] { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', 1, 2, 3 });
+        var root = Path.Combine(_dir, "in");
+        var outDir = Path.Combine(_dir, "out");
+        var files = new DirectoryScanner().ScanDirectory(root, true).ToList();
+        var service = new ConversionService();
+        Assert.True(await service.InitializeAsync());
+
+        async Task<ConversionResult> Run(OutputFormat format, ConflictResolution conflicts) =>
+            await Task.Run(() => service.ConvertParallelAsync(files, format, OutputMode.Mirror, outDir, root, true,
+                conflicts, new Progress<ParallelConversionProgress>(), CancellationToken.None, false));
+
+        var jpg = await Run(OutputFormat.Jpg, ConflictResolution.Overwrite);
+        Assert.Equal(2, jpg.SuccessCount);
+        Assert.Equal(Path.GetFileName(Path.Combine(root, "broken.heic")), jpg.FailedFiles.Single().File.FileName);
+        Assert.Equal((64, 32), SizeOf(Path.Combine(outDir, "one.jpg")));
+        Assert.Equal((40, 20), SizeOf(Path.Combine(outDir, "deep", "two.jpg")));
+
+        var pdf = await Run(OutputFormat.Pdf, ConflictResolution.Overwrite);
+        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(outDir, "deep", "two.pdf"))[..4]);
+        Assert.Equal(2, pdf.SuccessCount);
+
+        var skipped = await Run(OutputFormat.Jpg, ConflictResolution.Skip);
+        Assert.Equal(2, skipped.SkippedCount);
+
+        var renamed = await Run(OutputFormat.Jpg, ConflictResolution.AutoRename);
+        Assert.Contains(renamed.SuccessfulFiles, f => f.OutputFileName == "one (1).jpg");
+        Assert.True(File.Exists(Path.Combine(outDir, "deep", "two (1).jpg")));
+    }
+
+    [Fact]
+    public async Task Preview_fits_the_longest_side_into_max_size()
+    {
+        var path = MakeHeic("big.heic", 300, 120);
+        var service = new PreviewService();
+
+        var png = await service.GeneratePreviewAsync(path, 100, CancellationToken.None);
+        var previewPath = Path.Combine(_dir, "preview.png");
+        File.WriteAllBytes(previewPath, png);
+
+        Assert.Equal((100, 40), SizeOf(previewPath));
+        var meta = await service.GetBasicMetadataAsync(path, CancellationToken.None);
+        Assert.Equal((300, 120), (meta.Width, meta.Height));
+    }
+
+    [Fact]
+    public void History_session_is_read_back()
+    {
+        var service = new ConversionHistoryService();
+        var before = service.GetSessions().Count;
+        service.AddSession(new ConversionSession { Formats = ["JPEG Image (.jpg)"], SuccessCount = 2, Files = [new ConversionFileRecord { SourceFileName = "a.heic", Status = "success" }] });
+
+        var saved = service.GetSessions();
+        Assert.Equal(before + 1, saved.Count);
+        Assert.Equal("a.heic", saved[^1].Files.Single().SourceFileName);
+    }
+
+    [Fact]
+    public void Trial_counts_down_per_first_pass_and_expires()
+    {
+        var manager = new LicenseManager(HeicProduct.Configuration);
+        manager.SetTrialFilesUsed(0);
+        manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, true, 5));
+        manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, false, 5));
+
+        Assert.Equal(manager.TrialFileLimit - 5, new LicenseManager(HeicProduct.Configuration).GetStatus().TrialFilesRemaining);
+        manager.RecordConversions(manager.TrialFileLimit);
+        Assert.Equal(LicenseState.Expired, manager.GetStatus().State);
+        Assert.False(manager.CanConvert());
+    }
+}
+
+[Collection("Environment")]
+public class HeicMagickMissingTests
+{
+    [Fact]
+    public async Task InitializeAsync_is_false_when_ImageMagick_cannot_be_found()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("nopath").FullName);
+        try
+        {
+            Assert.False(await new ConversionService().InitializeAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}
