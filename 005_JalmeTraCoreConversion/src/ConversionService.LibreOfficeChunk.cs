@@ -341,7 +341,7 @@ public partial class ConversionService
         {
             // Only Word-family chunks are sniffed for WPD content. Other families always take the
             // direct path.
-            var isWpd = key.Family == OutputFamily.Word
+            var isWpd = key.Family == OutputFamily.Document
                 && JalmeTra.Core.Conversion.Wpd.WpdParser.SniffIsWpd(chunk[i].InputPath);
             (isWpd ? wpdNames : otherNames).Add(stagedNames[i]);
         }

@@ -33,7 +33,9 @@ public enum OutputFormat
     Wav,
     Ogg,
     Webm,
-    Mkv
+    Mkv,
+    Mov,
+    Same
 }
 
 public enum OutputFamily
@@ -41,7 +43,11 @@ public enum OutputFamily
     Document,
     Spreadsheet,
     Presentation,
-    Drawing
+    Drawing,
+    Image,
+    Video,
+    Audio,
+    Database
 }
 
 public static class OutputFormatExtensions
@@ -90,6 +96,8 @@ public static class OutputFormatExtensions
             OutputFormat.Ogg => ".ogg",
             OutputFormat.Webm => ".webm",
             OutputFormat.Mkv => ".mkv",
+            OutputFormat.Mov => ".mov",
+            OutputFormat.Same => "",
             _ => throw new ArgumentOutOfRangeException(nameof(format))
         };
     }
@@ -157,8 +165,9 @@ public static class OutputFormatExtensions
                 family == OutputFamily.Drawing
                     ? $"draw_{format.GetExtension().TrimStart('.')}_Export"
                     : format.GetExtension().TrimStart('.'),
-            OutputFormat.Mp4 or OutputFormat.M4a or OutputFormat.Mp3 or OutputFormat.Flac or OutputFormat.Wav or OutputFormat.Ogg or OutputFormat.Webm or OutputFormat.Mkv =>
+            OutputFormat.Mp4 or OutputFormat.M4a or OutputFormat.Mp3 or OutputFormat.Flac or OutputFormat.Wav or OutputFormat.Ogg or OutputFormat.Webm or OutputFormat.Mkv or OutputFormat.Mov =>
                 format.GetExtension().TrimStart('.'),
+            OutputFormat.Same      => "",
             OutputFormat.Pdf       => family switch
             {
                 OutputFamily.Spreadsheet => "calc_pdf_Export",
@@ -215,6 +224,8 @@ public static class OutputFormatExtensions
             OutputFormat.Ogg      => "Ogg Opus Audio (.ogg)",
             OutputFormat.Webm     => "WebM Video (.webm)",
             OutputFormat.Mkv      => "Matroska Video (.mkv)",
+            OutputFormat.Mov      => "QuickTime Video (.mov)",
+            OutputFormat.Same     => "Same as input",
             _                     => throw new ArgumentOutOfRangeException(nameof(format))
         };
     }

@@ -18,8 +18,8 @@ public static partial class WpdWriterLayoutPostProcessor
 
     public static bool ShouldApply(ProductConfiguration product)
     {
-        // Only ODF output made from .wpd input gets this post-processing.
-        if (product.OutputFamily != OutputFamily.Odf)
+        // Only document output made from .wpd input gets this post-processing.
+        if (product.OutputFamily != OutputFamily.Document)
         {
             return false;
         }
