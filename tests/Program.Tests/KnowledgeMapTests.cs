@@ -1,0 +1,31 @@
+using Xunit;
+using CoreCompiler = JalmeTra.Core.Conversion.OkfKnowledgeMapCompiler;
+using LibraryCompiler = GalroVik.Preview.Services.OkfKnowledgeMapCompiler;
+
+namespace Program.Tests;
+
+public class KnowledgeMapTests
+{
+    [Fact]
+    public void Compiled_bundle_is_read_back_by_the_library_and_a_missing_input_is_an_error()
+    {
+        var dir = Directory.CreateTempSubdirectory("okf").FullName;
+        var src = Path.Combine(dir, "src");
+        Directory.CreateDirectory(Path.Combine(src, "letters"));
+        var md = Path.Combine(dir, "memo.md");
+        File.WriteAllText(md, "# Memo\nQuarterly figures.");
+
+        var result = CoreCompiler.Compile(Path.Combine(dir, "out"), src,
+        [
+            new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "letters", "memo.wpd"), MarkdownPath = md, DetectedFormatLabel = "WordPerfect" },
+            new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "gone.wpd"), MarkdownPath = Path.Combine(dir, "gone.md") }
+        ], keepMarkdownCopies: true);
+
+        Assert.Equal(1, result.ConceptCount);
+        Assert.Single(result.Errors);
+        var concept = Assert.Single(LibraryCompiler.LoadBundle(result.BundleRoot));
+        Assert.Equal("memo", concept.Title);
+        Assert.Equal("letters/memo.md", concept.RelativePath.Replace('\\', '/'));
+        Assert.Contains("Quarterly figures.", concept.Body);
+    }
+}
