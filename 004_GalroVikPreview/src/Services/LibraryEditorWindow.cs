@@ -1,5 +1,4 @@
 using System.Windows;
-using GalroVik.Preview.Library;
 
 namespace GalroVik.Preview.Services;
 

@@ -1,5 +1,3 @@
-using GalroVik.Preview.Library;
-
 namespace GalroVik.Preview.Services;
 
 /// <summary>
