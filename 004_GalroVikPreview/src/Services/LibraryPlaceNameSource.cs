@@ -1,4 +1,3 @@
-
 namespace GalroVik.Preview.Services;
 
 /// <summary>
