@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text.Json;
+using GalroVik.Preview.Views;
 using GalroVik.Preview.Services;
 using Xunit;
 
@@ -81,5 +83,75 @@ public class TagTests
             new[] { "a/one.md>b/two.md", "a/one.md>three.md", "three.md>a/one.md" },
             graph.Edges.Select(e => e.From + ">" + e.To).Order());
         Assert.Equal(1, graph.OrphanCount);
+    }
+
+    [Fact]
+    public void Graph_page_carries_the_graph_the_messages_and_the_functions_the_window_calls()
+    {
+        var graph = LibraryTagGraphBuilder.Build(LibraryTagIndexBuilder.Build(Inputs(), "/lib"), LibraryTagGraphDensity.Dense, "/lib", Array.Empty<LibraryIndexDocument>());
+        var html = KnowledgeMapGraphHtml.Build(graph, dark: true, new KnowledgeMapGraphViewOptions
+        {
+            FocusFileId = "notes/doc2.txt",
+            StartInLocalMode = true,
+            Layouts = new() { ["tag:castle"] = new GraphNodeLayout(12.5, -3, true) },
+        });
+
+        foreach (var part in new[] { "'select'", "'openNode'", "'selectEdge'", "fromLabel", "files:", "'expandGraph'", "'layoutSave'",
+                     "window.resize", "window.ensureInitialFocus", "window.selectNode", "\"focus\":\"notes/doc2.txt\"", "\"local\":true",
+                     "\"tag:castle\":{\"x\":12.5,\"y\":-3,\"pinned\":true}", "\"id\":\"tag:moat\"" })
+            Assert.Contains(part, html);
+        Assert.DoesNotContain("http", html);
+
+        var shrunk = KnowledgeMapGraphHtml.ShrinkForNavigate(graph);
+        Assert.Equal(graph.Nodes.Count, shrunk.Nodes.Count);
+        Assert.All(shrunk.Edges, e => Assert.Empty(e.Files));
+    }
+
+    [Fact]
+    public void Map_page_loads_leaflet_from_the_folder_and_talks_to_the_window()
+    {
+        var pins = new[] { new PhotoMapPin("trip/a.jpg", "</script><b>", 48.85, 2.35, "trip/a.jpg", "Paris, FR", "thumbs/x.jpg") };
+        var html = LibraryPhotoMapHtml.Build(pins, dark: false, canGenerateThumbs: true);
+
+        foreach (var part in new[] { "src=\"leaflet.js\"", "href=\"leaflet.css\"", "'world-basemap.jpg'", "'selectPhoto'", "'requestThumb'",
+                     "window.evtarelSetThumb", "window.evtarelThumbFailed", "var map", "trip/a.jpg", "thumbs/x.jpg", "1 photo" })
+            Assert.Contains(part, html);
+        Assert.DoesNotContain("</script><b>", html);
+    }
+
+    [Fact]
+    public async Task Thumbnail_of_a_png_fits_the_edge_and_is_found_again()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var png = Path.Combine(dir, "wide.png");
+        // The code runs the magick it is given; Debian's ImageMagick 6 names the same program convert.
+        var magick = FindOnPath("magick") ?? FindOnPath("convert");
+        Assert.NotNull(magick);
+        RunMagick(magick!, "-size", "300x120", "xc:#c85028", png);
+
+        var url = await PhotoMapThumbCache.EnsureThumbAsync(dir, png, magick, 64, CancellationToken.None);
+
+        Assert.NotNull(url);
+        Assert.Equal(url, PhotoMapThumbCache.TryGetRelativeUrl(dir, png));
+        var size = RunMagick(magick!, Path.Combine(dir, url!), "-format", "%wx%h", "info:");
+        Assert.Equal("64x26", size);
+        Assert.True(PhotoMapThumbCache.IsEligibleImage(".heic"));
+        Assert.False(PhotoMapThumbCache.IsEligibleImage(".txt"));
+    }
+
+    private static string? FindOnPath(string name) =>
+        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+        .Select(dir => Path.Combine(dir, name))
+        .FirstOrDefault(File.Exists);
+
+    private static string RunMagick(string magick, params string[] args)
+    {
+        var start = new ProcessStartInfo(magick) { RedirectStandardOutput = true };
+        foreach (var arg in args)
+            start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output.Trim();
     }
 }
