@@ -2,6 +2,7 @@
 // HEIC Converter's audit report calls. It is not QuestPDF's layout engine: it keeps the report's text in
 // document order, places a row's items side by side by their widths and a column's items one under the
 // other, repeats the header and footer on every page, and writes the pages with PdfPig's builder.
+using System.IO;
 using QuestPDF.Infrastructure;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;

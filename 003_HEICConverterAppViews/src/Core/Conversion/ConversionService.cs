@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace HEICConverter.Core.Conversion;
 
 /// <summary>Converts HEIC images to JPG, PNG, WebP or PDF with ImageMagick, several at a time.</summary>

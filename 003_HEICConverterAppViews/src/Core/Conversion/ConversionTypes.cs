@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace HEICConverter.Core.Conversion;
 
 public enum OutputFormat

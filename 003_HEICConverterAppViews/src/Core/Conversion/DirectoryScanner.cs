@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace HEICConverter.Core.Conversion;
 
 /// <summary>Finds HEIC and HEIF images in a folder.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using JalmeTra.Core.Conversion;
 
 namespace HEICConverter.Core.Licensing;

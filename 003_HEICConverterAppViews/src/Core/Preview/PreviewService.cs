@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using GalroVik.Preview.Preview;
 using HEICConverter.Core.Conversion;
