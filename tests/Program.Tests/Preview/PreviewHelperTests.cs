@@ -2,6 +2,10 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using GalroVik.Preview.Services;
 using Microsoft.Data.Sqlite;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 using S = DocumentFormat.OpenXml.Spreadsheet;
 using W = DocumentFormat.OpenXml.Wordprocessing;
@@ -14,38 +18,30 @@ public class PreviewHelperTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
+    private const string CsvText = "name,notes\r\n\"Smith, J\",\"line1\nline2\"\r\nplain,\"say \"\"hi\"\"\"\n";
+
     [Fact]
     public void Csv_with_quoted_commas_and_newlines_parses_and_renders_to_a_table()
     {
-        var rows = CsvGrid.ParseRows("name,notes\r\n\"Smith, J\",\"line1\nline2\"\r\nplain,\"say \"\"hi\"\"\"\n");
+        var rows = CsvGrid.ParseRows(CsvText);
 
         Assert.Equal(3, rows.Count);
         Assert.Equal(["Smith, J", "line1\nline2"], rows[1]);
         Assert.Equal("say \"hi\"", rows[2][1]);
-        var grid = CsvSpreadsheetPreview.BuildGrid(rows, 500, 48);
-        Assert.Contains("<th>notes</th>", grid.Html);
-        Assert.Contains("<td>Smith, J</td><td>line1\nline2</td>", grid.Html);
-        Assert.Contains("say &quot;hi&quot;", grid.Html);
-        Assert.Equal((2, 2), (grid.ShownDataRows, grid.ShownColumns));
-        var cut = CsvSpreadsheetPreview.BuildGrid(rows, 2, 1);
-        Assert.Equal((1, 1), (cut.ShownDataRows, cut.ShownColumns));
-        Assert.DoesNotContain("plain", cut.Html);
+        var html = CsvSpreadsheetPreview.BuildDocument(CsvText, "People", "people.csv", dark: false, 500, 48);
+        Assert.Contains("<th>notes</th>", html);
+        Assert.Contains("<td>Smith, J</td><td>line1\nline2</td>", html);
+        Assert.Contains("say &quot;hi&quot;", html);
+        Assert.Contains("2 rows &#183; 2 columns", html);
+        var cut = CsvSpreadsheetPreview.BuildDocument(CsvText, "People", "people.csv", dark: false, 2, 1);
+        Assert.Contains("2 rows &#183; 2 columns &#183; showing 1 rows &#183; 1 columns", cut);
+        Assert.DoesNotContain("plain", cut);
     }
 
     [Fact]
     public void Office_docx_with_bold_text_and_a_table_becomes_html_through_the_stand_in()
     {
-        var path = Path.Combine(_dir, "report.docx");
-        using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
-        {
-            doc.AddMainDocumentPart().Document = new W.Document(new W.Body(
-                new W.Paragraph(
-                    new W.Run(new W.RunProperties(new W.Bold()), new W.Text("Strong words")),
-                    new W.Run(new W.Text(" then plain"))),
-                new W.Table(new W.TableRow(
-                    new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell A1")))),
-                    new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell B1"))))))));
-        }
+        var path = WriteDocx("report.docx");
 
         var html = OfficeHtmlPreview.TryConvert(path, "Report", out var error);
 
@@ -55,6 +51,50 @@ public class PreviewHelperTests : IDisposable
         Assert.Contains("<span style=\"font-weight:bold\">Strong words</span>", html);
         Assert.Contains("<span> then plain</span>", html);
         Assert.Matches("<table[^>]*><tr><td[^>]*><p[^>]*><span>Cell A1</span></p></td><td[^>]*><p[^>]*><span>Cell B1</span>", html);
+    }
+
+    [Fact]
+    public void Xlsx_renders_to_the_switched_document_with_its_sheets()
+    {
+        var path = Path.Combine(_dir, "book.xlsx");
+        using (var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+        {
+            var workbook = doc.AddWorkbookPart();
+            workbook.Workbook = new S.Workbook(new S.Sheets());
+            AddSheet(workbook, 1, "People", [["Name", "City"], ["Ada", "London"]]);
+            AddSheet(workbook, 2, "Totals", [["Sum"], ["42"]]);
+        }
+
+        var html = XlsxSpreadsheetPreview.BuildDocument(path, "Book", "data/book.xlsx", dark: false);
+
+        Assert.Contains(">People</button>", html);
+        Assert.Contains(">Totals</button>", html);
+        Assert.Contains("<th>Name</th><th>City</th>", html);
+        Assert.Contains("<td>Ada</td><td>London</td>", html);
+        Assert.Contains("<section class=\"panel\" data-panel=\"1\" hidden>", html);
+        Assert.Contains("<td>42</td>", html);
+    }
+
+    [Fact]
+    public void Sqlite_renders_to_the_switched_document_with_its_tables()
+    {
+        var path = Path.Combine(_dir, "shelf.db");
+        using (var connection = new SqliteConnection($"Data Source={path};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE books(title TEXT, year INTEGER); INSERT INTO books VALUES ('Dune', 1965), ('Emma', 1815);"
+                + "CREATE TABLE authors(name TEXT); INSERT INTO authors VALUES ('Austen');";
+            command.ExecuteNonQuery();
+        }
+
+        var html = SqliteDatabasePreview.BuildDocument(path, "Shelf", "shelf.db", dark: true);
+
+        Assert.Contains(">authors</button>", html);
+        Assert.Contains(">books</button>", html);
+        Assert.Contains("<td>Austen</td>", html);
+        Assert.Contains("<th>title</th><th>year</th>", html);
+        Assert.Contains("<td>Dune</td><td>1965</td>", html);
     }
 
     [Fact]
@@ -95,6 +135,48 @@ public class PreviewHelperTests : IDisposable
         Assert.NotNull(content);
         Assert.StartsWith("tone\n", content);
         Assert.Contains("Duration: 0:03", content);
+    }
+
+    [Fact]
+    public void Text_extractor_indexes_a_pdf_a_docx_and_a_wav()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        builder.AddPage(PageSize.A4).AddText("Quarterly harvest figures", 12, new PdfPoint(40, 700), font);
+        var pdf = Path.Combine(_dir, "harvest.pdf");
+        File.WriteAllBytes(pdf, builder.Build());
+
+        Assert.Contains("Quarterly harvest figures", LibraryTextExtractor.TryExtract(pdf, out var error));
+        Assert.Null(error);
+        Assert.Contains("Strong words then plain", LibraryTextExtractor.TryExtract(WriteDocx("report.docx"), out _));
+        Assert.Contains("Duration: 0:03", LibraryTextExtractor.TryExtract(WriteWav("tone.wav", seconds: 3), out _));
+    }
+
+    private string WriteDocx(string name)
+    {
+        var path = Path.Combine(_dir, name);
+        using var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new W.Document(new W.Body(
+            new W.Paragraph(
+                new W.Run(new W.RunProperties(new W.Bold()), new W.Text("Strong words")),
+                new W.Run(new W.Text(" then plain") { Space = SpaceProcessingModeValues.Preserve })),
+            new W.Table(new W.TableRow(
+                new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell A1")))),
+                new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell B1"))))))));
+        return path;
+    }
+
+    private static void AddSheet(WorkbookPart workbook, uint id, string name, string[][] rows)
+    {
+        var part = workbook.AddNewPart<WorksheetPart>();
+        part.Worksheet = new S.Worksheet(new S.SheetData(rows.Select((row, r) => new S.Row(row.Select((value, c) =>
+            new S.Cell
+            {
+                CellReference = $"{(char)('A' + c)}{r + 1}",
+                DataType = S.CellValues.InlineString,
+                InlineString = new S.InlineString(new S.Text(value)),
+            })) { RowIndex = (uint)r + 1 })));
+        workbook.Workbook.Sheets!.Append(new S.Sheet { Id = workbook.GetIdOfPart(part), SheetId = id, Name = name });
     }
 
     private string WriteWav(string name, int seconds)
