@@ -71,6 +71,7 @@ public static class WpdNativeConverter
 
             var paragraphs = SplitParagraphs(text);
             var title = Path.GetFileNameWithoutExtension(inputPath);
+            var runs = TextRun.Plain(paragraphs);
 
             switch (effective)
             {
@@ -85,29 +86,29 @@ public static class WpdNativeConverter
                         new UTF8Encoding(false));
                     break;
                 case OutputFormat.Html:
-                    File.WriteAllText(outputPath, ToHtml(title, paragraphs),
+                    File.WriteAllText(outputPath, ToHtml(title, runs),
                         new UTF8Encoding(false));
                     break;
                 case OutputFormat.Docx:
-                    WriteDocx(outputPath, paragraphs);
+                    WriteDocx(outputPath, runs);
                     break;
                 case OutputFormat.Rtf:
-                    File.WriteAllText(outputPath, ToRtf(paragraphs), Encoding.ASCII);
+                    File.WriteAllText(outputPath, ToRtf(runs), Encoding.ASCII);
                     break;
                 case OutputFormat.Odt:
-                    WriteOdt(outputPath, title, paragraphs);
+                    WriteOdt(outputPath, title, runs);
                     break;
                 case OutputFormat.Pdf:
                     // The pattern also treats a null renderer as unavailable instead of throwing.
                     if (pdfRenderer is not { IsAvailable: true })
                         return (false, "Could not load this WordPerfect file, and PDF fallback needs the Microsoft Edge WebView2 runtime.");
 
-                    var html = ToHtml(title, paragraphs);
+                    var html = ToHtml(title, runs);
                     if (!await pdfRenderer.RenderAsync(html, outputPath, PdfPageSetup.Default, cancellationToken))
                         return (false, "The PDF renderer could not write this WordPerfect document.");
                     break;
                 case OutputFormat.Auto:
-                    WriteDocx(outputPath, paragraphs);
+                    WriteDocx(outputPath, runs);
                     break;
                 case OutputFormat.Epub:
                 case OutputFormat.Xlsx:
@@ -164,17 +165,26 @@ public static class WpdNativeConverter
         return paragraphs.Count > 0 ? paragraphs : [text.Trim()];
     }
 
-    private static string ToHtml(string title, IReadOnlyList<string> paragraphs)
+    internal static string ToHtml(string title, IReadOnlyList<IReadOnlyList<TextRun>> paragraphs)
     {
         var body = new StringBuilder();
         foreach (var paragraph in paragraphs)
         {
             // An empty <p> would collapse to nothing, so a non-breaking space keeps the blank
             // line's height.
-            if (string.IsNullOrWhiteSpace(paragraph))
+            if (paragraph.All(run => string.IsNullOrWhiteSpace(run.Text)))
                 body.Append("<p>&nbsp;</p>");
             else
-                body.Append("<p>").Append(WebUtility.HtmlEncode(paragraph)).Append("</p>");
+            {
+                body.Append("<p>");
+                foreach (var run in paragraph)
+                {
+                    body.Append(run.Bold ? "<b>" : "").Append(run.Italic ? "<i>" : "").Append(run.Underline ? "<u>" : "")
+                        .Append(WebUtility.HtmlEncode(run.Text))
+                        .Append(run.Underline ? "</u>" : "").Append(run.Italic ? "</i>" : "").Append(run.Bold ? "</b>" : "");
+                }
+                body.Append("</p>");
+            }
         }
         return $"""
             <!DOCTYPE html>
@@ -183,7 +193,7 @@ public static class WpdNativeConverter
             """;
     }
 
-    private static string ToRtf(IReadOnlyList<string> paragraphs)
+    internal static string ToRtf(IReadOnlyList<IReadOnlyList<TextRun>> paragraphs)
     {
         var rtf = new StringBuilder(@"{\rtf1\ansi\deff0{\fonttbl{\f0 Times New Roman;}}\f0\fs24");
         foreach (var paragraph in paragraphs)
@@ -191,25 +201,30 @@ public static class WpdNativeConverter
             // Writing \par before each paragraph means the first one starts with an empty
             // paragraph.
             rtf.Append(@"\par ");
-            foreach (var character in paragraph)
+            foreach (var run in paragraph)
             {
-                switch (character)
+                rtf.Append('{').Append(run.Bold ? @"\b" : "").Append(run.Italic ? @"\i" : "").Append(run.Underline ? @"\ul" : "").Append(' ');
+                foreach (var character in run.Text)
                 {
-                    case '\\': rtf.Append(@"\\"); break;
-                    case '{': rtf.Append(@"\{"); break;
-                    case '}': rtf.Append(@"\}"); break;
-                    default:
-                        if (character > 127) rtf.Append($"\\u{(int)character}?");
-                        else rtf.Append(character);
-                        break;
+                    switch (character)
+                    {
+                        case '\\': rtf.Append(@"\\"); break;
+                        case '{': rtf.Append(@"\{"); break;
+                        case '}': rtf.Append(@"\}"); break;
+                        default:
+                            if (character > 127) rtf.Append($"\\u{(int)character}?");
+                            else rtf.Append(character);
+                            break;
+                    }
                 }
+                rtf.Append('}');
             }
         }
         rtf.Append('}');
         return rtf.ToString();
     }
 
-    private static void WriteDocx(string outputPath, IReadOnlyList<string> paragraphs)
+    internal static void WriteDocx(string outputPath, IReadOnlyList<IReadOnlyList<TextRun>> paragraphs)
     {
         // Create would fail or mix in stale parts if a file is already present, so the file is
         // removed first.
@@ -223,7 +238,14 @@ public static class WpdNativeConverter
 
         foreach (var paragraph in paragraphs)
         {
-            body.Append(new Paragraph(new Run(new Text(paragraph) { Space = SpaceProcessingModeValues.Preserve })));
+            body.Append(new Paragraph(paragraph.Select(run =>
+            {
+                var properties = new RunProperties();
+                if (run.Bold) properties.Append(new Bold());
+                if (run.Italic) properties.Append(new Italic());
+                if (run.Underline) properties.Append(new Underline { Val = UnderlineValues.Single });
+                return new Run(properties, new Text(run.Text) { Space = SpaceProcessingModeValues.Preserve });
+            })));
         }
 
         // A body with no paragraph is not a valid Word document, so one empty paragraph is added.
@@ -233,15 +255,16 @@ public static class WpdNativeConverter
         main.Document.Save();
     }
 
-    private static void WriteOdt(string outputPath, string title, IReadOnlyList<string> paragraphs)
+    internal static void WriteOdt(string outputPath, string title, IReadOnlyList<IReadOnlyList<TextRun>> paragraphs)
     {
         if (File.Exists(outputPath))
             File.Delete(outputPath);
 
         var content = new StringBuilder();
-        content.Append("""
+        content.Append($"""
             <?xml version="1.0" encoding="UTF-8"?>
-            <office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" office:version="1.2">
+            <office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" xmlns:style="urn:oasis:names:tc:opendocument:xmlns:style:1.0" xmlns:fo="urn:oasis:names:tc:opendocument:xmlns:xsl-fo-compatible:1.0" office:version="1.2">
+            {OdtSpanStyles}
             <office:body><office:text>
             """);
         foreach (var paragraph in paragraphs)
@@ -249,7 +272,13 @@ public static class WpdNativeConverter
             content.Append("<text:p>");
             // HtmlEncode escapes <, >, & and quotes, which is enough to keep the text valid as XML
             // content.
-            content.Append(WebUtility.HtmlEncode(paragraph));
+            foreach (var run in paragraph)
+            {
+                var style = (run.Bold ? 1 : 0) | (run.Italic ? 2 : 0) | (run.Underline ? 4 : 0);
+                content.Append(style == 0 ? "" : $"<text:span text:style-name=\"T{style}\">")
+                    .Append(WebUtility.HtmlEncode(run.Text))
+                    .Append(style == 0 ? "" : "</text:span>");
+            }
             content.Append("</text:p>");
         }
         content.Append("</office:text></office:body></office:document-content>");
@@ -279,6 +308,14 @@ public static class WpdNativeConverter
         WriteZipEntry(zip, "content.xml", content.ToString());
         WriteZipEntry(zip, "meta.xml", meta);
     }
+
+    /// <summary>Automatic text styles T1..T7: bit 1 bold, 2 italic, 4 underline.</summary>
+    private static string OdtSpanStyles =>
+        "<office:automatic-styles>" + string.Concat(Enumerable.Range(1, 7).Select(i =>
+            $"<style:style style:name=\"T{i}\" style:family=\"text\"><style:text-properties" +
+            ((i & 1) != 0 ? " fo:font-weight=\"bold\"" : "") + ((i & 2) != 0 ? " fo:font-style=\"italic\"" : "") +
+            ((i & 4) != 0 ? " style:text-underline-style=\"solid\" style:text-underline-width=\"auto\" style:text-underline-color=\"font-color\"" : "") +
+            "/></style:style>")) + "</office:automatic-styles>";
 
     private static void WriteZipEntry(ZipArchive zip, string name, string text)
     {

@@ -48,7 +48,7 @@ public sealed class FormatTests : IDisposable
     {
         var header = new byte[16];
         header[0] = 0xFF; header[1] = (byte)'W'; header[2] = (byte)'P'; header[3] = (byte)'C';
-        header[4] = 16; header[8] = 1; header[9] = 10;
+        header[4] = 16; header[8] = 3; header[9] = 10;
         var path = Path.Combine(_dir, "contacts.nb");
         var bytes = Encoding.ASCII.GetBytes(body.Replace("|", "\u0012\n").Replace("#", "\u0005\u000c"));
         File.WriteAllBytes(path, [.. header, .. bytes]);
