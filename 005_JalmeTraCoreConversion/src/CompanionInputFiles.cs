@@ -1,28 +1,24 @@
 namespace JalmeTra.Core.Conversion;
 
 /// <summary>
-/// Files that only accompany another input, such as the Lotus formatting files (.fmt, .fm3, .all)
-/// next to a worksheet of the same name; they are staged with it and never converted alone.
+/// Files that only accompany another input: the Lotus formatting files (.fmt, .fm3, .all) kept
+/// next to a worksheet of the same name, which SpreadsheetCompanionFiles stages with it. They are
+/// never converted alone.
 /// </summary>
 public static class CompanionInputFiles
 {
+    private static readonly string[] CompanionExtensions = [".fmt", ".fm3", ".all"];
+
     public static bool IsCompanionOnly(string path)
     {
         var extension = Path.GetExtension(path);
         var directory = Path.GetDirectoryName(path);
-        if (string.IsNullOrEmpty(extension) || string.IsNullOrEmpty(directory))
+        if (!CompanionExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase) || string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
             return false;
 
         var stem = Path.GetFileNameWithoutExtension(path);
-        foreach (var (primaryExtension, companions) in SpreadsheetCompanionFiles.ExtensionToCompanions)
-        {
-            if (companions.Contains(extension, StringComparer.OrdinalIgnoreCase) &&
-                File.Exists(Path.Combine(directory, stem + primaryExtension)))
-            {
-                return true;
-            }
-        }
-
-        return false;
+        return Directory.EnumerateFiles(directory, stem + ".*").Any(sibling =>
+            Path.GetFileNameWithoutExtension(sibling).Equals(stem, StringComparison.OrdinalIgnoreCase) &&
+            !CompanionExtensions.Contains(Path.GetExtension(sibling), StringComparer.OrdinalIgnoreCase));
     }
 }

@@ -11,7 +11,7 @@ public static class SpreadsheetCompanionFiles
     /// <summary>
     /// Maps each primary file extension to the companion file extension(s) to look for.
     /// </summary>
-    internal static readonly IReadOnlyDictionary<string, string[]> ExtensionToCompanions =
+    private static readonly IReadOnlyDictionary<string, string[]> ExtensionToCompanions =
         new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
             [".wks"] = [".fmt", ".all"],

@@ -1,5 +1,6 @@
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
+using JalmeTra.Core.Conversion;
 using JalmeTra.Core.DataPerfect;
 using JalmeTra.Core.Localization;
 using JalmeTra.Core.Notebook;
@@ -11,6 +12,13 @@ namespace Program.Tests.Core;
 public sealed class FormatTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("fmt-").FullName;
+
+    private string Write(string name, byte[] bytes)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
 
     public void Dispose()
     {
@@ -143,5 +151,30 @@ public sealed class FormatTests : IDisposable
         var empty = NotebookExporter.Export(WriteNotebook("Name|Phone|#"), _dir, NotebookOutputFormat.Csv);
         Assert.Equal([CoreStrings.NotebookNoRecords], empty.Warnings);
         Assert.Empty(empty.OutputFiles);
+    }
+
+    [Fact]
+    public void Content_sniffers_go_by_signatures_not_names()
+    {
+        var png = Write("photo.doc", [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, .. "IHDR"u8]);
+        Assert.True(ImageFormatSniffer.TrySniff(png, out var image));
+        Assert.Equal(".png", ImageFormatSniffer.ToStagingExtension(image));
+        Assert.False(ImageFormatSniffer.TrySniff(Write("note.gif", "GIF but text"u8.ToArray()), out _));
+
+        Assert.True(MediaFormatSniffer.TrySniff(Write("a", [.. "RIFF\0\0\0\0WAVEfmt "u8]), out var wav));
+        Assert.Equal(SniffedMediaKind.Audio, wav);
+        var ts = new byte[188 * 3];
+        ts[0] = ts[188] = ts[376] = 0x47;
+        Assert.True(MediaFormatSniffer.TrySniff(Write("clip.ts", ts), out var stream));
+        Assert.Equal(SniffedMediaKind.VideoOrTransportStream, stream);
+
+        Assert.True(SpreadsheetFormatSniffer.IsMislabeledSpreadsheetExtension(Write("list.xls", "name,qty\r\npens,4\r\n"u8.ToArray())));
+        var dbf = new byte[66];
+        (dbf[0], dbf[1], dbf[2], dbf[3], dbf[8], dbf[10]) = (0x03, 95, 7, 14, 65, 10);
+        Assert.False(SpreadsheetFormatSniffer.IsMislabeledSpreadsheetExtension(Write("parts.dbf", dbf)));
+
+        Write("Budget.wk1", [0, 0, 2, 0, 6, 4]);
+        Assert.True(CompanionInputFiles.IsCompanionOnly(Write("Budget.fmt", [1])));
+        Assert.False(CompanionInputFiles.IsCompanionOnly(Write("Alone.fmt", [1])));
     }
 }
