@@ -1,7 +1,10 @@
+using System.IO.Compression;
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
+using JalmeTra.Core.Conversion;
 using JalmeTra.Core.DataPerfect;
 using JalmeTra.Core.Localization;
+using JalmeTra.Core.Native.Sam;
 using JalmeTra.Core.Notebook;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -11,6 +14,13 @@ namespace Program.Tests.Core;
 public sealed class FormatTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("fmt-").FullName;
+
+    private string Write(string name, byte[] bytes)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
 
     public void Dispose()
     {
@@ -48,7 +58,7 @@ public sealed class FormatTests : IDisposable
     {
         var header = new byte[16];
         header[0] = 0xFF; header[1] = (byte)'W'; header[2] = (byte)'P'; header[3] = (byte)'C';
-        header[4] = 16; header[8] = 1; header[9] = 10;
+        header[4] = 16; header[8] = 3; header[9] = 10;
         var path = Path.Combine(_dir, "contacts.nb");
         var bytes = Encoding.ASCII.GetBytes(body.Replace("|", "\u0012\n").Replace("#", "\u0005\u000c"));
         File.WriteAllBytes(path, [.. header, .. bytes]);
@@ -143,5 +153,161 @@ public sealed class FormatTests : IDisposable
         var empty = NotebookExporter.Export(WriteNotebook("Name|Phone|#"), _dir, NotebookOutputFormat.Csv);
         Assert.Equal([CoreStrings.NotebookNoRecords], empty.Warnings);
         Assert.Empty(empty.OutputFiles);
+    }
+
+    [Fact]
+    public void Content_sniffers_go_by_signatures_not_names()
+    {
+        var png = Write("photo.doc", [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, .. "IHDR"u8]);
+        Assert.True(ImageFormatSniffer.TrySniff(png, out var image));
+        Assert.Equal(".png", ImageFormatSniffer.ToStagingExtension(image));
+        Assert.False(ImageFormatSniffer.TrySniff(Write("note.gif", "GIF but text"u8.ToArray()), out _));
+
+        Assert.True(MediaFormatSniffer.TrySniff(Write("a", [.. "RIFF\0\0\0\0WAVEfmt "u8]), out var wav));
+        Assert.Equal(SniffedMediaKind.Audio, wav);
+        var ts = new byte[188 * 3];
+        ts[0] = ts[188] = ts[376] = 0x47;
+        Assert.True(MediaFormatSniffer.TrySniff(Write("clip.ts", ts), out var stream));
+        Assert.Equal(SniffedMediaKind.VideoOrTransportStream, stream);
+
+        Assert.True(SpreadsheetFormatSniffer.IsMislabeledSpreadsheetExtension(Write("list.xls", "name,qty\r\npens,4\r\n"u8.ToArray())));
+        var dbf = new byte[66];
+        (dbf[0], dbf[1], dbf[2], dbf[3], dbf[8], dbf[10]) = (0x03, 95, 7, 14, 65, 10);
+        Assert.False(SpreadsheetFormatSniffer.IsMislabeledSpreadsheetExtension(Write("parts.dbf", dbf)));
+
+        Write("Budget.wk1", [0, 0, 2, 0, 6, 4]);
+        Assert.True(CompanionInputFiles.IsCompanionOnly(Write("Budget.fmt", [1])));
+        Assert.False(CompanionInputFiles.IsCompanionOnly(Write("Alone.fmt", [1])));
+    }
+
+    private static byte[] Latin1(string text) => Encoding.Latin1.GetBytes(text);
+
+    private static string DocxText(string path)
+    {
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, false);
+        return string.Join("\n", doc.MainDocumentPart!.Document!.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+    }
+
+    /// <summary>WordStar 4: a dot command, a high-bit word end, a soft return, ^B bold and ^Y italic.</summary>
+    private static byte[] WordStarBytes() =>
+        [.. Latin1(".op\r\nThe quick brow"), (byte)('n' | 0x80), .. Latin1(" fox \u0002jumps\u0002 "), 0x8D, 0x0A,
+         .. Latin1("over the lazy do"), (byte)('g' | 0x80), .. Latin1(".\r\nSecond \u0019para\u0019graph.\r\n"), 0x1A];
+
+    [Fact]
+    public async Task WordStar_converts_to_docx_and_txt_and_rejects_junk()
+    {
+        var ws = Write("letter.ws4", WordStarBytes());
+        var doc = Write("letter.doc", WordStarBytes());
+
+        var docx = Path.Combine(_dir, "out", "letter.docx");
+        Assert.True((await WordStarFormatConverter.ConvertAsync(ws, docx, OutputFormat.Docx, null, default)).Success);
+        Assert.Equal("The quick brown fox jumps over the lazy dog.\nSecond paragraph.", DocxText(docx));
+        using (var word = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(docx, false))
+            Assert.Equal("jumps", word.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>()
+                .Single(r => r.RunProperties?.Bold is not null).InnerText);
+        var txt = Path.Combine(_dir, "out", "letter.txt");
+        Assert.True((await WordStarFormatConverter.ConvertAsync(doc, txt, OutputFormat.Txt, null, default)).Success);
+        Assert.StartsWith("The quick brown fox", File.ReadAllText(txt));
+
+        var pdf = await WordStarFormatConverter.ConvertAsync(ws, Path.Combine(_dir, "out", "x.pdf"), OutputFormat.Pdf, null, default);
+        Assert.False(pdf.Success);
+        Assert.Contains("renderer", pdf.Error);
+        var junk = Write("junk.ws", [0x1A, 0, 0, 0]);
+        Assert.False((await WordStarFormatConverter.ConvertAsync(junk, Path.Combine(_dir, "out", "junk.txt"), OutputFormat.Txt, null, default)).Success);
+    }
+
+    [Fact]
+    public async Task AmiPro_and_SamnaWord_parse_once_and_write_each_format()
+    {
+        var sam = Write("memo.sam", Latin1("[ver]\r\n\t4\r\n[sty]\r\n\tdefault.sty\r\n[edoc]\r\n@Body Text@Hello <+!>bold<-!> <<world<;>\r\n" +
+                                           ">layout line\r\ncontinued\r\n\r\nSecond <+\">para<-\"> @@ 5\r\n\r\n[frm]\r\nframe data\r\n"));
+        var html = Path.Combine(_dir, "out", "memo.html");
+        var odt = Path.Combine(_dir, "out", "memo.odt");
+        var epub = Path.Combine(_dir, "out", "memo.epub");
+        var progress = new List<int>();
+        var many = await SamConverter.ConvertManyAsync(sam, [(OutputFormat.Html, html), (OutputFormat.Odt, odt), (OutputFormat.Epub, epub)],
+            new SamConvertOptions(), default, (done, _) => progress.Add(done));
+        Assert.True(many.Success);
+        Assert.Equal([1, 2], progress);
+        Assert.Equal([(OutputFormat.Html, html), (OutputFormat.Odt, odt)], many.Written);
+        Assert.Contains("<p>Hello <b>bold</b> &lt;world&gt; continued</p><p>Second <i>para</i> @ 5</p>", File.ReadAllText(html));
+        using (var zip = ZipFile.OpenRead(odt))
+        using (var reader = new StreamReader(zip.GetEntry("content.xml")!.Open()))
+            Assert.Contains("Hello <text:span text:style-name=\"T1\">bold</text:span>", reader.ReadToEnd());
+        Assert.True(many.EpubNeedsOfficeExport);
+        Assert.Contains("Second para @ 5", DocxText(many.EpubSourceDocxPath!));
+        File.Delete(many.TempDocxOwnedByCaller!);
+
+        var samna = Write("old.sam", Latin1("[ver]\r\n\t2\r\n[edoc]\r\nSamna <+#>text<-#>\r\n"));
+        var rtf = Path.Combine(_dir, "out", "old.rtf");
+        var txt = Path.Combine(_dir, "out", "old.txt");
+        var samnaResult = await SamnaWordConverter.ConvertManyAsync(samna, [(OutputFormat.Rtf, rtf), (OutputFormat.Txt, txt)],
+            new SamConvertOptions(), default, (_, _) => { });
+        Assert.Equal(2, samnaResult.Written.Count);
+        Assert.Contains(@"{\ul text}", File.ReadAllText(rtf));
+        Assert.Equal("Samna text", File.ReadAllText(txt));
+
+        var notSam = Write("plain.sam", Latin1("just some text\r\n"));
+        var failed = await SamConverter.ConvertManyAsync(notSam, [(OutputFormat.Txt, txt)], new SamConvertOptions(), default, (_, _) => { });
+        Assert.False(failed.Success);
+        Assert.NotNull(failed.Error);
+    }
+
+    /// <summary>An Ami Draw drawing, 20 x 10: a rectangle outline and a diagonal, then the end mark.</summary>
+    private static byte[] AmiDrawBytes(bool truncated = false)
+    {
+        var bytes = new List<byte>(Encoding.ASCII.GetBytes("AMIDRAW\u001A")) { 1, 0, 20, 0, 10, 0, 0, 0 };
+        foreach (var (type, values) in new (byte, short[])[] { (2, [0, 0, 19, 9]), (1, [0, 0, 19, 9]) })
+        {
+            bytes.Add(type);
+            foreach (var v in values)
+                bytes.AddRange(BitConverter.GetBytes(v));
+        }
+
+        if (!truncated)
+            bytes.Add(0);
+        return bytes.ToArray();
+    }
+
+    private static byte[] PngPixels(byte[] png, out int width)
+    {
+        width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16));
+        using var idat = new MemoryStream();
+        for (var pos = 8; pos < png.Length;)
+        {
+            var length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(pos));
+            if (Encoding.ASCII.GetString(png, pos + 4, 4) == "IDAT")
+                idat.Write(png, pos + 8, length);
+            pos += 12 + length;
+        }
+
+        idat.Position = 0;
+        using var pixels = new MemoryStream();
+        using (var zlib = new ZLibStream(idat, CompressionMode.Decompress))
+            zlib.CopyTo(pixels);
+        return pixels.ToArray();
+    }
+
+    [Fact]
+    public async Task AmiDraw_rasterizes_to_png_and_bmp_and_rejects_a_truncated_drawing()
+    {
+        var sdw = Write("chart.sdw", AmiDrawBytes());
+
+        var png = Path.Combine(_dir, "out", "chart.png");
+        Assert.Equal((true, (string?)null), await AmiDrawConverter.ConvertAsync(sdw, png, OutputFormat.Png, default));
+        var pixels = PngPixels(File.ReadAllBytes(png), out var width);
+        Assert.Equal(20, width);
+        Assert.Equal(0, pixels[5 * (width + 1) + 1 + 10]); // on the diagonal (10, 5)
+        Assert.Equal(255, pixels[2 * (width + 1) + 1 + 10]); // inside the rectangle, off the line
+
+        var bmp = Path.Combine(_dir, "out", "chart.bmp");
+        Assert.True((await AmiDrawConverter.ConvertAsync(sdw, bmp, OutputFormat.Bmp, default)).Success);
+        var bmpBytes = File.ReadAllBytes(bmp);
+        Assert.Equal((byte)'B', bmpBytes[0]);
+        Assert.Equal(0, bmpBytes[54 + 9 * 60]); // top-left corner (0, 0) is the last row up
+
+        var cut = Write("cut.sdw", AmiDrawBytes(truncated: true));
+        Assert.False(AmiDrawSdwRasterizer.HasDrawableInk(cut));
+        Assert.False((await AmiDrawConverter.ConvertAsync(cut, Path.Combine(_dir, "out", "cut.png"), OutputFormat.Png, default)).Success);
     }
 }
