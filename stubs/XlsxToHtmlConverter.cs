@@ -85,8 +85,10 @@ public static class Converter
                     : FormattableString.Invariant($"<col style=\"width:{w * 7:0}px\"/>"));
             html.Append("</colgroup>");
         }
-        foreach (var (_, cells) in rows)
+        // Blank rows between filled ones keep their place.
+        for (var r = rows.Count == 0 ? 1 : rows.Keys.First(); rows.Count > 0 && r <= rows.Keys.Last(); r++)
         {
+            var cells = rows.GetValueOrDefault(r) ?? [];
             html.Append("<tr>");
             for (var c = 1; c <= width; c++)
                 html.Append("<td>").Append(WebUtility.HtmlEncode(cells.GetValueOrDefault(c, ""))).Append("</td>");
