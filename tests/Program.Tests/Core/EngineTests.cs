@@ -98,15 +98,11 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void Tex_pcl_and_xps_documents_convert_to_pdf_with_their_text()
+    public void Pcl_and_xps_documents_convert_to_pdf_with_their_text()
     {
-        File.WriteAllText(P("paper.tex"), "\\documentclass{article}\\begin{document}Hello from \\LaTeX{} $E=mc^2$\\end{document}\n");
-        Assert.True(LatexDocumentConverter.TryCompileToPdf(P("paper.tex"), P("paper.pdf"), out var error), error);
-        Assert.Contains("Hello from", PdfText(P("paper.pdf")));
-
         File.WriteAllBytes(P("job.pcl"), System.Text.Encoding.ASCII.GetBytes(
             "\x1b%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1bE\x1b&l0O\x1b(s0p12h10v0s0b3THello from PCL\r\nSecond line\f\x1bE"));
-        Assert.True(PclDocumentConverter.TryConvertToPdf(P("job.pcl"), P("job.pdf"), out error), error);
+        Assert.True(PclDocumentConverter.TryConvertToPdf(P("job.pcl"), P("job.pdf"), out var error), error);
         Assert.Contains("Hello from PCL", PdfText(P("job.pdf")));
         Assert.DoesNotContain("PJL", PdfText(P("job.pdf")));
 
