@@ -177,7 +177,7 @@ public static class ConversionLibraryHost
             batchSize,
             progress,
             cancellationToken,
-            syncContentViaEmbedQueue: true);
+            warmTags: true);
 
     /// <summary>Enqueue a single converted output without awaiting persistence.</summary>
     public static void EnqueueConvertedOutput(string absoluteFilePath, string? preferredLibraryRoot = null)

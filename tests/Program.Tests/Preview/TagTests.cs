@@ -27,24 +27,92 @@ public class TagTests
         })
         .ToList();
 
-    [Fact]
-    public void Build_tags_shared_terms_with_occurrences_and_related_files_the_same_each_time()
+    /// <summary>The documents in a library folder: doc0 is Markdown with a frontmatter tag.</summary>
+    private static string WriteLibrary()
     {
-        var index = LibraryTagIndexBuilder.Build(Inputs(), "/lib");
+        var root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "notes"));
+        for (var i = 0; i < Bodies.Length; i++)
+        {
+            var path = Path.Combine(root, "notes", i == 0 ? "doc0.md" : $"doc{i}.txt");
+            File.WriteAllText(path, i == 0 ? "---\ntags: [biology]\n---\n" + Bodies[i] : Bodies[i]);
+        }
+
+        return root;
+    }
+
+    private static string Fingerprint(string root) =>
+        LibraryIndexService.ComputeFingerprint(LibraryIndexService.CollectLibraryFiles(root, null, CancellationToken.None));
+
+    [Fact]
+    public async Task Warmup_tags_a_library_folder_with_occurrences_and_related_files_the_same_each_time()
+    {
+        var root = WriteLibrary();
+
+        await LibraryTagIndexWarmup.RebuildAndSaveAsync(root, null, CancellationToken.None);
+        var index = LibraryTagIndexStore.TryLoad(root, Fingerprint(root))!;
 
         var chloroplast = index.TagsByName["Chloroplast"];
         Assert.Equal(2, chloroplast.DocCount);
         var occurrence = chloroplast.Occurrences.First(o => o.FileId == "notes/doc1.txt");
         Assert.Equal("chloroplast", Bodies[1].Substring(occurrence.Start, occurrence.Length), ignoreCase: true);
         Assert.Contains("chloroplast", occurrence.Snippet, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(Path.Combine(root, "notes", "doc1.txt"), occurrence.AbsolutePath);
         Assert.Equal(TagOccurrenceSource.Frontmatter, index.TagsByName["biology"].Occurrences.Single().Source);
-        Assert.Contains("notes/doc1.txt", index.FilesById["NOTES/DOC0.TXT"].RelatedFileIds);
-        Assert.DoesNotContain("notes/doc2.txt", index.FilesById["notes/doc0.txt"].RelatedFileIds);
+        Assert.Contains("notes/doc1.txt", index.FilesById["NOTES/DOC0.MD"].RelatedFileIds);
+        Assert.DoesNotContain("notes/doc2.txt", index.FilesById["notes/doc0.md"].RelatedFileIds);
         Assert.Contains("medieval", index.FilesById["notes/doc3.txt"].Tags);
 
-        var again = LibraryTagIndexBuilder.Build(Inputs(), "/lib");
+        await LibraryTagIndexWarmup.RebuildAndSaveAsync(root, null, CancellationToken.None);
+        var again = LibraryTagIndexStore.TryLoad(root, Fingerprint(root))!;
         again.BuiltAt = index.BuiltAt;
         Assert.Equal(JsonSerializer.Serialize(index), JsonSerializer.Serialize(again));
+    }
+
+    [Fact]
+    public async Task Cache_is_refused_for_another_file_set_until_the_indexer_finalizes_it()
+    {
+        var root = WriteLibrary();
+        await LibraryTagIndexWarmup.RebuildAndSaveAsync(root, null, CancellationToken.None);
+        var before = Fingerprint(root);
+        var added = Path.Combine(root, "notes", "doc4.txt");
+        File.WriteAllText(added, "A moat and a castle wall.");
+
+        await LibraryTagIndexWarmup.UpsertAndSaveAsync(root, new[] { added }, null, CancellationToken.None);
+
+        Assert.Null(LibraryTagIndexStore.TryLoad(root, before));
+        Assert.Null(LibraryTagIndexStore.TryLoad(root, Fingerprint(root)));
+        Assert.Contains("notes/doc4.txt", LibraryTagIndexStore.TryLoadAny(root)!.FilesById.Keys);
+        LibraryTagIndexStore.FinalizeFingerprint(root, LibraryIndexService.CollectLibraryFiles(root, null, CancellationToken.None), CancellationToken.None);
+        Assert.Contains("notes/doc4.txt", LibraryTagIndexStore.TryLoad(root, Fingerprint(root))!.TagsByName["moat"].Occurrences.Select(o => o.FileId));
+    }
+
+    [Fact]
+    public void User_tags_are_added_renamed_applied_hidden_and_deleted_and_survive_a_reload()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var store = new LibraryUserTagStore();
+        store.Load(root);
+
+        Assert.True(store.AddTag(@"trip\a.jpg", "Beach"));
+        Assert.False(store.AddTag("trip/a.jpg", "beach"));
+        Assert.Equal(1, store.ApplyTagToMany(new[] { "trip/a.jpg", "trip/b.jpg" }, "beach"));
+        Assert.Equal(2, store.RenameTag("BEACH", "Coast"));
+        store.SuppressTagOnFile("trip/b.jpg", "camera:Canon");
+        Assert.Equal(1, store.RemoveTagFromMany(new[] { "trip/b.jpg", "trip/c.jpg" }, "coast"));
+
+        var reloaded = new LibraryUserTagStore();
+        reloaded.Load(root);
+        Assert.Equal(new[] { "Coast" }, reloaded.GetTags("trip/a.jpg"));
+        Assert.True(reloaded.IsUserTag("TRIP/A.JPG", "coast") && reloaded.IsKnownUserTag("Coast"));
+        Assert.True(reloaded.IsSuppressedOnFile("trip/b.jpg", "camera:canon"));
+        Assert.Equal(("Coast", 1), reloaded.EnumerateTagPostings().Select(p => (p.Tag, p.Count)).Single());
+
+        Assert.Equal(1, reloaded.DeleteTagEverywhere("coast"));
+        var last = new LibraryUserTagStore();
+        last.Load(root);
+        Assert.False(last.IsKnownUserTag("Coast"));
+        Assert.Equal(new[] { "camera:Canon" }, last.GetSuppressedTags("trip/b.jpg"));
     }
 
     [Fact]
@@ -88,12 +156,14 @@ public class TagTests
     [Fact]
     public void Graph_page_carries_the_graph_the_messages_and_the_functions_the_window_calls()
     {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        LibraryGraphLayoutStore.Save(root, new() { ["tag:castle"] = new GraphNodeLayout(12.5, -3, true) });
         var graph = LibraryTagGraphBuilder.Build(LibraryTagIndexBuilder.Build(Inputs(), "/lib"), LibraryTagGraphDensity.Dense, "/lib", Array.Empty<LibraryIndexDocument>());
         var html = KnowledgeMapGraphHtml.Build(graph, dark: true, new KnowledgeMapGraphViewOptions
         {
             FocusFileId = "notes/doc2.txt",
             StartInLocalMode = true,
-            Layouts = new() { ["tag:castle"] = new GraphNodeLayout(12.5, -3, true) },
+            Layouts = LibraryGraphLayoutStore.TryLoad(root),
         });
 
         foreach (var part in new[] { "'select'", "'openNode'", "'selectEdge'", "fromLabel", "files:", "'expandGraph'", "'layoutSave'",
