@@ -9,17 +9,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
 using JalmeTra.App.Localization;
-using Forms = System.Windows.Forms;
-using JalmeTra.Core.Analysis;
-using JalmeTra.Core.Cleanup;
 using JalmeTra.Core.Conversion;
 using JalmeTra.Core.DataPerfect;
-using JalmeTra.Core.Diagnostics;
 using JalmeTra.Core.Licensing;
-using JalmeTra.Core.Scanning;
 using JalmeTra.Core.Services;
 using JalmeTra.Core.Metadata;
-using JalmeTra.Core.NotebookTxt;
 
 namespace JalmeTra.App.Views;
 
@@ -376,7 +370,7 @@ public partial class MainWindow : Window
                     rootOverride: App.ResolveLibraryIndexRoot(outputDir, _rootFolder?.FullPath));
 
                 ShowCompletionDialog(aggregatedResult, stopwatch.Elapsed, outputFolder, formats.First(),
-                    trialSkippedCount: trialSkippedCount, logFilePath: logFilePath);
+                    trialSkippedCount: trialSkippedCount, sessionLogPath: logFilePath);
             }
         }
         catch (OperationCanceledException)

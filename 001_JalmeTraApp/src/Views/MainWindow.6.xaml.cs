@@ -15,8 +15,6 @@ namespace JalmeTra.App.Views
     using GalroVik.Preview;
     using GalroVik.Preview.Localization;
     using JalmeTra.Core.Conversion;
-    using JalmeTra.Core.History;
-    using JalmeTra.Core.Logging;
     using JalmeTra.Core.Models;
 
     /// <summary>

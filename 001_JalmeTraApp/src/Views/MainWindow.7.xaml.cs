@@ -9,11 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using JalmeTra.App.Localization;
-using JalmeTra.App.Models;
-using JalmeTra.App.Theme;
-using JalmeTra.App.ViewModels;
 using JalmeTra.Core.Conversion;
-using JalmeTra.Core.Registration;
 
 namespace JalmeTra.App.Views
 {
@@ -559,7 +555,7 @@ namespace JalmeTra.App.Views
             // With none checked, fall back to Jpeg.
             if (targetFormats.Count == 0)
             {
-                targetFormats.Add(OutputFormat.Jpeg);
+                targetFormats.Add(OutputFormat.Jpg);
             }
             // Type rows describe conversion to the first format only. Each extra format gets a
             // summary line counting the selected files not already in that format.

@@ -9,16 +9,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using JalmeTra.Core.Conversion;
-using JalmeTra.Core.Interop;
-using JalmeTra.Core.IO;
-using JalmeTra.Core.Presets;
 using JalmeTra.Core.Services;
 using JalmeTra.App.Services;
 using JalmeTra.App.Store;
 using JalmeTra.App.Localization;
 using GalroVik.Purchasing;
 using GalroVik.Preview;
-using ScottPlot.WPF;
 
 namespace JalmeTra.App.Views;
 
@@ -426,7 +422,7 @@ public partial class MainWindow : Window
                     PlaceAbove = true
                 }
             },
-            onComplete: () =>
+            onFinished: () =>
             {
                 // Completion is saved only through this callback.
                 Settings.Default.OnboardingCompleted = true;
