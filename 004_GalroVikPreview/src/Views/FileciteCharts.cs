@@ -10,10 +10,10 @@ namespace GalroVik.Preview.Views;
 /// Small native-WPF charts: one <see cref="Canvas"/> per chart with vector geometry
 /// (<c>LineSegment</c>/<c>ArcSegment</c>), drawn with the brushes passed in by the caller.
 /// </summary>
-internal static class FileciteCharts
+public static class FileciteCharts
 {
     /// <summary>One proportional slice. Immutable value carried by the donut and pie shapes.</summary>
-    internal readonly record struct Slice(double Value, Brush Brush, string? Label = null, string? Tip = null);
+    public readonly record struct Slice(double Value, Brush Brush, string? Label = null, string? Tip = null);
 
     /// <summary>
     /// Donut: an optional full-ring <paramref name="track"/> and one segment per slice, together covering
