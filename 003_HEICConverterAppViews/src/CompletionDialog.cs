@@ -64,7 +64,7 @@ public static class CompletionDialog
         ConversionResult result,
         TimeSpan elapsed,
         string outputFolder,
-        OutputFormat format = OutputFormat.Jpeg,
+        OutputFormat format = OutputFormat.Jpg,
         OutputMode mode = OutputMode.Alongside,
         // Files that were skipped this run because the trial allowance was
         // already exhausted. Only meaningful when LicenseState is Trial —
@@ -107,7 +107,7 @@ public static class CompletionDialog
             },
             SavePdfReport = () =>
                 new ConversionCompleteDialog(result, outputFolder, format, mode, elapsed, false)
-                    { Owner = owner }.PromptSavePdf(),
+                    { Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? owner }.PromptSavePdf(),
             SaveCsv = () => SaveCsv(owner, result),
             PlusMarketingUrl = "https://photo-tools.example/conversion-library",
             PlusPromoVideoPath = ResolvePlusPromoVideoPath(),
@@ -118,7 +118,7 @@ public static class CompletionDialog
                 {
                     // ConfigureAwait(true) resumes on the UI thread, which the returned
                     // entitlement check and any later WPF work rely on.
-                    await global::HEICConverter.App.MainWindow.OpenPlusCheckoutAsync(dialogOwner)
+                    await global::HEICConverter.App.Views.MainWindow.OpenPlusCheckoutAsync(dialogOwner)
                         .ConfigureAwait(true);
                     // The dialog reads the returned entitlement to decide whether its purchase
                     // offers need refreshing after checkout.
@@ -155,7 +155,7 @@ public static class CompletionDialog
                 if (!PurchaseChromeSettings.CanCollapse)
                     return;
                 PurchaseChromeSettings.IsCollapsed = true;
-                if (owner is global::HEICConverter.App.MainWindow main)
+                if (owner is global::HEICConverter.App.Views.MainWindow main)
                     main.UpdateTrialBanner();
             },
             EnterStandardLicenseKey = dialogOwner =>
@@ -179,7 +179,7 @@ public static class CompletionDialog
         var standardPrice = StandardPriceDisplay;
         var plusPrice = PlusAddonPriceDisplay;
         var plusBundlePrice = PlusBundlePriceDisplay;
-        if (status.State == Core.Licensing.LicenseState.Licensed)
+        if (status.State == LicenseState.Licensed)
         {
             if (!App.HasPlusEntitlement)
                 return $"Standard is active. Purchase Plus add-on ({plusPrice}) for Conversion Library.";

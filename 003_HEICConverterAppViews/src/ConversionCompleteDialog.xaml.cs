@@ -263,7 +263,8 @@ public partial class ConversionCompleteDialog : Window
     {
         var dialog = new SaveReportDialog
         {
-            Owner = this,
+            // From the completion summary this dialog is never shown; its owner, the summary, owns the prompt then.
+            Owner = IsVisible ? this : Owner,
             DefaultFileName = $"HEIC_Conversion_Report_{DateTime.Now:yyyyMMdd_HHmmss}.pdf",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
         };
@@ -793,7 +794,7 @@ public partial class ConversionCompleteDialog : Window
     {
         var rows = string.Join("\n", _result.FailedFiles.Select(f => 
         {
-            return $@"<tr><td>{f.file.FileName}</td><td style=""color: #f87171"">{f.error}</td></tr>";
+            return $@"<tr><td>{f.File.FileName}</td><td style=""color: #f87171"">{f.Error}</td></tr>";
         }));
         
         return $@"<h2 style=""color: #f87171"">Failed Conversions ({_result.FailureCount})</h2>

@@ -1217,7 +1217,7 @@ public partial class MainWindow : Window
                 // Trial usage is counted per pass. TrialPassAccounting is told whether this is the
                 // first format pass and how many files succeeded, and it decides how many files to
                 // charge. Only a positive result is recorded.
-                var passCountForTrial = HEICConverter.Core.Licensing.TrialPassAccounting.FilesToRecord(isTrial, isFirstPass, result.SuccessCount);
+                var passCountForTrial = TrialPassAccounting.FilesToRecord(isTrial, isFirstPass, result.SuccessCount);
                 if (passCountForTrial > 0)
                     App.LicenseManager.RecordConversions(passCountForTrial);
                 // The offset grows by the full file count after each format pass, so pass fi

@@ -24,6 +24,7 @@ public static class ProductConfigurations
         },
         OutputFamily = OutputFamily.Document,
         LicensePrefix = "WPDC",
+        PlusLicensePrefix = "WPDP",
         StorageBaseName = "JalmeTra",
         EulaResourceBaseName = "wpd",
         TrialFileLimit = 15

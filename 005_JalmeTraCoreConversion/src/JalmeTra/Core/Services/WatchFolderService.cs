@@ -11,12 +11,18 @@ public sealed class WatchFolderService : IDisposable
 {
     private static readonly TimeSpan QuietPeriod = TimeSpan.FromSeconds(2);
 
-    private readonly ProductConfiguration _product = ProductConfigurations.WordPerfect;
+    private readonly ProductConfiguration _product;
     private readonly ConcurrentDictionary<string, DateTime> _pending = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, bool> _reported = new(StringComparer.OrdinalIgnoreCase);
     private FileSystemWatcher? _watcher;
     private Timer? _timer;
     private bool _detectByContent;
+
+    /// <summary>Watches for the product's input files; the WordPerfect converter's when none is given.</summary>
+    public WatchFolderService(ProductConfiguration? product = null)
+    {
+        _product = product ?? ProductConfigurations.WordPerfect;
+    }
 
     public bool IsWatching => _watcher != null;
     public string? WatchPath { get; private set; }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace HEICConverter.App.Views;
+
+public partial class FeedbackWindow : Window
+{
+    public FeedbackWindow()
+    {
+        InitializeComponent();
+    }
+}
