@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using HEICConverter.Core.Conversion;
+using HEICConverter.Core.History;
+using HEICConverter.Core.Licensing;
 using HEICConverter.Core.Preview;
+using JalmeTra.Core.Licensing;
 using Xunit;
 using ParallelConversionProgress = JalmeTra.Core.Conversion.ParallelConversionProgress;
 
@@ -92,6 +95,32 @@ public class HeicCoreTests : IDisposable
         Assert.Equal((100, 40), SizeOf(previewPath));
         var meta = await service.GetBasicMetadataAsync(path, CancellationToken.None);
         Assert.Equal((300, 120), (meta.Width, meta.Height));
+    }
+
+    [Fact]
+    public void History_session_is_read_back()
+    {
+        var service = new ConversionHistoryService();
+        var before = service.GetSessions().Count;
+        service.AddSession(new ConversionSession { Formats = ["JPEG Image (.jpg)"], SuccessCount = 2, Files = [new ConversionFileRecord { SourceFileName = "a.heic", Status = "success" }] });
+
+        var saved = service.GetSessions();
+        Assert.Equal(before + 1, saved.Count);
+        Assert.Equal("a.heic", saved[^1].Files.Single().SourceFileName);
+    }
+
+    [Fact]
+    public void Trial_counts_down_per_first_pass_and_expires()
+    {
+        var manager = new LicenseManager(HeicProduct.Configuration);
+        manager.SetTrialFilesUsed(0);
+        manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, true, 5));
+        manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, false, 5));
+
+        Assert.Equal(manager.TrialFileLimit - 5, new LicenseManager(HeicProduct.Configuration).GetStatus().TrialFilesRemaining);
+        manager.RecordConversions(manager.TrialFileLimit);
+        Assert.Equal(LicenseState.Expired, manager.GetStatus().State);
+        Assert.False(manager.CanConvert());
     }
 }
 
