@@ -8,12 +8,16 @@ namespace JalmeTra.Core.Notebook;
 /// Exports a WordPerfect Notebook (.nb) to CSV, XLSX and/or SQLite. A Notebook is a WordPerfect
 /// 5.x merge data file: the WPC header gives the document area's offset, fields end with the
 /// end-field merge code (^R, 0x12), records with the end-record code (^E, 0x05) and the hard page
-/// after it; the first record holds the field names. Function groups (0xD0 and up) are skipped.
+/// after it; the first record holds the field names. Fixed-length functions (0xC0-0xC7) and
+/// function groups (0xD0 and up) are skipped.
 /// </summary>
 public static class NotebookExporter
 {
     private const byte EndField = 0x12;
     private const byte EndRecord = 0x05;
+
+    /// <summary>Total lengths of the WordPerfect 5 fixed-length functions 0xC1 to 0xC7.</summary>
+    private static readonly int[] FixedLengths = [9, 11, 3, 3, 5, 6, 7];
 
     public static NotebookExportResult Export(string nbPath, string outputDirectory, NotebookOutputFormat formats)
     {
@@ -102,6 +106,10 @@ public static class NotebookExporter
                     // Extended character: C0, character, character set, C0.
                     field.Append(data[pos + 1] == 0 && data[pos] is >= 0x20 and < 0x7F ? (char)data[pos] : '?');
                     pos += 3;
+                    break;
+                case >= 0xC1 and <= 0xC7:
+                    // Other fixed-length functions: the code, its data, the code again.
+                    pos += FixedLengths[b - 0xC1] - 1;
                     break;
                 default:
                     if (b is >= 0x20 and < 0x7F)
