@@ -68,6 +68,9 @@ public class DirectoryScanner
         /// relative paths to archive-internal ones.
         /// </summary>
         public bool InArchive => SourceArchivePath != null;
+
+        /// <summary>The extensions the scan looks for in place of the product's own, when set.</summary>
+        public IReadOnlyList<string>? Extensions { get; init; }
     }
 
     /// <summary>
@@ -81,6 +84,9 @@ public class DirectoryScanner
     /// kept when the product accepts its extension, recognizes its signature, or
     /// (for products using the format registry) the registry recognizes its content.
     /// </param>
+    /// <param name="extensions">
+    /// Extensions to look for instead of the product's, such as ".str" for DataPerfect databases.
+    /// </param>
     /// <param name="lookInsideArchives">
     /// True to treat an archive as a folder to look inside. Off by default.
     /// </param>
@@ -90,10 +96,11 @@ public class DirectoryScanner
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default,
         bool detectByContent = false,
+        IReadOnlyList<string>? extensions = null,
         bool lookInsideArchives = false)
     {
         var result = new ScanResult { RootPath = rootPath };
-        var archive = new ArchiveContext(lookInsideArchives, MaxArchiveDepth);
+        var archive = new ArchiveContext(lookInsideArchives, MaxArchiveDepth) { Extensions = extensions };
 
         if (!Directory.Exists(rootPath))
         {
@@ -172,7 +179,7 @@ public class DirectoryScanner
         {
             IEnumerable<string> candidates = detectByContent
                 ? Directory.EnumerateFiles(folderPath, "*", SearchOption.TopDirectoryOnly)
-                : EnumerateByExtensions(folderPath);
+                : EnumerateByExtensions(folderPath, archive.Extensions);
 
             foreach (var file in candidates)
             {
@@ -420,12 +427,12 @@ public class DirectoryScanner
 
     /// <summary>Extension-based candidates, deduplicated -- overlapping extensions such
     /// as .wpw and .wpw4 must not produce the same file twice.</summary>
-    private IEnumerable<string> EnumerateByExtensions(string folderPath)
+    private IEnumerable<string> EnumerateByExtensions(string folderPath, IReadOnlyList<string>? extensions)
     {
         // The set is case-insensitive, so a file picked up by two overlapping patterns is yielded
         // only once.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var patterns = _product.InputExtensions;
+        var patterns = extensions ?? _product.InputExtensions;
         // Registry products also pick up compound package and archive types by extension, so these
         // reach the archive and package checks.
         if (_product.UseFormatRegistry)
