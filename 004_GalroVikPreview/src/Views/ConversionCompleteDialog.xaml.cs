@@ -780,7 +780,7 @@ public partial class ConversionCompleteDialog : Window
 
         // Row clicks inside the file list act on that file, so the card ignores them.
         if (e.OriginalSource is DependencyObject source
-            && FindAncestor<ItemsControl>(source) is { Name: "ExplorerFileList" })
+            && WpfTree.FindAncestor<ItemsControl>(source) is { Name: "ExplorerFileList" })
         {
             return;
         }
@@ -1114,7 +1114,7 @@ public partial class ConversionCompleteDialog : Window
         return $"{(int)elapsed.TotalMinutes}:{elapsed.Seconds:D2}";
     }
 
-    private static string FormatFileSize(long bytes)
+    internal static string FormatFileSize(long bytes)
     {
         // Binary units: 1,572,864 bytes gives 1.5 MB and 1,536 bytes gives 1.5 KB.
         if (bytes >= 1048576)

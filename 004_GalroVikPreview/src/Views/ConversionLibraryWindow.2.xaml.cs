@@ -313,7 +313,7 @@ namespace GalroVik.Preview.Views
             // Only the first matching file is opened in preview; the status line still reports
             // every output path found under the root, even ones not yet in the file list.
             var first = _libraryFiles.FirstOrDefault(f => rels.Contains(f.RelativePath.Replace('\\', '/')));
-            if (first != null) SelectLibraryFile(first, openInPreview: true);
+            if (first != null) SelectLibraryFile(first);
             StatusText.Text = LibraryStrings.Format(LibraryStrings.Library_StatusConversionBatch, rels.Count);
         }
 

@@ -133,7 +133,7 @@ public partial class ConversionLibraryWindow : Window
         openNewTab.Click += (_, _) =>
         {
             var file = getFile();
-            if (file is not null) OpenOrActivateFile(file, requestNewTab: true);
+            if (file is not null) OpenOrActivateFile(file, newTab: true);
         };
 
         var bookmark = new MenuItem { Header = LibraryStrings.Bookmark_MenuBookmark };
@@ -395,7 +395,7 @@ public partial class ConversionLibraryWindow : Window
             // Esc with no find bar open clears the multi-select.
             if (_multiSelectedNodes.Count > 0)
             {
-                ClearMultiSelection(preserveCurrent: true);
+                ClearMultiSelection(updateBar: true);
                 e.Handled = true;
             }
             return;

@@ -451,7 +451,7 @@ public partial class ConversionLibraryWindow
                         lat,
                         lon,
                         file.RelativePath,
-                        Url: null,
+                        PlaceName: null,
                         thumbUrl));
                 }
                 return result;

@@ -286,7 +286,7 @@ public partial class ConversionLibraryWindow : Window {
                 return;
             }
 
-            LibraryDocumentTab tab = PrepareTabForFile(_selectedLibraryFile, activate: false);
+            LibraryDocumentTab tab = PrepareTabForFile(_selectedLibraryFile, newTab: false);
             await EnsureTabWebViewAsync(tab).ConfigureAwait(true);
             // If the user switched to another tab during the WebView await, this selection is
             // abandoned. That keeps a stale concept from rendering into the wrong tab.

@@ -60,7 +60,7 @@ public partial class ConversionLibraryWindow : Window
             return;
         var file = FindLibraryFileForSearchHit(hit);
         if (file != null)
-            SelectLibraryFile(file, openEditable: true);
+            SelectLibraryFile(file);
     }
 
     private static LibrarySearchHit? UnwrapSearchHit(object? item)
@@ -530,7 +530,7 @@ public partial class ConversionLibraryWindow : Window
         IndexHealth = CaptureLibraryIndexHealth(),
         GetIndexHealth = CaptureLibraryIndexHealth,
         RefreshIndexAsync = RefreshLibraryIndexAsync,
-        StartOnboarding = () => StartLibraryOnboarding(showIntro: true)
+        StartOnboarding = () => StartLibraryOnboarding(markIncomplete: true)
     };
 
     private static Brush ResolveSearchSnippetBrush(string key, Brush fallback)

@@ -165,7 +165,7 @@ public partial class ConversionLibraryWindow : Window
 
     private sealed class NavFileItem
     {
-        public NavFileItem(LibraryIndexDocument file, TagOccurrence occurrence, string tag)
+        public NavFileItem(LibraryIndexDocument file, TagOccurrence? occurrence = null, string tag = "")
         {
             File = file;
             Occurrence = occurrence;
@@ -173,7 +173,7 @@ public partial class ConversionLibraryWindow : Window
         }
 
         public LibraryIndexDocument File { get; }
-        public TagOccurrence Occurrence { get; }
+        public TagOccurrence? Occurrence { get; }
         public string Tag { get; }
         public string Title => File.Title;
         public string RelativePath => File.RelativePath;

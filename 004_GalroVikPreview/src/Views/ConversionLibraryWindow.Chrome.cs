@@ -669,7 +669,7 @@ public partial class ConversionLibraryWindow
         SetLeftSidebarMode(LeftSidebarMode.Folder);
         if (_selectedLibraryFile is null && _libraryFiles.Count > 0)
         {
-            SelectLibraryFile(_libraryFiles[0], preferNativePreview: true);
+            SelectLibraryFile(_libraryFiles[0]);
         }
         else if (_libraryFiles.Count == 0 && _selectedLibraryFile is null)
         {

@@ -52,7 +52,7 @@ public partial class ConversionLibraryWindow
                     var match = FindLibraryFile(relative);
                     if (match != null)
                     {
-                        OpenOrActivateFile(match, focusPreview: false);
+                        OpenOrActivateFile(match, newTab: false);
                     }
                 });
                 return;
@@ -487,7 +487,7 @@ public partial class ConversionLibraryWindow
         // restored.
         if (!TryRestoreOpenTabs() && fileToOpen != null)
         {
-            SelectLibraryFile(fileToOpen, focusPreview: true);
+            SelectLibraryFile(fileToOpen);
         }
 
         if (startOnboarding)
@@ -583,16 +583,16 @@ public partial class ConversionLibraryWindow
     {
         foreach (var tab in _tabs)
         {
-            HideHwndWhileOverlay(tab.Surface.PreviewWebView);
+            HideHwndHostForOverlay(tab.Surface.PreviewWebView);
         }
 
         if (_prewarmedPreviewSurface != null)
         {
-            HideHwndWhileOverlay(_prewarmedPreviewSurface.PreviewWebView);
+            HideHwndHostForOverlay(_prewarmedPreviewSurface.PreviewWebView);
         }
 
-        HideHwndWhileOverlay(GraphWebView);
-        HideHwndWhileOverlay(MapWebView);
+        HideHwndHostForOverlay(GraphWebView);
+        HideHwndHostForOverlay(MapWebView);
     }
 
     private void RestoreHwndHostsAfterOverlay()

@@ -60,7 +60,7 @@ public partial class ConversionLibraryWindow
             return;
         }
 
-        SelectLibraryFile(item.File, openPreview: true);
+        SelectLibraryFile(item.File);
     }
 
     private LibraryIndexDocument? FindLibraryFile(string fileId)
@@ -127,7 +127,7 @@ public partial class ConversionLibraryWindow
         _activeTagOccurrenceIndex = Math.Max(0, _activeTagOccurrences.FindIndex(item =>
             item.Start == occurrence.Start && item.Length == occurrence.Length));
 
-        SelectLibraryFile(file, openPreview: true);
+        SelectLibraryFile(file);
 
         // Give the content a moment to appear before highlighting
         await Task.Delay(100).ConfigureAwait(true);

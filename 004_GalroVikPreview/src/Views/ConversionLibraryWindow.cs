@@ -63,7 +63,7 @@ public partial class ConversionLibraryWindow : Window
             foreach (var file in restoredFiles)
                 CreateTab(file);
 
-            OpenOrActivateFile(activeFile, addTab: false);
+            OpenOrActivateFile(activeFile, newTab: false);
             // Selecting the tree node would normally open the file again; the flag makes the
             // selection purely visual, since the active file is already open.
             _suppressTreeOpen = true;
