@@ -198,6 +198,8 @@ public sealed class FormatTests : IDisposable
     {
         var ws = Write("letter.ws4", WordStarBytes());
         var doc = Write("letter.doc", WordStarBytes());
+        Assert.Equal(ConversionEngine.WordStar, FormatRegistry.GetEngine(ws));
+        Assert.Equal(ConversionEngine.WordStar, FormatRegistry.GetEngine(doc));
 
         var docx = Path.Combine(_dir, "out", "letter.docx");
         Assert.True((await WordStarFormatConverter.ConvertAsync(ws, docx, OutputFormat.Docx, null, default)).Success);
@@ -221,6 +223,7 @@ public sealed class FormatTests : IDisposable
     {
         var sam = Write("memo.sam", Latin1("[ver]\r\n\t4\r\n[sty]\r\n\tdefault.sty\r\n[edoc]\r\n@Body Text@Hello <+!>bold<-!> <<world<;>\r\n" +
                                            ">layout line\r\ncontinued\r\n\r\nSecond <+\">para<-\"> @@ 5\r\n\r\n[frm]\r\nframe data\r\n"));
+        Assert.Equal(ConversionEngine.AmiPro, FormatRegistry.GetEngine(sam));
         var html = Path.Combine(_dir, "out", "memo.html");
         var odt = Path.Combine(_dir, "out", "memo.odt");
         var epub = Path.Combine(_dir, "out", "memo.epub");
@@ -239,6 +242,7 @@ public sealed class FormatTests : IDisposable
         File.Delete(many.TempDocxOwnedByCaller!);
 
         var samna = Write("old.sam", Latin1("[ver]\r\n\t2\r\n[edoc]\r\nSamna <+#>text<-#>\r\n"));
+        Assert.Equal(ConversionEngine.SamnaWord, FormatRegistry.GetEngine(samna));
         var rtf = Path.Combine(_dir, "out", "old.rtf");
         var txt = Path.Combine(_dir, "out", "old.txt");
         var samnaResult = await SamnaWordConverter.ConvertManyAsync(samna, [(OutputFormat.Rtf, rtf), (OutputFormat.Txt, txt)],
@@ -292,6 +296,8 @@ public sealed class FormatTests : IDisposable
     public async Task AmiDraw_rasterizes_to_png_and_bmp_and_rejects_a_truncated_drawing()
     {
         var sdw = Write("chart.sdw", AmiDrawBytes());
+        Assert.Equal(ConversionEngine.AmiDraw, FormatRegistry.GetEngine(sdw));
+        Assert.True(FormatRegistry.MatchesContentSignature(sdw));
 
         var png = Path.Combine(_dir, "out", "chart.png");
         Assert.Equal((true, (string?)null), await AmiDrawConverter.ConvertAsync(sdw, png, OutputFormat.Png, default));
