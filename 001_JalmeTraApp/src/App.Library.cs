@@ -5,6 +5,7 @@ using GalroVik.Purchasing;
 using JalmeTra.App.Localization;
 using JalmeTra.App.Preview;
 using JalmeTra.App.Purchasing;
+using JalmeTra.App.Services;
 using JalmeTra.App.Store;
 using JalmeTra.App.Views;
 using JalmeTra.Core.Conversion;
@@ -20,6 +21,9 @@ public partial class App
     public static LicenseManager LicenseManager { get; } = new(Product);
 
     public static PlusLicenseManager PlusLicenseManager { get; } = new(Product);
+
+    /// <summary>PDF output of the converters JalmeTra.Core runs itself; set on each ConversionService.</summary>
+    public static IHtmlToPdfRenderer PdfRenderer { get; } = new WebView2HtmlToPdfRenderer();
 
     public static bool HasStandardEntitlement => LicenseManager.GetStatus().State == LicenseState.Licensed;
 

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         AttachWindowPlacement();
         App.HookTitleBarTheme(this);
         _scanner = new DirectoryScanner();
-        _conversionService = new ConversionService();
+        _conversionService = new ConversionService { PdfRenderer = App.PdfRenderer };
 
         Loaded += MainWindow_Loaded;
         ModeMirror.Checked += (s, e) => UpdateConflictResolutionVisibility();

@@ -19,7 +19,7 @@ public partial class QuickConvertWindow : Window
 {
     private readonly List<string> _inputPaths = new();
     private bool _hasDirectory;
-    private readonly ConversionService _conversionService = new();
+    private readonly ConversionService _conversionService = new() { PdfRenderer = App.PdfRenderer };
     private CancellationTokenSource? _cts;
     private string? _outputDir;
     private bool _suppressFormatCheck;

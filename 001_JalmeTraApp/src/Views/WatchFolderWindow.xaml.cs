@@ -14,7 +14,7 @@ namespace JalmeTra.App.Views;
 public partial class WatchFolderWindow : Window
 {
     private readonly WatchFolderService _watchService = new();
-    private readonly ConversionService _conversionService = new();
+    private readonly ConversionService _conversionService = new() { PdfRenderer = App.PdfRenderer };
     private bool _isInitialized;
 
     public WatchFolderWindow()
