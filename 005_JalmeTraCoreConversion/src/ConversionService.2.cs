@@ -369,9 +369,9 @@ namespace JalmeTra.Core.Conversion
         /// Runs a single conversion and returns whether it succeeded, the error message
         /// (also stored as the last error) and the produced output paths.
         /// </summary>
-        private async Task<(bool Success, string? Error, IReadOnlyList<string> OutputPaths)> ConvertFileAsyncWithError(string inputPath, string outputPath, OutputFormat format, CancellationToken cancellationToken, string timingMode = "single")
+        private async Task<(bool Success, string? Error, IReadOnlyList<string> OutputPaths)> ConvertFileAsyncWithError(string inputPath, string outputPath, OutputFormat format, CancellationToken cancellationToken, string stage = "single")
         {
-            var state = new ConversionCallState { TimingMode = timingMode };
+            var state = new ConversionCallState { TimingMode = stage };
             var success = await ConvertFileAsync(inputPath, outputPath, format, state, cancellationToken);
             var error = success ? null : state.Error;
             // A failure without a reason still gets a message, so callers and _lastError never see

@@ -552,7 +552,7 @@ public partial class ConversionService : IDisposable
     /// Appends one block per conversion to the product log. Any I/O failure is swallowed, so
     /// logging never fails a conversion.
     /// </summary>
-    private void LogConversion(string sourcePath, string destinationPath, OutputFormat format, bool success, string? error)
+    private void LogConversion(string sourcePath, string destinationPath, OutputFormat format, bool success, string? error = null)
     {
         try
         {

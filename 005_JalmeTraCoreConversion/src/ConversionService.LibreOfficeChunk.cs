@@ -434,7 +434,7 @@ public partial class ConversionService
 
         var odtNames = odtToWpd.Keys.ToList();
         var exported = await WithProgressHeartbeatAsync(
-                ct => InvokeLibreOfficeConvertAsync(lease, key.ConvertToToken, inFilter: null, odtNames, ct),
+                ct => InvokeLibreOfficeConvertAsync(lease, key.ConvertToToken, importFilter: null, odtNames, ct),
                 progressTracker,
                 progress,
                 cancellationToken)
@@ -584,7 +584,7 @@ public partial class ConversionService
         }
 
         var pdfResult = await WithProgressHeartbeatAsync(
-                ct => InvokeLibreOfficeConvertAsync(lease, key.ConvertToToken, inFilter: null, xlsxNames, ct),
+                ct => InvokeLibreOfficeConvertAsync(lease, key.ConvertToToken, importFilter: null, xlsxNames, ct),
                 progressTracker,
                 progress,
                 cancellationToken)

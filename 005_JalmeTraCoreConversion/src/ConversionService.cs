@@ -270,7 +270,7 @@ public partial class ConversionService : IDisposable
                     var format = chunk[0].EffectiveFormat;
                     tasks.Add(ProcessLibreOfficeChunkParallelAsync(chunk, format, mode,
                         result, resultLock, progressTracker, progress, cancellationToken,
-                        preserveMetadata, timing, chunkJobParallelism: 1));
+                        preserveMetadata, timing, jobsPerCompletion: 1));
                 }
             }
 
@@ -469,7 +469,7 @@ public partial class ConversionService : IDisposable
 
             var (ok, errorMessage, written) =
                 await ConvertFileAsyncWithError(inputPath, job.OutputPath, job.Format,
-                    cancellationToken, chartLabel: "single").ConfigureAwait(false);
+                    cancellationToken, stage: "single").ConfigureAwait(false);
 
             if (ok)
             {
@@ -708,7 +708,7 @@ public partial class ConversionService : IDisposable
                 {
                     var (ok, errorMessage, written) = await ConvertFileAsyncWithError(
                         docx, epubJob.OutputPath, OutputFormat.Epub, cancellationToken,
-                        chartLabel: "single").ConfigureAwait(false);
+                        stage: "single").ConfigureAwait(false);
 
                     if (ok)
                     {

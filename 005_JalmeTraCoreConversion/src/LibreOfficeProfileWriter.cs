@@ -10,17 +10,17 @@ namespace JalmeTra.Core.Conversion;
 /// </summary>
 public static class LibreOfficeProfileWriter
 {
-    public static void WriteProfile(string profileDirectory, IReadOnlyList<FontMappingEntry>? fontMappings)
+    public static void WriteProfile(string profileDirectory, IReadOnlyList<FontMappingEntry>? fontMappings, bool embedStandardFonts = false)
     {
         var userDir = Path.Combine(profileDirectory, "user");
         Directory.CreateDirectory(userDir);
         var registryPath = Path.Combine(userDir, "registrymodifications.xcu");
-        var xml = BuildRegistryModifications(fontMappings);
+        var xml = BuildRegistryModifications(fontMappings, embedStandardFonts);
         // The whole file is replaced on each call, so rules from an earlier run never remain.
         File.WriteAllText(registryPath, xml, Encoding.UTF8);
     }
 
-    private static string BuildRegistryModifications(IReadOnlyList<FontMappingEntry>? fontMappings)
+    private static string BuildRegistryModifications(IReadOnlyList<FontMappingEntry>? fontMappings, bool embedStandardFonts)
     {
         var sb = new StringBuilder();
         sb.AppendLine("""
@@ -35,6 +35,16 @@ public static class LibreOfficeProfileWriter
                 <prop oor:name="PrintingModifiesDocument" oor:op="fuse"><value>false</value></prop>
               </item>
             """);
+
+        // PDF export then embeds the standard 14 fonts as well.
+        if (embedStandardFonts)
+        {
+            sb.AppendLine("""
+              <item oor:path="/org.openoffice.Office.Common/Filter/PDF/Export">
+                <prop oor:name="EmbedStandardFonts" oor:op="fuse"><value>true</value></prop>
+              </item>
+              """);
+        }
 
         // The substitution switch is written only when at least one rule is passed; null or empty
         // leaves replacement off.

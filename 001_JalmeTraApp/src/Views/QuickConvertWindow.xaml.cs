@@ -401,7 +401,7 @@ public partial class QuickConvertWindow : Window
                     files, format, outMode, outDir,
                     rootPath, true, ConflictResolution.Overwrite,
                     progressWindow, _cts.Token,
-                    onFileCompleted: @file => App.TryEnqueueLibraryIndex(@file.OutputPath, App.ResolveLibraryIndexRoot(outDir, rootPath)));
+                    onSuccessfulFile: @file => App.TryEnqueueLibraryIndex(@file.OutputPath, App.ResolveLibraryIndexRoot(outDir, rootPath)));
 
                 foreach (var s in formatResult.SuccessfulFiles) aggregated.SuccessfulFiles.Add(s);
                 foreach (var f in formatResult.FailedFiles) aggregated.FailedFiles.Add(f);

@@ -232,9 +232,9 @@ public partial class WatchFolderWindow : Window
                         outputMode,
                         outputPath,
                         fileInfo.Directory,
-                        createSubfolders: true,
+                        keepFolderStructure: true,
                         conflictResolution: JalmeTra.Core.Conversion.ConflictResolution.Overwrite,
-                        onFileConverted: converted => App.TryEnqueueLibraryIndex(
+                        onSuccessfulFile: converted => App.TryEnqueueLibraryIndex(
                             converted.OutputPath,
                             App.ResolveLibraryIndexRoot(outputPath, fileInfo.Directory)));
 
