@@ -1,4 +1,7 @@
+using System.IO.Compression;
+using System.Text;
 using JalmeTra.Core.Conversion;
+using UglyToad.PdfPig;
 using Xunit;
 
 namespace Program.Tests.Core;
@@ -13,5 +16,74 @@ public class PipelineTests
         Assert.Equal("InPlaceReplace", OutputMode.Replace.ToString());
         Assert.Equal("MirrorStructure", OutputMode.Mirror.ToString());
         Assert.Equal("AutoRename", ConflictResolution.Rename.ToString());
+    }
+
+    [Fact]
+    public async Task LibreOffice_converts_found_inputs_and_reports_skips_and_failures()
+    {
+        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        var dir = NewDir();
+        File.WriteAllText(Path.Combine(dir, "letter.rtf"), @"{\rtf1\ansi Hello from the pipeline\par}");
+        File.WriteAllText(Path.Combine(dir, "broken.docx"), "PK\u0003\u0004 truncated");
+        using (var zip = ZipFile.Open(Path.Combine(dir, "bundle.zip"), ZipArchiveMode.Create))
+            using (var w = new StreamWriter(zip.CreateEntry("inner.rtf").Open()))
+                w.Write(@"{\rtf1\ansi Zipped text\par}");
+
+        var scan = await new DirectoryScanner(ProductConfigurations.LegacyFileConverter).ScanAsync(dir, lookInsideArchives: true);
+        var files = Flatten(scan.RootFolder!).ToList();
+        Assert.Contains(files, f => f.FileName == "letter.rtf" && !f.IsFromArchive);
+        Assert.Contains(files, f => f.FileName == "inner.rtf" && f.SourceArchivePath != null);
+
+        var service = new ConversionService(ProductConfigurations.LegacyFileConverter);
+        Assert.True(await service.InitializeAsync());
+        var notified = new List<string>();
+        var docx = await service.ConvertParallelAsync(files, OutputFormat.Docx, OutputMode.Alongside, null, dir, true,
+            ConflictResolution.Rename, onSuccessfulFile: f => notified.Add(f.OutputPath));
+        var pdf = await service.ConvertParallelAsync(files, OutputFormat.Pdf, OutputMode.Alongside, null, dir, true,
+            ConflictResolution.Rename);
+
+        Assert.Contains("Hello from the pipeline", DocxText(Path.Combine(dir, "letter.docx")));
+        Assert.Equal(docx.SuccessfulFiles.Select(f => f.OutputPath).Order(), notified.Order());
+        Assert.Contains(docx.SkippedFiles, s => s.File.FileName == "broken.docx" && s.Reason == ConversionService.AlreadyTargetFormatReason);
+        using (var doc = PdfDocument.Open(Path.Combine(dir, "letter.pdf")))
+            Assert.Contains("Hello from the pipeline", string.Concat(doc.GetPages().Select(p => p.Text)));
+        Assert.Contains(pdf.SuccessfulFiles, s => s.SourceFile.FileName == "inner.rtf");
+        Assert.Contains(pdf.FailedFiles, f => f.File.FileName == "broken.docx");
+        Assert.Equal(3, pdf.TotalCount);
+    }
+
+    [Fact]
+    public async Task WordPerfect_falls_back_to_the_managed_converter_without_LibreOffice()
+    {
+        var dir = NewDir();
+        var wpd = Path.Combine(dir, "memo.wpd");
+        byte[] header = [0xFF, (byte)'W', (byte)'P', (byte)'C', 16, 0, 0, 0, 1, 10, 0, 0, 0, 0, 0, 0];
+        File.WriteAllBytes(wpd, [.. header, .. Encoding.ASCII.GetBytes("Managed fallback text\nSecond line")]);
+        var file = new WpdFileInfo { FullPath = wpd, FileName = "memo.wpd", RelativePath = "memo.wpd", Directory = dir };
+
+        // No InitializeAsync: no LibreOffice is configured.
+        var result = await new ConversionService().ConvertParallelAsync([file], OutputFormat.Docx, OutputMode.Alongside,
+            null, dir, true, ConflictResolution.Overwrite);
+
+        Assert.Equal(1, result.SuccessCount);
+        Assert.Contains("Managed fallback text", DocxText(Path.Combine(dir, "memo.docx")));
+    }
+
+    private static string NewDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static IEnumerable<WpdFileInfo> Flatten(WpdFolderInfo folder) =>
+        folder.Files.Concat(folder.SubFolders.SelectMany(Flatten));
+
+    private static string DocxText(string path)
+    {
+        using var zip = ZipFile.OpenRead(path);
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+        return reader.ReadToEnd();
     }
 }
