@@ -64,14 +64,15 @@ public class HostTests
             return decision;
         }
 
+        Assert.Equal(new SearchTrialStatus(true, 2, 0), ConversionLibraryHost.GetSearchTrialStatus());
         Assert.Equal(SearchTrialDecision.RunAndDebit, Run("budget"));
         Assert.Equal(SearchTrialDecision.RunWithoutDebit, Run("  BUDGET "));
+        Assert.Equal(1, ConversionLibraryHost.GetSearchTrialStatus().Remaining);
         Assert.Equal(SearchTrialDecision.RunAndDebit, Run("q3 plan"));
-        Assert.Equal(2, SearchTrialStore.LoadUsed(options.StorageBaseName));
-        Assert.Equal(0, new SearchTrialStatus(true, options.SearchTrialLimit, SearchTrialStore.LoadUsed(options.StorageBaseName)).Remaining);
+        Assert.Equal(0, ConversionLibraryHost.GetSearchTrialStatus().Remaining);
         Assert.Equal(SearchTrialDecision.Block, Run("invoice"));
         Assert.Equal(SearchTrialDecision.RunWithoutDebit, Run("q3  plan"));
-        Assert.Equal(2, SearchTrialStore.LoadUsed(options.StorageBaseName));
+        Assert.Equal(2, ConversionLibraryHost.GetSearchTrialStatus().Used);
         SearchTrialStore.Changed -= counted;
         Assert.Equal(2, changes);
     }
@@ -86,31 +87,35 @@ public class HostTests
     }
 
     [Fact]
-    public void Saved_libraries_sort_pinned_first_then_most_recently_opened()
+    public void Recent_libraries_are_pinned_first_then_newest_and_only_existing()
     {
         var pinnedOld = PreviewTestHost.NewFolder();
         var olderB = PreviewTestHost.NewFolder();
         var newestZ = PreviewTestHost.NewFolder();
+        var deleted = PreviewTestHost.NewFolder();
         var now = DateTimeOffset.UtcNow;
         LibrarySavedLibraryStore.Upsert(pinnedOld, now.AddDays(-9), displayName: "m pinned");
         LibrarySavedLibraryStore.Upsert(olderB, now.AddDays(-2), displayName: "a older");
         LibrarySavedLibraryStore.Upsert(newestZ, now.AddDays(-1), displayName: "z newest");
+        LibrarySavedLibraryStore.Upsert(deleted, now, displayName: "gone");
+        Directory.Delete(deleted);
         var pinned = LibrarySavedLibraryStore.LoadAll().Single(e => e.FolderPath == pinnedOld);
         Assert.True(LibrarySavedLibraryStore.TrySetPinned(pinned.Id, true));
 
-        var mine = new[] { pinnedOld, olderB, newestZ };
-        var order = LibrarySavedLibraryStore.LoadSorted().Select(e => e.FolderPath).Where(mine.Contains).ToList();
-        Assert.Equal(new[] { pinnedOld, newestZ, olderB }, order);
+        var mine = new[] { pinnedOld, olderB, newestZ, deleted };
+        var recents = ConversionLibraryHost.GetRecentLibraries(32).Where(r => mine.Contains(r.FolderPath)).ToList();
+        Assert.Equal(new[] { pinnedOld, newestZ, olderB }, recents.Select(r => r.FolderPath));
+        Assert.True(recents[0].IsPinned);
 
-        Assert.True(LibrarySavedLibraryStore.TryRemoveByFolderPath(olderB + "/"));
-        Assert.DoesNotContain(LibrarySavedLibraryStore.LoadAll(), e => e.FolderPath == olderB);
+        Assert.True(ConversionLibraryHost.RemoveRecentLibrary(olderB + "/"));
+        Assert.DoesNotContain(ConversionLibraryHost.GetRecentLibraries(32), r => r.FolderPath == olderB);
     }
 
     [Fact]
     public void Session_records_batches_opens_and_indexing_in_registry_and_history()
     {
         var output = PreviewTestHost.NewFolder();
-        LibraryLibrarySession.RememberConversionBatch(new ConversionCompleteSummary
+        ConversionLibraryHost.RememberConversionBatch(new ConversionCompleteSummary
         {
             OutputFolder = output, TotalCount = 4, SuccessCount = 2, FailureCount = 1, SkippedCount = 1,
         });
