@@ -209,15 +209,17 @@ public static class FormatRegistry
 
     /// <summary>
     /// True when the extension is empty or is not one of the WordPerfect-family extensions (.wpd,
-    /// .wpg, .wgp, .shw). For example "report.doc" with WordPerfect content counts as mislabeled,
-    /// while "chart.wpg" does not.
+    /// .wpg, .wgp, .shw, and the WordPerfect Notebook's .nb, which carries the same WPC header).
+    /// For example "report.doc" with WordPerfect content counts as mislabeled, while "chart.wpg"
+    /// does not.
     /// </summary>
     private static bool IsMislabeledWpdExtension(string ext) =>
         string.IsNullOrEmpty(ext) ||
         (!ext.Equals(".wpd", StringComparison.OrdinalIgnoreCase) &&
          !ext.Equals(".wpg", StringComparison.OrdinalIgnoreCase) &&
          !ext.Equals(".wgp", StringComparison.OrdinalIgnoreCase) &&
-         !ext.Equals(".shw", StringComparison.OrdinalIgnoreCase));
+         !ext.Equals(".shw", StringComparison.OrdinalIgnoreCase) &&
+         !ext.Equals(".nb", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// A first word of 0, 2 with at least six bytes read is taken as a spreadsheet. The OLE

@@ -126,6 +126,7 @@ public sealed class FormatTests : IDisposable
     public void Notebook_export_writes_named_fields_to_csv_xlsx_and_sqlite()
     {
         var nb = WriteNotebook("Name|Phone|#Ann|555-1234|#Ben, Jr.|555-9876|#");
+        Assert.Equal(ConversionEngine.WordPerfectNotebook, FormatRegistry.GetEngine(nb));
         var outDir = NotebookExporter.ResolveOutputDirectory(Path.Combine(_dir, "mirror"), Path.Combine("sub", "contacts.nb"));
         var result = NotebookExporter.Export(nb, outDir,
             NotebookOutputFormat.Csv | NotebookOutputFormat.Xlsx | NotebookOutputFormat.Sqlite);
