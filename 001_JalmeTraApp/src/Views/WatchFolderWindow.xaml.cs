@@ -14,7 +14,7 @@ namespace JalmeTra.App.Views;
 public partial class WatchFolderWindow : Window
 {
     private readonly WatchFolderService _watchService = new();
-    private readonly ConversionService _conversionService = new();
+    private readonly ConversionService _conversionService = new() { PdfRenderer = App.PdfRenderer };
     private bool _isInitialized;
 
     public WatchFolderWindow()
@@ -232,9 +232,9 @@ public partial class WatchFolderWindow : Window
                         outputMode,
                         outputPath,
                         fileInfo.Directory,
-                        createSubfolders: true,
+                        keepFolderStructure: true,
                         conflictResolution: JalmeTra.Core.Conversion.ConflictResolution.Overwrite,
-                        onFileConverted: converted => App.TryEnqueueLibraryIndex(
+                        onSuccessfulFile: converted => App.TryEnqueueLibraryIndex(
                             converted.OutputPath,
                             App.ResolveLibraryIndexRoot(outputPath, fileInfo.Directory)));
 
