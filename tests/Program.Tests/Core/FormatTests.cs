@@ -157,6 +157,27 @@ public sealed class FormatTests : IDisposable
     }
 
     [Fact]
+    public async Task Databases_and_a_spreadsheet_reach_sqlite_through_the_pipeline()
+    {
+        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        var csv = Write("stock.csv", "item,qty\r\npens,4\r\nink,12\r\n"u8.ToArray());
+        var str = WriteDataPerfect();
+        var nb = WriteNotebook("Name|Phone|#Ann|555-1234|#");
+        var service = new ConversionService(ProductConfigurations.LegacyFileConverter);
+        Assert.True(await service.InitializeAsync());
+
+        var result = await ConvertAsync(service, OutputFormat.Sqlite, csv, str, nb);
+
+        Assert.Equal(3, result.SuccessCount);
+        var stock = Path.Combine(_dir, "stock.sqlite");
+        var sheet = ReadSqlite(stock, "SELECT name FROM sqlite_master WHERE type = 'table'").Single();
+        Assert.Equal(["pens|4", "ink|12"], ReadSqlite(stock, $"SELECT item, qty FROM \"{sheet}\""));
+        Assert.Equal(["Ada", "Bob"], ReadSqlite(Path.Combine(_dir, "PEOPLE.sqlite"), "SELECT Name FROM Persons"));
+        Assert.Equal(["Ann|555-1234"], ReadSqlite(Path.Combine(_dir, "contacts.sqlite"), "SELECT * FROM contacts"));
+    }
+
+    [Fact]
     public void Content_sniffers_go_by_signatures_not_names()
     {
         var png = Write("photo.doc", [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, .. "IHDR"u8]);
@@ -181,6 +202,15 @@ public sealed class FormatTests : IDisposable
         Assert.False(CompanionInputFiles.IsCompanionOnly(Write("Alone.fmt", [1])));
     }
 
+    /// <summary>One pass of the app's Convert: every file to one format, outputs beside the inputs.</summary>
+    private static Task<ConversionResult> ConvertAsync(ConversionService service, OutputFormat format, params string[] paths) =>
+        service.ConvertParallelAsync(
+            paths.Select(p => new WpdFileInfo { FullPath = p, FileName = Path.GetFileName(p), RelativePath = Path.GetFileName(p), Directory = Path.GetDirectoryName(p)! }),
+            format, OutputMode.Alongside, null, Path.GetDirectoryName(paths[0])!, true, ConflictResolution.Overwrite);
+
+    private static Task<ConversionResult> ConvertAsync(OutputFormat format, params string[] paths) =>
+        ConvertAsync(new ConversionService(ProductConfigurations.LegacyFileConverter), format, paths);
+
     private static byte[] Latin1(string text) => Encoding.Latin1.GetBytes(text);
 
     private static string DocxText(string path)
@@ -195,67 +225,64 @@ public sealed class FormatTests : IDisposable
          .. Latin1("over the lazy do"), (byte)('g' | 0x80), .. Latin1(".\r\nSecond \u0019para\u0019graph.\r\n"), 0x1A];
 
     [Fact]
-    public async Task WordStar_converts_to_docx_and_txt_and_rejects_junk()
+    public async Task WordStar_converts_to_docx_and_txt_and_a_junk_file_fails()
     {
         var ws = Write("letter.ws4", WordStarBytes());
-        var doc = Write("letter.doc", WordStarBytes());
-        Assert.Equal(ConversionEngine.WordStar, FormatRegistry.GetEngine(ws));
+        var doc = Write("memo.doc", WordStarBytes());
+        var junk = Write("junk.ws", [0x1A, 0, 0, 0]);
         Assert.Equal(ConversionEngine.WordStar, FormatRegistry.GetEngine(doc));
 
-        var docx = Path.Combine(_dir, "out", "letter.docx");
-        Assert.True((await WordStarFormatConverter.ConvertAsync(ws, docx, OutputFormat.Docx, null, default)).Success);
+        var docxPass = await ConvertAsync(OutputFormat.Docx, ws, junk);
+        var txtPass = await ConvertAsync(OutputFormat.Txt, doc);
+
+        Assert.Equal(1, docxPass.SuccessCount);
+        Assert.Contains(docxPass.FailedFiles, f => f.File.FileName == "junk.ws");
+        var docx = Path.Combine(_dir, "letter.docx");
         Assert.Equal("The quick brown fox jumps over the lazy dog.\nSecond paragraph.", DocxText(docx));
         using (var word = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(docx, false))
             Assert.Equal("jumps", word.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>()
                 .Single(r => r.RunProperties?.Bold is not null).InnerText);
-        var txt = Path.Combine(_dir, "out", "letter.txt");
-        Assert.True((await WordStarFormatConverter.ConvertAsync(doc, txt, OutputFormat.Txt, null, default)).Success);
-        Assert.StartsWith("The quick brown fox", File.ReadAllText(txt));
-
-        var pdf = await WordStarFormatConverter.ConvertAsync(ws, Path.Combine(_dir, "out", "x.pdf"), OutputFormat.Pdf, null, default);
-        Assert.False(pdf.Success);
-        Assert.Contains("renderer", pdf.Error);
-        var junk = Write("junk.ws", [0x1A, 0, 0, 0]);
-        Assert.False((await WordStarFormatConverter.ConvertAsync(junk, Path.Combine(_dir, "out", "junk.txt"), OutputFormat.Txt, null, default)).Success);
+        Assert.Equal(1, txtPass.SuccessCount);
+        Assert.StartsWith("The quick brown fox", File.ReadAllText(Path.Combine(_dir, "memo.txt")));
     }
 
     [Fact]
-    public async Task AmiPro_and_SamnaWord_parse_once_and_write_each_format()
+    public async Task AmiPro_and_SamnaWord_convert_to_two_formats_and_a_foreign_sam_fails()
     {
         var sam = Write("memo.sam", Latin1("[ver]\r\n\t4\r\n[sty]\r\n\tdefault.sty\r\n[edoc]\r\n@Body Text@Hello <+!>bold<-!> <<world<;>\r\n" +
                                            ">layout line\r\ncontinued\r\n\r\nSecond <+\">para<-\"> @@ 5\r\n\r\n[frm]\r\nframe data\r\n"));
-        Assert.Equal(ConversionEngine.AmiPro, FormatRegistry.GetEngine(sam));
-        var html = Path.Combine(_dir, "out", "memo.html");
-        var odt = Path.Combine(_dir, "out", "memo.odt");
-        var epub = Path.Combine(_dir, "out", "memo.epub");
-        var progress = new List<int>();
-        var many = await SamConverter.ConvertManyAsync(sam, [(OutputFormat.Html, html), (OutputFormat.Odt, odt), (OutputFormat.Epub, epub)],
-            new SamConvertOptions(), default, (done, _) => progress.Add(done));
-        Assert.True(many.Success);
-        Assert.Equal([1, 2], progress);
-        Assert.Equal([(OutputFormat.Html, html), (OutputFormat.Odt, odt)], many.Written);
-        Assert.Contains("<p>Hello <b>bold</b> &lt;world&gt; continued</p><p>Second <i>para</i> @ 5</p>", File.ReadAllText(html));
-        using (var zip = ZipFile.OpenRead(odt))
+        var samna = Write("old.sam", Latin1("[ver]\r\n\t2\r\n[edoc]\r\nSamna <+#>text<-#>\r\n"));
+        var foreign = Write("plain.sam", Latin1("just some text\r\n"));
+        Assert.Equal(ConversionEngine.SamnaWord, FormatRegistry.GetEngine(samna));
+
+        var html = await ConvertAsync(OutputFormat.Html, sam, foreign);
+        var odt = await ConvertAsync(OutputFormat.Odt, sam);
+        var rtf = await ConvertAsync(OutputFormat.Rtf, samna);
+        var txt = await ConvertAsync(OutputFormat.Txt, samna);
+
+        Assert.Equal(1, html.SuccessCount);
+        Assert.Contains(html.FailedFiles, f => f.File.FileName == "plain.sam");
+        Assert.Contains("<p>Hello <b>bold</b> &lt;world&gt; continued</p><p>Second <i>para</i> @ 5</p>", File.ReadAllText(Path.Combine(_dir, "memo.html")));
+        Assert.Equal(1, odt.SuccessCount);
+        using (var zip = ZipFile.OpenRead(Path.Combine(_dir, "memo.odt")))
         using (var reader = new StreamReader(zip.GetEntry("content.xml")!.Open()))
             Assert.Contains("Hello <text:span text:style-name=\"T1\">bold</text:span>", reader.ReadToEnd());
-        Assert.True(many.EpubNeedsOfficeExport);
-        Assert.Contains("Second para @ 5", DocxText(many.EpubSourceDocxPath!));
-        File.Delete(many.TempDocxOwnedByCaller!);
+        Assert.Equal((1, 1), (rtf.SuccessCount, txt.SuccessCount));
+        Assert.Contains(@"{\ul text}", File.ReadAllText(Path.Combine(_dir, "old.rtf")));
+        Assert.Equal("Samna text", File.ReadAllText(Path.Combine(_dir, "old.txt")));
+    }
 
-        var samna = Write("old.sam", Latin1("[ver]\r\n\t2\r\n[edoc]\r\nSamna <+#>text<-#>\r\n"));
-        Assert.Equal(ConversionEngine.SamnaWord, FormatRegistry.GetEngine(samna));
-        var rtf = Path.Combine(_dir, "out", "old.rtf");
-        var txt = Path.Combine(_dir, "out", "old.txt");
-        var samnaResult = await SamnaWordConverter.ConvertManyAsync(samna, [(OutputFormat.Rtf, rtf), (OutputFormat.Txt, txt)],
+    [Fact]
+    public async Task AmiPro_leaves_epub_to_LibreOffice_as_a_docx_the_caller_owns()
+    {
+        var sam = Write("memo.sam", Latin1("[ver]\r\n\t4\r\n[edoc]\r\nBook text\r\n"));
+        var many = await SamConverter.ConvertManyAsync(sam, [(OutputFormat.Epub, Path.Combine(_dir, "memo.epub"))],
             new SamConvertOptions(), default, (_, _) => { });
-        Assert.Equal(2, samnaResult.Written.Count);
-        Assert.Contains(@"{\ul text}", File.ReadAllText(rtf));
-        Assert.Equal("Samna text", File.ReadAllText(txt));
-
-        var notSam = Write("plain.sam", Latin1("just some text\r\n"));
-        var failed = await SamConverter.ConvertManyAsync(notSam, [(OutputFormat.Txt, txt)], new SamConvertOptions(), default, (_, _) => { });
-        Assert.False(failed.Success);
-        Assert.NotNull(failed.Error);
+        Assert.True(many.EpubNeedsOfficeExport);
+        Assert.Empty(many.Written);
+        Assert.Equal("Book text", DocxText(many.EpubSourceDocxPath!));
+        Assert.Equal(many.EpubSourceDocxPath, many.TempDocxOwnedByCaller);
+        File.Delete(many.TempDocxOwnedByCaller!);
     }
 
     /// <summary>An Ami Draw drawing, 20 x 10: a rectangle outline and a diagonal, then the end mark.</summary>
@@ -294,27 +321,24 @@ public sealed class FormatTests : IDisposable
     }
 
     [Fact]
-    public async Task AmiDraw_rasterizes_to_png_and_bmp_and_rejects_a_truncated_drawing()
+    public async Task AmiDraw_rasterizes_to_png_and_bmp_and_a_truncated_drawing_fails()
     {
         var sdw = Write("chart.sdw", AmiDrawBytes());
-        Assert.Equal(ConversionEngine.AmiDraw, FormatRegistry.GetEngine(sdw));
+        var cut = Write("cut.sdw", AmiDrawBytes(truncated: true));
         Assert.True(FormatRegistry.MatchesContentSignature(sdw));
+        Assert.False(FormatRegistry.MatchesContentSignature(cut));
 
-        var png = Path.Combine(_dir, "out", "chart.png");
-        Assert.Equal((true, (string?)null), await AmiDrawConverter.ConvertAsync(sdw, png, OutputFormat.Png, default));
-        var pixels = PngPixels(File.ReadAllBytes(png), out var width);
+        var png = await ConvertAsync(OutputFormat.Png, sdw, cut);
+        var bmp = await ConvertAsync(OutputFormat.Bmp, sdw);
+
+        Assert.Equal(1, png.SuccessCount);
+        Assert.Contains(png.FailedFiles, f => f.File.FileName == "cut.sdw");
+        var pixels = PngPixels(File.ReadAllBytes(Path.Combine(_dir, "chart.png")), out var width);
         Assert.Equal(20, width);
         Assert.Equal(0, pixels[5 * (width + 1) + 1 + 10]); // on the diagonal (10, 5)
         Assert.Equal(255, pixels[2 * (width + 1) + 1 + 10]); // inside the rectangle, off the line
-
-        var bmp = Path.Combine(_dir, "out", "chart.bmp");
-        Assert.True((await AmiDrawConverter.ConvertAsync(sdw, bmp, OutputFormat.Bmp, default)).Success);
-        var bmpBytes = File.ReadAllBytes(bmp);
-        Assert.Equal((byte)'B', bmpBytes[0]);
+        Assert.Equal(1, bmp.SuccessCount);
+        var bmpBytes = File.ReadAllBytes(Path.Combine(_dir, "chart.bmp"));
         Assert.Equal(0, bmpBytes[54 + 9 * 60]); // top-left corner (0, 0) is the last row up
-
-        var cut = Write("cut.sdw", AmiDrawBytes(truncated: true));
-        Assert.False(AmiDrawSdwRasterizer.HasDrawableInk(cut));
-        Assert.False((await AmiDrawConverter.ConvertAsync(cut, Path.Combine(_dir, "out", "cut.png"), OutputFormat.Png, default)).Success);
     }
 }
