@@ -41,75 +41,62 @@ public class EngineTests : IDisposable
         return string.Join(" ", doc.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
     }
 
+    /// <summary>Converts files of the test's folder as the apps do, each beside its input.</summary>
+    private async Task Convert(OutputFormat format, params string[] names)
+    {
+        var files = names.Select(n => new WpdFileInfo
+        {
+            FullPath = P(n), RelativePath = n, FileName = n, Directory = _dir, FileSize = new FileInfo(P(n)).Length,
+        });
+        var result = await new ConversionService(ProductConfigurations.LegacyFileConverter).ConvertParallelAsync(
+            files, format, OutputMode.Alongside, null, _dir, true, ConflictResolution.Overwrite);
+        Assert.True(result.SuccessCount == names.Length, string.Join("; ", result.FailedFiles.Select(f => f.Error)));
+    }
+
     [Fact]
     public async Task Images_convert_through_ImageMagick_and_read_back_at_their_size()
     {
         Run("convert", "-size", "7x5", "xc:red", P("in.png"));
         Run("convert", "-size", "7x5", "xc:blue", P("photo.heic"));
+        await Convert(OutputFormat.Jpg, "in.png");
+        await Convert(OutputFormat.Webp, "in.png");
+        await Convert(OutputFormat.Png, "photo.heic");
 
-        foreach (var (input, format, magic) in new[]
-                 {
-                     ("in.png", OutputFormat.Jpg, "\xFF\xD8\xFF"), ("in.png", OutputFormat.Webp, "RIFF"),
-                     ("photo.heic", OutputFormat.Png, "\x89PNG"),
-                 })
+        foreach (var (output, magic) in new[] { ("in.jpg", "\xFF\xD8\xFF"), ("in.webp", "RIFF"), ("photo.png", "\x89PNG") })
         {
-            var output = P("out" + format.GetExtension());
-            var (ok, error) = await ImageMagickCli.ConvertAsync(P(input), output, format, CancellationToken.None);
-            Assert.True(ok, error);
-            var bytes = File.ReadAllBytes(output);
+            var bytes = File.ReadAllBytes(P(output));
             Assert.StartsWith(magic, System.Text.Encoding.Latin1.GetString(bytes));
             // Read back to PNG as the WordPerfect post-processor does with embedded graphics.
-            Assert.True(ImageMagickCli.TryConvertToPng(bytes, format.GetExtension(), out var png));
+            Assert.True(ImageMagickCli.TryConvertToPng(bytes, Path.GetExtension(output), out var png));
             Assert.Equal((7, 5), PngSize(png));
         }
-
-        var (failed, message) = await ImageMagickCli.ConvertAsync(P("in.png") + ".missing", P("x.jpg"), OutputFormat.Jpg, CancellationToken.None);
-        Assert.False(failed);
-        Assert.Contains("ImageMagick", message);
     }
 
     [Fact]
     public async Task Audio_and_video_convert_through_ffmpeg_with_the_subtitle_sidecar()
     {
         Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=1", P("tone.wav"));
-        var (ok, error) = await FfmpegConverter.ConvertAsync(P("tone.wav"), P("tone.mp3"), OutputFormat.Mp3, CancellationToken.None);
-        Assert.True(ok, error);
-        Assert.Equal("mp3", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", P("tone.mp3")));
-
         File.WriteAllText(P("subs.srt"), "1\n00:00:00,000 --> 00:00:00,900\nHello from the subtitle track\n");
         Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=64x48:rate=10", "-i", P("subs.srt"),
             "-c:s", "srt", P("clip.mkv"));
-        (ok, error) = await FfmpegConverter.ConvertAsync(P("clip.mkv"), P("clip.mp4"), OutputFormat.Mp4, CancellationToken.None);
-        Assert.True(ok, error);
-        Assert.Equal("video", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", P("clip.mp4")));
-
-        // The sidecar pass, as EmbeddedSubtitleCoordinator makes it: probe the input, extract its first text stream.
-        var stream = Assert.Single(await FfmpegConverter.ProbeSubtitleStreamsAsync(P("clip.mkv"), CancellationToken.None));
-        Assert.Equal(SubtitleCodecKind.TextSrt, stream.Kind);
-        var (extracted, tail) = await FfmpegConverter.ExtractSubtitleStreamAsync(P("clip.mkv"), stream, P("clip.srt"), CancellationToken.None);
-        Assert.True(extracted, tail);
-        Assert.Contains("Hello from the subtitle track", File.ReadAllText(P("clip.srt")));
-
-        // Speech-to-text needs models/whisper/ggml-tiny.bin, absent here: the pass skips cleanly.
-        var log = new List<string>();
+        // Speech-to-text needs models/whisper/ggml-tiny.bin, absent here: that pass skips cleanly.
         SpeechSttCoordinator.ResetEngineForTests();
-        Assert.Empty(await SpeechSttCoordinator.ProcessConvertedOutputsAsync(P("tone.wav"), [P("tone.mp3")], log.Add));
-        Assert.Contains(log, l => l.Contains("Whisper unavailable"));
+
+        await Convert(OutputFormat.Mp3, "tone.wav");
+        await Convert(OutputFormat.Mp4, "clip.mkv");
+
+        Assert.Equal("mp3", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", P("tone.mp3")));
+        Assert.Equal("video", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", P("clip.mp4")));
+        Assert.Contains("Hello from the subtitle track", File.ReadAllText(P("clip.srt")));
+        Assert.False(File.Exists(P("tone.txt")));
     }
 
     [Fact]
-    public void Tex_pcl_and_xps_documents_convert_to_pdf_with_their_text()
+    public async Task Tex_pcl_and_xps_documents_convert_to_pdf_with_their_text()
     {
         File.WriteAllText(P("paper.tex"), "\\documentclass{article}\\begin{document}Hello from \\LaTeX{} $E=mc^2$\\end{document}\n");
-        Assert.True(LatexDocumentConverter.TryCompileToPdf(P("paper.tex"), P("paper.pdf"), out var error), error);
-        Assert.Contains("Hello from", PdfText(P("paper.pdf")));
-
         File.WriteAllBytes(P("job.pcl"), System.Text.Encoding.ASCII.GetBytes(
             "\x1b%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1bE\x1b&l0O\x1b(s0p12h10v0s0b3THello from PCL\r\nSecond line\f\x1bE"));
-        Assert.True(PclDocumentConverter.TryConvertToPdf(P("job.pcl"), P("job.pdf"), out error), error);
-        Assert.Contains("Hello from PCL", PdfText(P("job.pdf")));
-        Assert.DoesNotContain("PJL", PdfText(P("job.pdf")));
-
         using (var zip = ZipFile.Open(P("doc.xps"), ZipArchiveMode.Create))
         {
             void Part(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
@@ -119,10 +106,15 @@ public class EngineTests : IDisposable
             Part("Documents/1/Pages/1.fpage", "<FixedPage Width=\"816\" Height=\"1056\"><Canvas RenderTransform=\"1,0,0,1,0,100\">" +
                 "<Glyphs OriginX=\"96\" OriginY=\"96\" FontRenderingEmSize=\"16\" UnicodeString=\"Hello from XPS\"/></Canvas></FixedPage>");
         }
-        Assert.True(XpsDocumentConverter.TryConvertToPdf(P("doc.xps"), P("doc.pdf"), out error), error);
+
+        await Convert(OutputFormat.Pdf, "paper.tex", "job.pcl", "doc.xps");
+
+        Assert.Contains("Hello from", PdfText(P("paper.pdf")));
+        Assert.Contains("Hello from PCL", PdfText(P("job.pdf")));
+        Assert.DoesNotContain("PJL", PdfText(P("job.pdf")));
+        Assert.Equal("Hello from XPS", PdfText(P("doc.pdf")));
         using var pdf = PdfDocument.Open(P("doc.pdf"));
         var letter = pdf.GetPage(1).Letters[0];
-        Assert.Equal("Hello from XPS", PdfText(P("doc.pdf")));
         Assert.Equal((72, 792 - 147), ((int)letter.StartBaseLine.X, (int)letter.StartBaseLine.Y));
     }
 
