@@ -177,6 +177,45 @@ public sealed class FormatTests : IDisposable
         Assert.Equal(["Ann|555-1234"], ReadSqlite(Path.Combine(_dir, "contacts.sqlite"), "SELECT * FROM contacts"));
     }
 
+    /// <summary>A WordPerfect 6 file whose prefix holds a document summary: title "Report", author "Ada".</summary>
+    private string WriteWp6WithSummary()
+    {
+        static byte[] Wp(string text) => [.. text.SelectMany(c => new[] { (byte)c, (byte)0 }), 0, 0];
+        static byte[] Group(ushort tag, string name, string value)
+        {
+            byte[] body = [.. BitConverter.GetBytes(tag), 0, 0, .. Wp(name), .. Wp(value)];
+            return [.. BitConverter.GetBytes((ushort)(body.Length + 2)), .. body];
+        }
+
+        byte[] summary = [.. Group(17, "Descriptive Name", "Report"), .. Group(5, "Author", "Ada")];
+        var documentOffset = 44 + summary.Length;
+        var file = new byte[documentOffset];
+        byte[] header = [0xFF, (byte)'W', (byte)'P', (byte)'C', .. BitConverter.GetBytes(documentOffset), 1, 10, 2, 0, 0, 0, 16, 0];
+        header.CopyTo(file, 0);
+        file[18] = 1; // one prefix packet
+        file[31] = 0x12; // the document summary packet
+        BitConverter.GetBytes(summary.Length).CopyTo(file, 36);
+        BitConverter.GetBytes(44).CopyTo(file, 40);
+        summary.CopyTo(file, 44);
+        return Write("memo.wpd", [.. file, .. "Quarterly figures"u8]);
+    }
+
+    [Fact]
+    public async Task WordPerfect_summary_is_stamped_into_the_output_and_listed_as_csv()
+    {
+        var wpd = WriteWp6WithSummary();
+        var result = await new ConversionService().ConvertParallelAsync(
+            [new WpdFileInfo { FullPath = wpd, FileName = "memo.wpd", RelativePath = "memo.wpd", Directory = _dir }],
+            OutputFormat.Docx, OutputMode.Alongside, null, _dir, true, ConflictResolution.Overwrite, preserveMetadata: true);
+
+        Assert.Equal(1, result.SuccessCount);
+        using (var docx = WordprocessingDocument.Open(Path.Combine(_dir, "memo.docx"), false))
+            Assert.Equal(("Report", "Ada"), (docx.PackageProperties.Title, docx.PackageProperties.Creator));
+        var csv = Path.Combine(_dir, "meta.csv");
+        await JalmeTra.Core.Metadata.WpdMetadataExtractor.ExtractToCsvAsync([wpd], csv);
+        Assert.Contains($"{wpd},Report,,Ada,", File.ReadAllText(csv));
+    }
+
     [Fact]
     public void Content_sniffers_go_by_signatures_not_names()
     {
