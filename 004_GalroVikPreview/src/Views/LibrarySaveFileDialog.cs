@@ -25,7 +25,7 @@ internal static class LibrarySaveFileDialog
             AddExtension = true,
             OverwritePrompt = true,
         };
-        if (dialog.ShowDialog(owner) != true)
+        if ((owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog()) != true)
             return null;
 
         // The filter index (1-based) names the chosen format; a name typed without it gets it added.
