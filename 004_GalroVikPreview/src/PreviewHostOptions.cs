@@ -36,7 +36,7 @@ public sealed class PreviewHostOptions
 
     public IDocumentTextProvider? DocumentTextProvider { get; init; }
 
-    public IViewerEntitlement Entitlement { get; init; } = ViewerEntitlement.AlwaysEntitled;
+    public required IViewerEntitlement Entitlement { get; init; }
 
     /// <summary>Asks for a folder (owner, initial folder); returns null when cancelled.</summary>
     /// <remarks>No initializer: the constructor must not touch a WPF type, so hosts set it.</remarks>
