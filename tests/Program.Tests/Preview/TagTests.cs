@@ -116,6 +116,18 @@ public class TagTests
     }
 
     [Fact]
+    public void Place_tags_of_photos_get_the_nearest_shipped_city()
+    {
+        var places = new LibraryPlaceNameStore();
+
+        Assert.Equal("Paris, FR", places.TryGetDisplayName("place:48.860,2.340"));
+        Assert.Equal("Boston, MA", places.TryGetDisplayName("place:42.350,-71.070"));
+        Assert.Null(places.TryGetDisplayName("place:0.000,-30.000"));
+        Assert.Null(places.TryGetDisplayName("taken:2021-03"));
+        Assert.Equal("place-name:Paris, FR", LibraryPlaceGrid.FormatPlaceNameTag(" Paris, FR "));
+    }
+
+    [Fact]
     public void Tag_graph_links_tags_sharing_files_and_adds_files_and_folders_as_it_grows()
     {
         var index = LibraryTagIndexBuilder.Build(Inputs(), "/lib");
