@@ -8,6 +8,9 @@ namespace Program.Tests.Preview;
 
 public class TagTests
 {
+    // The stores live beside the index, under the configured storage name: configure first.
+    public TagTests() => PreviewTestHost.Ensure();
+
     private static readonly string[] Bodies =
     {
         "Photosynthesis in green plants turns sunlight into sugar. The chloroplast holds chlorophyll.",
