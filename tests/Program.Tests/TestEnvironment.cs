@@ -5,7 +5,7 @@ namespace Program.Tests;
 
 /// <summary>
 /// Runs before any test: per-user data (trial counts, history, stores) goes to a fresh folder instead
-/// of the user's own, and the stand-in programs of stubs/bin come first on PATH.
+/// of the user's own, the stand-in programs of stubs/bin come first on PATH, and the library is configured.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -18,6 +18,9 @@ internal static class TestEnvironment
             dir = dir.Parent;
         if (dir != null)
             Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        // The library's stores put their files under the host's storage name once it is configured,
+        // so it is configured before any test, not halfway through another's save and load.
+        Preview.PreviewTestHost.Ensure();
     }
 }
 
