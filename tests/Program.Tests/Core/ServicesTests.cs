@@ -79,4 +79,13 @@ public class ServicesTests : IDisposable
         Assert.Equal(1, result.TotalFiles);
         Assert.Equal("clients.str", result.RootFolder!.SubFolders.Single().Files.Single().FileName);
     }
+
+    [Fact]
+    public void File_name_pattern_preview_expands_the_menu_tokens()
+    {
+        var today = DateTime.Now.ToString("yyyy-MM-dd");
+        Assert.Equal($"Document-wpd-PDF-{today}-001.pdf", FilenamePattern.Preview("{name}-{ext}-{format}-{date}-{counter}", OutputFormat.Pdf));
+        Assert.Matches(@"^\d{2}-\d{2}-\d{2}\.docx$", FilenamePattern.Preview("{time}", OutputFormat.Docx));
+        Assert.Equal("Document.docx", FilenamePattern.Preview("", OutputFormat.Docx));
+    }
 }
