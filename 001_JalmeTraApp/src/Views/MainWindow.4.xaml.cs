@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                     var passResult = await _conversionService.ConvertParallelAsync(
                         selectedFiles,
                         format,
-                        mode,
+                        mode == OutputMode.DeleteOriginals && formatIndex < formats.Count - 1 ? OutputMode.Alongside : mode, // the source goes only after the last format
                         outputDir,
                         _rootFolder.FullPath,
                         keepFolderStructure,

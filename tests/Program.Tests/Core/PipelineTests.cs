@@ -54,7 +54,7 @@ public class PipelineTests
     }
 
     [Fact]
-    public async Task WordPerfect_falls_back_to_the_managed_converter_without_LibreOffice()
+    public async Task WordPerfect_falls_back_to_the_managed_converter_without_LibreOffice_and_Replace_removes_the_source()
     {
         var dir = NewDir();
         var wpd = Path.Combine(dir, "memo.wpd");
@@ -63,11 +63,12 @@ public class PipelineTests
         var file = new WpdFileInfo { FullPath = wpd, FileName = "memo.wpd", RelativePath = "memo.wpd", Directory = dir };
 
         // No InitializeAsync: no LibreOffice is configured.
-        var result = await new ConversionService().ConvertParallelAsync([file], OutputFormat.Docx, OutputMode.Alongside,
+        var result = await new ConversionService().ConvertParallelAsync([file], OutputFormat.Docx, OutputMode.Replace,
             null, dir, true, ConflictResolution.Overwrite);
 
         Assert.Equal(1, result.SuccessCount);
         Assert.Contains("Managed fallback text", DocxText(Path.Combine(dir, "memo.docx")));
+        Assert.False(File.Exists(wpd));
     }
 
     private static string NewDir()
