@@ -8,6 +8,9 @@ namespace Program.Tests.Preview;
 
 public class TagTests
 {
+    // The stores live beside the index, under the configured storage name: configure first.
+    public TagTests() => PreviewTestHost.Ensure();
+
     private static readonly string[] Bodies =
     {
         "Photosynthesis in green plants turns sunlight into sugar. The chloroplast holds chlorophyll.",
@@ -113,6 +116,18 @@ public class TagTests
         last.Load(root);
         Assert.False(last.IsKnownUserTag("Coast"));
         Assert.Equal(new[] { "camera:Canon" }, last.GetSuppressedTags("trip/b.jpg"));
+    }
+
+    [Fact]
+    public void Place_tags_of_photos_get_the_nearest_shipped_city()
+    {
+        var places = new LibraryPlaceNameStore();
+
+        Assert.Equal("Paris, FR", places.TryGetDisplayName("place:48.860,2.340"));
+        Assert.Equal("Boston, MA", places.TryGetDisplayName("place:42.350,-71.070"));
+        Assert.Null(places.TryGetDisplayName("place:0.000,-30.000"));
+        Assert.Null(places.TryGetDisplayName("taken:2021-03"));
+        Assert.Equal("place-name:Paris, FR", LibraryPlaceGrid.FormatPlaceNameTag(" Paris, FR "));
     }
 
     [Fact]
