@@ -66,4 +66,29 @@ internal static class MagickCli
         // other copies on PATH.
         startInfo.Environment["PATH"] = magickDir + Path.PathSeparator + (path ?? "");
     }
+
+    /// <summary>Writes the first frame of an image ImageMagick reads as a PNG; false when it cannot.</summary>
+    public static async Task<bool> TryConvertToPngAsync(string? magickExePath, string sourcePath, string destinationPng)
+    {
+        if (string.IsNullOrEmpty(magickExePath))
+            return false;
+        var start = new ProcessStartInfo(magickExePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+        foreach (var arg in new[] { sourcePath + "[0]", "-auto-orient", destinationPng })
+            start.ArgumentList.Add(arg);
+        ApplyEnvironment(start, magickExePath);
+        try
+        {
+            using var process = Process.Start(start);
+            if (process == null)
+                return false;
+            var drain = process.StandardError.ReadToEndAsync();
+            await process.WaitForExitAsync().ConfigureAwait(false);
+            await drain.ConfigureAwait(false);
+            return process.ExitCode == 0 && File.Exists(destinationPng);
+        }
+        catch
+        {
+            return false;
+        }
+    }
 }
