@@ -30,27 +30,41 @@ public sealed class FormatTests : IDisposable
 
     private static byte[] Name(string s) => [(byte)s.Length, .. Encoding.ASCII.GetBytes(s)];
 
-    /// <summary>PEOPLE.STR with one panel (Name A10, Age N, Notes T), PEOPLE.01 and PEOPLE.TXT.</summary>
+    /// <summary>
+    /// PEOPLE.STR in 32-byte blocks: block group 3 points at the panel list (block 4), which names the
+    /// panel definition (block 5: record length 17, field list and field extension data) and through it
+    /// the strings "PEOPLE.D01" (block 12) and "Persons" (block 13). Fields: Name A10, Age N9999
+    /// (32-bit), Notes AA100 (a block in PEOPLE.TXX). PEOPLE.D01 holds the record count at byte 28.
+    /// </summary>
     private string WriteDataPerfect()
     {
-        var str = new List<byte> { 1, 0 };
-        str.AddRange(Name("Persons"));
-        str.AddRange(new byte[] { 3, 0 });
-        str.AddRange(Name("Name")); str.AddRange(new byte[] { (byte)'A', 10, 0 });
-        str.AddRange(Name("Age")); str.AddRange(new byte[] { (byte)'N', 8, 0 });
-        str.AddRange(Name("Notes")); str.AddRange(new byte[] { (byte)'T', 3, 0 });
-        var record1 = new List<byte>(Encoding.ASCII.GetBytes("Ada       "));
-        record1.AddRange(new byte[] { 0x42, 0x36, 0, 0, 0, 0, 0, 0, 1, 0, 0 });
-        var record2 = new List<byte>(Encoding.ASCII.GetBytes("Bob       "));
-        record2.AddRange(new byte[] { 0x53, 0x10, 0x50, 0, 0, 0, 0, 0, 0, 0, 0 });
+        var str = new byte[448];
+        void Put(int at, params byte[] bytes) => bytes.CopyTo(str, at);
+        Put(96 + 14, 4);
+        Put(128 + 4, 5);
+        Put(160 + 6, 17, 0, 12, 0, 0);
+        Put(160 + 16, 32, 0, 64, 0);
+        Put(160 + 31, 13);
+        Put(160 + 34, 1, 0, 0, 10, 0, 0, 0, 0, 2, 0, 0, 4, 10, 0, 30, 0, 3, 0, 0, 3, 14, 0, 60, 0, 0);
+        var ext = 160 + 66;
+        foreach (var (at, picture, name) in new[] { (0, "A10", "Name"), (30, "N9999", "Age"), (60, "AA100", "Notes") })
+            Put(ext + at + 11, [5, .. Name(picture), 12, .. Name(name), 0]);
+        Put(12 * 32 + 4, Name("PEOPLE.D01"));
+        Put(13 * 32 + 4, Name("Persons"));
+
+        var data = new byte[32 + 2 * 17];
+        data[28] = 2;
+        Encoding.ASCII.GetBytes("Ada       ").CopyTo(data, 32);
+        BitConverter.GetBytes(36).CopyTo(data, 42);
+        data[46] = 1;
+        Encoding.ASCII.GetBytes("Bob       ").CopyTo(data, 49);
+        BitConverter.GetBytes(-105).CopyTo(data, 59);
         var text = new byte[64];
-        text[32] = 9;
-        Encoding.ASCII.GetBytes("Countess!").CopyTo(text, 34);
-        var path = Path.Combine(_dir, "PEOPLE.STR");
-        File.WriteAllBytes(path, str.ToArray());
-        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.01"), [.. record1, .. record2]);
-        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.TXT"), text);
-        return path;
+        text[34] = 10; text[36] = 9;
+        Encoding.ASCII.GetBytes("Countess!").CopyTo(text, 37);
+        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.D01"), data);
+        File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.TXX"), text);
+        return Write("PEOPLE.STR", str);
     }
 
     /// <summary>A WPC header, then field names and two records with ^R / ^E merge codes.</summary>
@@ -115,8 +129,8 @@ public sealed class FormatTests : IDisposable
             DataPerfectExporter.Export(garbage, _dir, DataPerfectOutputFormat.Csv)).Message);
 
         var str = WriteDataPerfect();
-        using (var data = File.OpenWrite(Path.Combine(_dir, "PEOPLE.01")))
-            data.SetLength(21 + 5);
+        using (var data = File.OpenWrite(Path.Combine(_dir, "PEOPLE.D01")))
+            data.SetLength(32 + 17 + 5);
         var result = DataPerfectExporter.Export(str, Path.Combine(_dir, "out"), DataPerfectOutputFormat.Csv);
         Assert.Equal(1, result.RecordCount);
         Assert.Contains(CoreStrings.DataPerfectEndedEarly, result.Warnings);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using JalmeTra.Core.Localization;
 
@@ -7,20 +8,24 @@ namespace JalmeTra.Core.DataPerfect;
 /// Exports a DataPerfect database, opened through its .STR structure file, to CSV, XLSX and/or
 /// SQLite: one table per panel, one row per record.
 /// <para>
-/// The layout read: the .STR file holds a 16-bit panel count, then for each panel its name (one
-/// length byte, then the characters), a 16-bit field count, and for each field its name, a type
-/// byte ('A' alphanumeric, 'N' packed number, 'T' text kept in the text file) and a 16-bit width.
-/// Each panel's records sit beside the .STR in "NAME.01", "NAME.02", ... as fixed-length records
-/// whose fields follow the .STR order: 'A' takes its width in bytes (blank or NUL padded), 'N'
-/// eight bytes (a sign and digit-count byte, then the digits two to a byte), 'T' a three-byte block
-/// number into "NAME.TXT" (0 when empty), whose 32-byte blocks hold a 16-bit length and then the
-/// text, running on into the following blocks. Numbers are little-endian, text is DOS code page.
+/// The layout read (as documented by the DANS DataPerfect library): the .STR file is a chain of
+/// 32-byte blocks; a block group starts with two 16-bit header words. Block group 3 points (three-byte
+/// block numbers, after four unknown bytes) at the printer maps, the constants and the panel list;
+/// the panel list holds the block numbers of the panel definitions (ending at 0, FF00 = no panel).
+/// A panel definition gives the record length, the blocks holding its data file name and its name
+/// (length-prefixed strings), and the offsets of its field list (field number, type-dependent length,
+/// offset in the record) and of the fields' extension data, whose typed values carry the picture
+/// (type 5) and the name (type 12). A panel's data file (e.g. NAME.D01) keeps its record count at
+/// byte 28 and its records from byte 32. The picture's first letter gives the type: A/U text of the
+/// given length in the record, AA/AU/UU/UA a block number into NAME.TXX (16-bit total length at byte
+/// 2 of the block, then sub-blocks of one length byte and the text; FF a new line, FE six bytes
+/// skipped), N/G/H a 32-bit number (a packed number past nine digits), D a 16-bit day number, T a
+/// 32-bit time. Numbers are little-endian, text is DOS code page 437.
 /// </para>
 /// </summary>
 public static class DataPerfectExporter
 {
-    private const int TextBlockSize = 32;
-    private const int PackedNumberSize = 8;
+    private const int BlockSize = 32;
 
     public static DataPerfectExportResult Export(string strPath, string outputDirectory, DataPerfectOutputFormat formats)
     {
@@ -31,33 +36,47 @@ public static class DataPerfectExporter
         if (!Path.GetExtension(strPath).Equals(".str", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
 
-        var panels = ReadStructure(File.ReadAllBytes(strPath));
+        List<Panel> panels;
+        try
+        {
+            panels = ReadStructure(File.ReadAllBytes(strPath));
+        }
+        catch (ArgumentException)
+        {
+            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
+        }
+        catch (IndexOutOfRangeException)
+        {
+            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
+        }
+
         var warnings = new List<string>();
         var directory = Path.GetDirectoryName(Path.GetFullPath(strPath))!;
         var baseName = Path.GetFileNameWithoutExtension(strPath);
-        var textFile = FindBeside(directory, baseName + ".txt");
+        var textFile = FindBeside(directory, baseName + ".txx");
         var text = textFile is null ? null : File.ReadAllBytes(textFile);
 
         var tables = new List<DataPerfectTableData>();
-        for (var p = 0; p < panels.Count; p++)
+        foreach (var panel in panels)
         {
-            var panel = panels[p];
-            var dataFile = FindBeside(directory, $"{baseName}.{p + 1:D2}");
+            var dataFile = FindBeside(directory, panel.FileName);
             var rows = new List<string[]>();
             if (dataFile is not null)
             {
                 var data = File.ReadAllBytes(dataFile);
-                var recordLength = panel.Fields.Sum(f => f.Size);
-                var offset = 0;
-                for (; offset + recordLength <= data.Length; offset += recordLength)
+                var count = data.Length >= 32 ? BitConverter.ToInt32(data, 28) : 0;
+                for (var r = 0; r < count; r++)
                 {
-                    if (data.AsSpan(offset, recordLength).IndexOfAnyExcept((byte)0) < 0)
-                        continue; // an unused (all-zero) record slot
-                    rows.Add(ReadRecord(data, offset, panel.Fields, text));
-                }
+                    var offset = 32 + r * panel.RecordLength;
+                    if (offset + panel.RecordLength > data.Length)
+                    {
+                        if (!warnings.Contains(CoreStrings.DataPerfectEndedEarly))
+                            warnings.Add(CoreStrings.DataPerfectEndedEarly);
+                        break;
+                    }
 
-                if (offset < data.Length && recordLength > 0 && !warnings.Contains(CoreStrings.DataPerfectEndedEarly))
-                    warnings.Add(CoreStrings.DataPerfectEndedEarly);
+                    rows.Add(panel.Fields.Select(f => ReadValue(data, offset + f.Offset, f, text)).ToArray());
+                }
             }
 
             tables.Add(new DataPerfectTableData
@@ -88,113 +107,120 @@ public static class DataPerfectExporter
         };
     }
 
-    private sealed record Field(string Name, char Type, int Width)
-    {
-        public int Size => Type switch { 'N' => PackedNumberSize, 'T' => 3, _ => Width };
-    }
+    private sealed record Field(string Name, string Picture, int Length, int Offset);
 
-    private sealed record Panel(string Name, List<Field> Fields);
+    private sealed record Panel(string Name, string FileName, int RecordLength, List<Field> Fields);
 
     private static List<Panel> ReadStructure(byte[] str)
     {
-        var pos = 0;
-        var panelCount = ReadUInt16(str, ref pos);
-        if (panelCount == 0)
-            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-
-        var panels = new List<Panel>(panelCount);
-        for (var p = 0; p < panelCount; p++)
+        var panels = new List<Panel>();
+        var list = BlockNumber(str, 3 * BlockSize + 14) * BlockSize + 4;
+        for (int block; (block = BlockNumber(str, list)) != 0; list += 3)
         {
-            var name = ReadName(str, ref pos);
-            var fieldCount = ReadUInt16(str, ref pos);
-            if (fieldCount == 0)
-                throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-            var fields = new List<Field>(fieldCount);
-            for (var f = 0; f < fieldCount; f++)
+            if (block == 0xFF00)
+                continue; // a panel slot without a definition
+            var group = block * BlockSize;
+            var fileName = StringAt(str, BlockNumber(str, group + 8));
+            var nameBlock = BlockNumber(str, group + 31);
+            var name = nameBlock == 0 ? "" : StringAt(str, nameBlock);
+            var fieldList = group + 2 + BitConverter.ToUInt16(str, group + 16);
+            var extensions = group + 2 + BitConverter.ToUInt16(str, group + 18);
+
+            var fields = new List<Field>();
+            for (var f = fieldList; str[f] != 0; f += 8)
             {
-                var fieldName = ReadName(str, ref pos);
-                if (pos >= str.Length)
+                string? picture = null, fieldName = null;
+                var value = extensions + BitConverter.ToUInt16(str, f + 6) + 11;
+                for (; str[value] != 0; value += 2 + str[value + 1])
+                {
+                    if (str[value] == 5)
+                        picture = Decode(str.AsSpan(value + 2, str[value + 1]));
+                    else if (str[value] == 12)
+                        fieldName = Decode(str.AsSpan(value + 2, str[value + 1]));
+                }
+
+                if (picture is null)
+                    continue; // no picture: nothing stored
+                if (picture.Length == 0 || !"AUNGHDT".Contains(picture[0]))
                     throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-                var type = (char)str[pos++];
-                var width = ReadUInt16(str, ref pos);
-                if (type is not ('A' or 'N' or 'T') || (type == 'A' && width == 0))
-                    throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-                fields.Add(new Field(fieldName, type, width));
+                fields.Add(new Field(fieldName ?? $"Field{str[f]}", picture, str[f + 3], BitConverter.ToUInt16(str, f + 4)));
             }
 
-            panels.Add(new Panel(name, fields));
+            panels.Add(new Panel(name.Length > 0 ? name : fileName, fileName, BitConverter.ToUInt16(str, group + 6), fields));
         }
 
+        if (panels.Count == 0)
+            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
         return panels;
     }
 
-    private static string[] ReadRecord(byte[] data, int offset, List<Field> fields, byte[]? text)
+    private static string ReadValue(byte[] data, int offset, Field field, byte[]? text)
     {
-        var values = new string[fields.Count];
-        for (var i = 0; i < fields.Count; i++)
+        if (field.Picture.Contains("::C"))
+            return ""; // a computed field: not stored
+        var picture = field.Picture;
+        switch (picture[0])
         {
-            var field = fields[i];
-            values[i] = field.Type switch
-            {
-                'N' => ReadPackedNumber(data.AsSpan(offset, PackedNumberSize)),
-                'T' => ReadText(text, data[offset] | data[offset + 1] << 8 | data[offset + 2] << 16),
-                _ => Decode(data.AsSpan(offset, field.Width)).TrimEnd(' ', '\0'),
-            };
-            offset += field.Size;
+            case 'A' or 'U' when picture.AsSpan(1).IndexOfAny('A', 'U') >= 0:
+                return ReadText(text, BlockNumber(data, offset));
+            case 'A' or 'U':
+                return Decode(data.AsSpan(offset, field.Length)).TrimEnd(' ', '\0');
+            case 'D':
+                return BitConverter.ToUInt16(data, offset).ToString(CultureInfo.InvariantCulture);
+            case 'T':
+                return BitConverter.ToInt32(data, offset).ToString(CultureInfo.InvariantCulture);
+            default:
+                var digits = picture.Count(c => c is '9' or 'Z' or '*');
+                return digits <= 9
+                    ? BitConverter.ToInt32(data, offset).ToString(CultureInfo.InvariantCulture)
+                    : ReadPackedNumber(data.AsSpan(offset, 8));
         }
-
-        return values;
     }
 
-    /// <summary>High nibble 4 = positive, 5 = negative; low nibble = digit count.</summary>
+    /// <summary>High nibble 4 = positive, otherwise negative; low nibble = digit count.</summary>
     private static string ReadPackedNumber(ReadOnlySpan<byte> bytes)
     {
         var digits = bytes[0] & 0x0F;
-        if (digits == 0)
-            return "";
-        var text = new StringBuilder();
-        if ((bytes[0] & 0xF0) == 0x50)
-            text.Append('-');
-        for (var i = 0; i < digits && i / 2 + 1 < bytes.Length; i++)
+        var number = 0L;
+        for (var i = 0; i < digits; i++)
         {
             var b = bytes[1 + i / 2];
-            text.Append((char)('0' + (i % 2 == 0 ? b >> 4 : b & 0x0F)));
+            number = number * 10 + (i % 2 == 0 ? b >> 4 : b & 0x0F);
         }
 
-        return text.ToString();
+        return ((bytes[0] & 0xF0) == 0x40 ? number : -number).ToString(CultureInfo.InvariantCulture);
     }
 
     private static string ReadText(byte[]? text, int block)
     {
         if (block == 0 || text is null)
             return "";
-        var start = block * TextBlockSize;
-        if (start + 2 > text.Length)
+        var pos = block * BlockSize + 2;
+        if (pos + 2 > text.Length)
             return "";
-        var length = text[start] | text[start + 1] << 8;
-        length = Math.Min(length, text.Length - start - 2);
-        return Decode(text.AsSpan(start + 2, length)).Replace("\r\n", "\n").TrimEnd('\0');
+        var end = Math.Min(pos + 2 + BitConverter.ToUInt16(text, pos), text.Length);
+        var result = new StringBuilder();
+        for (pos += 2; pos < end;)
+        {
+            var code = text[pos++];
+            if (code == 0xFF)
+                result.Append('\n');
+            else if (code == 0xFE)
+                pos += 6;
+            else
+            {
+                result.Append(Decode(text.AsSpan(pos, Math.Min(code, end - pos))));
+                pos += code;
+            }
+        }
+
+        return result.ToString();
     }
 
-    private static int ReadUInt16(byte[] bytes, ref int pos)
-    {
-        if (pos + 2 > bytes.Length)
-            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-        var value = bytes[pos] | bytes[pos + 1] << 8;
-        pos += 2;
-        return value;
-    }
+    private static int BlockNumber(byte[] bytes, int pos) => bytes[pos] | bytes[pos + 1] << 8 | bytes[pos + 2] << 16;
 
-    private static string ReadName(byte[] bytes, ref int pos)
-    {
-        if (pos >= bytes.Length || bytes[pos] == 0 || pos + 1 + bytes[pos] > bytes.Length)
-            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-        var span = bytes.AsSpan(pos + 1, bytes[pos]);
-        if (span.IndexOfAnyInRange((byte)0, (byte)0x1F) >= 0)
-            throw new InvalidDataException(CoreStrings.DataPerfectOpenStr);
-        pos += 1 + bytes[pos];
-        return Decode(span).Trim();
-    }
+    private static string StringAt(byte[] str, int block) =>
+        Decode(str.AsSpan(block * BlockSize + 5, str[block * BlockSize + 4])).Trim();
 
     private static readonly Encoding DosCodePage = CodePagesEncodingProvider.Instance.GetEncoding(437)!;
 
