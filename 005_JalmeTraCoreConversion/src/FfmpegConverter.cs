@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace JalmeTra.Core.Conversion;
@@ -130,31 +129,7 @@ public static class FfmpegConverter
         if (exe is null)
             return (-1, $"{tool} was not found.");
 
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = exe,
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in arguments)
-            startInfo.ArgumentList.Add(argument);
-
-        using var process = Process.Start(startInfo)!;
-        var stdout = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        var stderr = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        try
-        {
-            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch { /* best effort */ }
-            throw;
-        }
-
-        var output = readStdOut ? await stdout.ConfigureAwait(false) : await stderr.ConfigureAwait(false);
-        return (process.ExitCode, output);
+        var (exitCode, stdout, stderr) = (await ToolProcess.RunAsync(exe, arguments, null, cancellationToken).ConfigureAwait(false))!.Value;
+        return (exitCode, readStdOut ? stdout : stderr);
     }
 }

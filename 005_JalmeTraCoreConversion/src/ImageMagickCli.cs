@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace JalmeTra.Core.Conversion;
 
 /// <summary>
@@ -100,34 +98,7 @@ public static class ImageMagickCli
     private static async Task<(int ExitCode, string StdErr)> RunAsync(
         string magick, string[] arguments, CancellationToken cancellationToken)
     {
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = magick,
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-        };
-        foreach (var argument in arguments)
-            startInfo.ArgumentList.Add(argument);
-
-        using var process = Process.Start(startInfo)!;
-        var stderr = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        var stdout = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        try
-        {
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeout.CancelAfter(TimeSpan.FromMinutes(5));
-            await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch { /* best effort */ }
-            cancellationToken.ThrowIfCancellationRequested();
-            return (-1, "ImageMagick timed out.");
-        }
-
-        await stdout.ConfigureAwait(false);
-        return (process.ExitCode, await stderr.ConfigureAwait(false));
+        var run = await ToolProcess.RunAsync(magick, arguments, TimeSpan.FromMinutes(5), cancellationToken).ConfigureAwait(false);
+        return run is { } done ? (done.ExitCode, done.StdErr) : (-1, "ImageMagick timed out.");
     }
 }
