@@ -304,14 +304,15 @@ public sealed class FormatTests : IDisposable
     {
         var sam = Write("memo.sam", Latin1("[ver]\r\n\t4\r\n[sty]\r\n\tdefault.sty\r\n[edoc]\r\n@Body Text@Hello <+!>bold<-!> <<world<;>\r\n" +
                                            ">layout line\r\ncontinued\r\n\r\nSecond <+\">para<-\"> @@ 5\r\n\r\n[frm]\r\nframe data\r\n"));
-        var samna = Write("old.sam", Latin1("[ver]\r\n\t2\r\n[edoc]\r\nSamna <+#>text<-#>\r\n"));
+        var samna = Write("old.sam", [0x1A, 0x53, 0, 0, 0x02, 0x41, 0x0D, 0x0A, .. Latin1("Samna\x02 text\r\nSecond line\r\n"), 0, 0, 0x10]);
+        var cutSamna = Write("cut.sam", [0x1A, 0x53, 0, 0, 0x02]);
         var foreign = Write("plain.sam", Latin1("just some text\r\n"));
         Assert.Equal(ConversionEngine.SamnaWord, FormatRegistry.GetEngine(samna));
 
         var html = await ConvertAsync(OutputFormat.Html, sam, foreign);
         var odt = await ConvertAsync(OutputFormat.Odt, sam);
         var rtf = await ConvertAsync(OutputFormat.Rtf, samna);
-        var txt = await ConvertAsync(OutputFormat.Txt, samna);
+        var txt = await ConvertAsync(OutputFormat.Txt, samna, cutSamna);
 
         Assert.Equal(1, html.SuccessCount);
         Assert.Contains(html.FailedFiles, f => f.File.FileName == "plain.sam");
@@ -321,8 +322,9 @@ public sealed class FormatTests : IDisposable
         using (var reader = new StreamReader(zip.GetEntry("content.xml")!.Open()))
             Assert.Contains("Hello <text:span text:style-name=\"T1\">bold</text:span>", reader.ReadToEnd());
         Assert.Equal((1, 1), (rtf.SuccessCount, txt.SuccessCount));
-        Assert.Contains(@"{\ul text}", File.ReadAllText(Path.Combine(_dir, "old.rtf")));
-        Assert.Equal("Samna text", File.ReadAllText(Path.Combine(_dir, "old.txt")));
+        Assert.Contains("Second line", File.ReadAllText(Path.Combine(_dir, "old.rtf")));
+        Assert.Equal("Samna text" + Environment.NewLine + "Second line", File.ReadAllText(Path.Combine(_dir, "old.txt")));
+        Assert.Contains(txt.FailedFiles, f => f.File.FileName == "cut.sam");
     }
 
     [Fact]
@@ -338,20 +340,40 @@ public sealed class FormatTests : IDisposable
         File.Delete(many.TempDocxOwnedByCaller!);
     }
 
-    /// <summary>An Ami Draw drawing, 20 x 10: a rectangle outline and a diagonal, then the end mark.</summary>
+    /// <summary>
+    /// An Ami Draw stream with bounds (100, 50)-(119, 59): a type-5 record with the rectangle's
+    /// five corner points, then a type-14 container whose nested stream holds a type-4 diagonal.
+    /// </summary>
     private static byte[] AmiDrawBytes(bool truncated = false)
     {
-        var bytes = new List<byte>(Encoding.ASCII.GetBytes("AMIDRAW\u001A")) { 1, 0, 20, 0, 10, 0, 0, 0 };
-        foreach (var (type, values) in new (byte, short[])[] { (2, [0, 0, 19, 9]), (1, [0, 0, 19, 9]) })
+        static byte[] Points(int type, params short[] xy)
         {
-            bytes.Add(type);
-            foreach (var v in values)
-                bytes.AddRange(BitConverter.GetBytes(v));
+            var record = new byte[(type == 4 ? 25 : 42) + 2 * xy.Length];
+            BitConverter.TryWriteBytes(record.AsSpan(0), (ushort)type);
+            BitConverter.TryWriteBytes(record.AsSpan(2), (ushort)record.Length);
+            BitConverter.TryWriteBytes(record.AsSpan(type == 4 ? 23 : 40), (ushort)(xy.Length / 2));
+            for (var i = 0; i < xy.Length; i++)
+                BitConverter.TryWriteBytes(record.AsSpan(record.Length - 2 * xy.Length + 2 * i), xy[i]);
+            return record;
         }
 
-        if (!truncated)
-            bytes.Add(0);
-        return bytes.ToArray();
+        static byte[] Stream(uint count, params byte[][] records)
+        {
+            var header = new byte[22];
+            "SM\u0002\u0001"u8.CopyTo(header);
+            BitConverter.TryWriteBytes(header.AsSpan(8), count);
+            foreach (var (at, value) in new[] { (12, 100), (14, 50), (16, 119), (18, 59) })
+                BitConverter.TryWriteBytes(header.AsSpan(at), (short)value);
+            BitConverter.TryWriteBytes(header.AsSpan(20), (ushort)(22 + records.Sum(r => r.Length)));
+            return [.. header, .. records.SelectMany(r => r)];
+        }
+
+        var container = new byte[18];
+        container[0] = 14;
+        container[2] = 18;
+        var bytes = Stream(2, Points(5, 100, 50, 119, 50, 119, 59, 100, 59, 100, 50), container,
+            Stream(1, Points(4, 100, 50, 119, 59)));
+        return truncated ? bytes[..^3] : bytes;
     }
 
     private static byte[] PngPixels(byte[] png, out int width)
