@@ -15,7 +15,7 @@ public static class SamnaWordConverter
     private static readonly Encoding DosCodePage = CodePagesEncodingProvider.Instance.GetEncoding(437)!;
 
     public static bool SniffIsSamnaWord(string path) =>
-        LegacyContentSignatures.ReadHead(path, 4).AsSpan().SequenceEqual(new byte[] { 0x1A, 0x53, 0x00, 0x00 });
+        LegacyContentSignatures.ReadHead(path, 4).AsSpan().SequenceEqual("\u001AS\0\0"u8);
 
     public static Task<SamMultiConvertResult> ConvertManyAsync(
         string inputPath, List<(OutputFormat Format, string OutputPath)> requests, SamConvertOptions options,

@@ -14,14 +14,11 @@ internal static class SamParser
 {
     private static readonly Encoding WindowsCodePage = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
 
-    public static bool SniffIsSam(string path) => TryReadVersion(LegacyContentSignatures.ReadHead(path, 64), out _);
-
-    /// <summary>The number on the line after "[ver]", when the file opens with that header.</summary>
-    public static bool TryReadVersion(byte[] head, out int version)
+    /// <summary>True when the file opens with "[ver]" and a format version on the next line.</summary>
+    public static bool SniffIsSam(string path)
     {
-        version = 0;
-        var lines = WindowsCodePage.GetString(head).TrimStart('\uFEFF').Replace("\r\n", "\n").Split('\n');
-        return lines.Length >= 2 && lines[0].TrimEnd() == "[ver]" && int.TryParse(lines[1].Trim(), out version) && version > 0;
+        var lines = WindowsCodePage.GetString(LegacyContentSignatures.ReadHead(path, 64)).TrimStart('\uFEFF').Replace("\r\n", "\n").Split('\n');
+        return lines.Length >= 2 && lines[0].TrimEnd() == "[ver]" && int.TryParse(lines[1].Trim(), out var version) && version > 0;
     }
 
     public static List<IReadOnlyList<TextRun>> Parse(byte[] data)
