@@ -43,7 +43,7 @@ public partial class App
             return;
         }
 
-        // "--quick" is the Explorer verbs' form: the chosen files and folders open in Quick Convert.
+        // "--quick" opens the given files and folders in Quick Convert.
         var paths = args.Where(a => a != QuickConvertArgument).ToList();
         Window window = args.Contains(QuickConvertArgument) && paths.Count > 0
             ? new QuickConvertWindow(paths)

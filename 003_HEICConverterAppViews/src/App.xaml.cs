@@ -52,7 +52,8 @@ public partial class App : Application
                 IsStandardOwned = () => HasStandardEntitlement,
                 BuyPlus = owner => Views.MainWindow.OpenPlusCheckoutAsync(owner),
                 BuyStandard = owner => PurchaseFlow.StartUpgradeAsync(owner, AppPurchaseSetup.RunStorePurchaseAsync),
-                EnterPlusKey = owner => new Views.LicenseWindow { Owner = owner }.ShowDialog()
+                EnterPlusKey = owner => new Views.LicenseWindow { Owner = owner }.ShowDialog(),
+                MarketingUrl = () => Views.CompletionDialog.PlusMarketingUrl
             }
         });
     }
@@ -74,6 +75,8 @@ public partial class App : Application
     /// <summary>Queues one converted file for the library's index; called from worker threads and never throws.</summary>
     public static void TryEnqueueLibraryIndex(string outputPath, string? libraryRoot)
     {
+        if (!HasPlusEntitlement || string.IsNullOrWhiteSpace(outputPath))
+            return;
         try
         {
             EnsurePreviewConfigured();
@@ -88,6 +91,8 @@ public partial class App : Application
     /// <summary>Queues a finished batch for the library's index and writes it out in the background.</summary>
     public static void TryFlushLibraryIndexInBackground(IEnumerable<string> outputPaths, string? libraryRoot)
     {
+        if (!HasPlusEntitlement)
+            return;
         try
         {
             EnsurePreviewConfigured();

@@ -15,6 +15,9 @@ namespace HEICConverter.App.Views;
 
 public static class CompletionDialog
 {
+    /// <summary>The Conversion Library's page, for the summary's and the library's "Learn more".</summary>
+    internal const string PlusMarketingUrl = "https://photo-tools.example/conversion-library";
+
     /// <summary>
     /// A missing or blank configured price falls back to the built-in display string.
     /// </summary>
@@ -109,7 +112,7 @@ public static class CompletionDialog
                 new ConversionCompleteDialog(result, outputFolder, format, mode, elapsed, false)
                     { Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? owner }.PromptSavePdf(),
             SaveCsv = () => SaveCsv(owner, result),
-            PlusMarketingUrl = "https://photo-tools.example/conversion-library",
+            PlusMarketingUrl = PlusMarketingUrl,
             PlusPromoVideoPath = ResolvePlusPromoVideoPath(),
             PlusPriceDisplay = PurchaseFlow.PlusPriceDisplayForEntitlement(App.HasStandardEntitlement),
             BuyPlusAsync = App.HasPlusEntitlement

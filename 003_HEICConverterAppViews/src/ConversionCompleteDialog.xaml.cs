@@ -301,7 +301,7 @@ public partial class ConversionCompleteDialog : Window
             Width = 380,
             Height = 180,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Owner = this,
+            Owner = IsVisible ? this : Owner,
             ResizeMode = ResizeMode.NoResize,
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,

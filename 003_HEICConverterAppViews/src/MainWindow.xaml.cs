@@ -1134,6 +1134,8 @@ public partial class MainWindow : Window
         // relative to the sources.
         var outputDir = mode == OutputMode.Mirror ? OutputFolderText.Text : null;
         var keepStructure = KeepFolderStructure.IsChecked == true;
+        var preserveMetadata = PreserveMetadata.IsChecked == true;
+        var namingPattern = Settings.Default.NamingPattern;
 
         // Resolve conflict resolution setting (read BEFORE the Task.Run so we can use it inside)
         var conflictResolution = ConflictAutoRename.IsChecked == true
@@ -1195,10 +1197,14 @@ public partial class MainWindow : Window
 
                 var result = await _conversionService.ConvertParallelAsync(
                     filesToConvert_final,
-                    format, mode, outputDir, _rootPath ?? "", keepStructure, conflictResolution,
+                    // Both write beside the sources, so every pass but the last runs as Alongside and
+                    // Replace deletes the originals once, after the last format.
+                    format, mode == OutputMode.Replace && fi < formats.Count - 1 ? OutputMode.Alongside : mode,
+                    outputDir, _rootPath ?? "", keepStructure, conflictResolution,
                     progress,
                     progressDialog.CancellationToken,
-                    false);
+                    preserveMetadata,
+                    namingPattern);
 
                 foreach (var f in result.SuccessfulFiles)
                 {

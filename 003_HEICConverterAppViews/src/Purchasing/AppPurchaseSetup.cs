@@ -26,6 +26,8 @@ public static class AppPurchaseSetup
                 ApiBaseUrl = "https://shop.example",
                 WebView2UserDataFolderName = @"HEICConverter\WebView2\Checkout",
                 StripePaymentLink = "https://buy.stripe.com/STANDARD_PAYMENT_LINK_ID",
+                PlusBundleStripePaymentLink = "https://buy.stripe.com/PLUS_BUNDLE_PAYMENT_LINK_ID",
+                PlusAddonStripePaymentLink = "https://buy.stripe.com/PLUS_ADDON_PAYMENT_LINK_ID",
                 ProductDisplayName = "HEIC Converter",
                 PricingPath = "/api/pricing",
                 TrialFileLimit = HeicProduct.Configuration.TrialFileLimit

@@ -83,6 +83,47 @@ public class HeicCoreTests : IDisposable
     }
 
     [Fact]
+    public async Task Replace_with_two_formats_keeps_both_outputs_and_deletes_the_originals_once()
+    {
+        MakeHeic("a.heic");
+        MakeHeic("b.heic");
+        var files = new DirectoryScanner().ScanDirectory(_dir, false).ToList();
+        var service = new ConversionService();
+        Assert.True(await service.InitializeAsync());
+        var formats = new[] { OutputFormat.Jpg, OutputFormat.Png };
+
+        // As MainWindow runs it: one pass per format, every pass but the last as Alongside.
+        for (var fi = 0; fi < formats.Length; fi++)
+        {
+            var result = await Task.Run(() => service.ConvertParallelAsync(files, formats[fi],
+                fi < formats.Length - 1 ? OutputMode.Alongside : OutputMode.Replace, null, _dir, false,
+                ConflictResolution.Overwrite, new Progress<ParallelConversionProgress>(), CancellationToken.None, false, "{name}"));
+            Assert.Equal(2, result.SuccessCount);
+        }
+
+        Assert.Equal(new[] { "a.jpg", "a.png", "b.jpg", "b.png" }, Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n));
+    }
+
+    [Fact]
+    public async Task Naming_pattern_expands_name_counter_and_date_and_falls_back_to_the_name()
+    {
+        MakeHeic("IMG_0001.heic");
+        MakeHeic("IMG_0002.heic");
+        var files = new DirectoryScanner().ScanDirectory(_dir, false).OrderBy(f => f.FileName).ToList();
+        var service = new ConversionService();
+        Assert.True(await service.InitializeAsync());
+
+        async Task<IEnumerable<string>> Run(string pattern) =>
+            (await Task.Run(() => service.ConvertParallelAsync(files, OutputFormat.Jpg, OutputMode.Mirror, Path.Combine(_dir, "out"), _dir, false,
+                ConflictResolution.Overwrite, new Progress<ParallelConversionProgress>(), CancellationToken.None, false, pattern)))
+                .SuccessfulFiles.Select(f => f.OutputFileName).OrderBy(n => n);
+
+        Assert.Equal(new[] { "IMG_0001_0001.jpg", "IMG_0002_0002.jpg" }, await Run("{name}_{counter}"));
+        Assert.Equal($"IMG_0001_{DateTime.Now:yyyy-MM-dd}.jpg", (await Run("{name}_{date}")).First());
+        Assert.Equal(new[] { "IMG_0001.jpg", "IMG_0002.jpg" }, await Run(" "));
+    }
+
+    [Fact]
     public async Task Preview_fits_the_longest_side_into_max_size()
     {
         var path = MakeHeic("big.heic", 300, 120);
@@ -112,12 +153,20 @@ public class HeicCoreTests : IDisposable
     [Fact]
     public void Trial_counts_down_per_first_pass_and_expires()
     {
-        var manager = new LicenseManager(HeicProduct.Configuration);
-        manager.SetTrialFilesUsed(0);
+        // The HEIC product with storage of its own, so the user's own trial file is never touched.
+        var heic = HeicProduct.Configuration;
+        var product = new JalmeTra.Core.Conversion.ProductConfiguration
+        {
+            ProductId = heic.ProductId, DisplayName = heic.DisplayName, SourceFormatLabel = heic.SourceFormatLabel,
+            InputExtensions = heic.InputExtensions, SupportedOutputFormats = heic.SupportedOutputFormats, OutputFamily = heic.OutputFamily,
+            LicensePrefix = heic.LicensePrefix, PlusLicensePrefix = heic.PlusLicensePrefix, EulaResourceBaseName = heic.EulaResourceBaseName,
+            TrialFileLimit = heic.TrialFileLimit, StorageBaseName = "HeicTrialTest" + Guid.NewGuid().ToString("N")
+        };
+        var manager = new LicenseManager(product);
         manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, true, 5));
         manager.RecordConversions(TrialPassAccounting.FilesToRecord(true, false, 5));
 
-        Assert.Equal(manager.TrialFileLimit - 5, new LicenseManager(HeicProduct.Configuration).GetStatus().TrialFilesRemaining);
+        Assert.Equal(manager.TrialFileLimit - 5, new LicenseManager(product).GetStatus().TrialFilesRemaining);
         manager.RecordConversions(manager.TrialFileLimit);
         Assert.Equal(LicenseState.Expired, manager.GetStatus().State);
         Assert.False(manager.CanConvert());

@@ -24,7 +24,8 @@ public sealed class ConversionService
         ConflictResolution conflictResolution,
         IProgress<ParallelConversionProgress> progress,
         CancellationToken cancellationToken,
-        bool preserveMetadata)
+        bool preserveMetadata,
+        string namingPattern = "{name}")
     {
         var magick = _magickPath ?? throw new InvalidOperationException("ImageMagick was not found; call InitializeAsync first.");
         var result = new ConversionResult();
@@ -32,9 +33,11 @@ public sealed class ConversionService
         var completed = 0;
 
         var options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount, CancellationToken = cancellationToken };
-        await Parallel.ForEachAsync(files, options, async (file, ct) =>
+        var date = DateTime.Now.ToString("yyyy-MM-dd");
+        await Parallel.ForEachAsync(files.Select((file, index) => (file, index)), options, async (item, ct) =>
         {
-            var outputPath = ResolveOutputPath(file, format, mode, outputDirectory, rootPath, keepFolderStructure);
+            var file = item.file;
+            var outputPath = ResolveOutputPath(file, format, mode, outputDirectory, rootPath, keepFolderStructure, namingPattern, date, item.index + 1);
             bool skip;
             lock (reserved)
             {
@@ -104,7 +107,8 @@ public sealed class ConversionService
         }
     }
 
-    private static string ResolveOutputPath(HeicFileInfo file, OutputFormat format, OutputMode mode, string? outputDirectory, string rootPath, bool keepFolderStructure)
+    private static string ResolveOutputPath(HeicFileInfo file, OutputFormat format, OutputMode mode, string? outputDirectory, string rootPath, bool keepFolderStructure,
+        string namingPattern, string date, int counter)
     {
         var folder = file.Directory;
         if (mode == OutputMode.Mirror && !string.IsNullOrEmpty(outputDirectory))
@@ -117,7 +121,10 @@ public sealed class ConversionService
                     folder = Path.Combine(outputDirectory, relative);
             }
         }
-        return Path.Combine(folder, Path.GetFileNameWithoutExtension(file.FileName) + format.GetExtension());
+        // The pattern expands as MainWindow's naming preview shows it; one that expands to nothing keeps {name}.
+        var name = Path.GetFileNameWithoutExtension(file.FileName);
+        var expanded = namingPattern.Replace("{name}", name).Replace("{date}", date).Replace("{counter}", counter.ToString("D4"));
+        return Path.Combine(folder, (string.IsNullOrWhiteSpace(expanded) ? name : expanded) + format.GetExtension());
     }
 
     /// <summary>The path itself when free, else "name (n).ext" with the lowest free n.</summary>
