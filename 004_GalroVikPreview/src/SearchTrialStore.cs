@@ -31,11 +31,12 @@ internal static class SearchTrialStore
                 if (!File.Exists(path))
                     return 0;
 
-                return Math.Max(0, JsonSerializer.Deserialize<SearchTrialState>(File.ReadAllText(path))?.Used ?? 0);
+                return Math.Max(0, (JsonSerializer.Deserialize<SearchTrialState>(File.ReadAllText(path)) ?? throw new JsonException()).Used);
             }
             catch
             {
-                return 0;
+                // More than any limit allows, with room left to count on without overflowing.
+                return int.MaxValue / 2;
             }
         }
     }

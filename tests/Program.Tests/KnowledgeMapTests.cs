@@ -1,3 +1,4 @@
+using GalroVik.Preview.Services;
 using Xunit;
 using CoreCompiler = JalmeTra.Core.Conversion.OkfKnowledgeMapCompiler;
 using LibraryCompiler = GalroVik.Preview.Services.OkfKnowledgeMapCompiler;
@@ -27,5 +28,21 @@ public class KnowledgeMapTests
         Assert.Equal("memo", concept.Title);
         Assert.Equal("letters/memo.md", concept.RelativePath.Replace('\\', '/'));
         Assert.Contains("Quarterly figures.", concept.Body);
+    }
+
+    [Fact]
+    public void Graph_of_a_bundle_in_a_library_subfolder_names_library_files()
+    {
+        var library = Directory.CreateTempSubdirectory("okf-lib").FullName;
+        var bundle = Path.Combine(library, "knowledge-map");
+        Directory.CreateDirectory(bundle);
+        File.WriteAllText(Path.Combine(bundle, "index.md"), "# Index");
+        File.WriteAllText(Path.Combine(bundle, "apples.md"), "See [pears](pears.md).");
+        File.WriteAllText(Path.Combine(bundle, "pears.md"), "Pears.");
+
+        var graph = OkfGraphBuilder.Build(LibraryCompiler.LoadBundle(bundle, null, library));
+        var libraryFiles = LibraryIndexService.CollectLibraryFiles(library, null, CancellationToken.None).Select(f => f.RelativePath);
+        Assert.Equal(["knowledge-map/apples.md>knowledge-map/pears.md"], graph.Edges.Select(e => e.From + ">" + e.To));
+        Assert.Subset(libraryFiles.ToHashSet(), graph.Nodes.Select(n => n.Id).ToHashSet());
     }
 }

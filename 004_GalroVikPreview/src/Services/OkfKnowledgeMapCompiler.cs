@@ -8,7 +8,11 @@ internal static class OkfKnowledgeMapCompiler
     public const string BundleFolderName = "knowledge-map";
     public const string MarkdownStagingFolderName = "_markdown";
 
-    public static IReadOnlyList<OkfConceptInfo> LoadBundle(string bundleRoot, int? maxBodyChars = null)
+    /// <summary>
+    /// Concepts' relative paths are taken from <paramref name="libraryRoot"/> when one is given (a
+    /// bundle in a library's subfolder), so they match the library's file ids; otherwise from the bundle.
+    /// </summary>
+    public static IReadOnlyList<OkfConceptInfo> LoadBundle(string bundleRoot, int? maxBodyChars = null, string? libraryRoot = null)
     {
         // A missing bundle folder yields an empty list instead of throwing.
         if (!System.IO.Directory.Exists(bundleRoot))
@@ -52,7 +56,7 @@ internal static class OkfKnowledgeMapCompiler
             concepts.Add(new OkfConceptInfo
             {
                 AbsolutePath = file,
-                RelativePath = relativePath,
+                RelativePath = libraryRoot == null ? relativePath : Path.GetRelativePath(libraryRoot, file).Replace('\\', '/'),
                 Title = title,
                 Type = type,
                 Body = body,

@@ -372,7 +372,7 @@ public partial class ConversionLibraryWindow
                     ActivityMessage: LibraryStrings.Load_BuildingKnowledgeMap));
                 var (items, graph) = await Task.Run(() =>
                 {
-                    var loaded = OkfKnowledgeMapCompiler.LoadBundle(okfRoot, BundleLoadBodyChars);
+                    var loaded = OkfKnowledgeMapCompiler.LoadBundle(okfRoot, BundleLoadBodyChars, libraryRoot);
                     var built = OkfGraphBuilder.Build(loaded);
                     return (loaded, built);
                 }, ct).ConfigureAwait(true);

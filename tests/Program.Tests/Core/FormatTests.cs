@@ -191,17 +191,19 @@ public sealed class FormatTests : IDisposable
         Assert.Equal(["Ann|555-1234"], ReadSqlite(Path.Combine(_dir, "contacts.sqlite"), "SELECT * FROM contacts"));
     }
 
-    /// <summary>A WordPerfect 6 file whose prefix holds a document summary: title "Report", author "Ada".</summary>
-    private string WriteWp6WithSummary()
+    /// <summary>A WordPerfect 6 file whose prefix holds a document summary: title "Report", author "Ada",
+    /// and a creation date on 1 January of <paramref name="createdYear"/> when one is given.</summary>
+    private string WriteWp6WithSummary(ushort? createdYear = null)
     {
         static byte[] Wp(string text) => [.. text.SelectMany(c => new[] { (byte)c, (byte)0 }), 0, 0];
-        static byte[] Group(ushort tag, string name, string value)
+        static byte[] Group(ushort tag, string name, byte[] value)
         {
-            byte[] body = [.. BitConverter.GetBytes(tag), 0, 0, .. Wp(name), .. Wp(value)];
+            byte[] body = [.. BitConverter.GetBytes(tag), 0, 0, .. Wp(name), .. value];
             return [.. BitConverter.GetBytes((ushort)(body.Length + 2)), .. body];
         }
 
-        byte[] summary = [.. Group(17, "Descriptive Name", "Report"), .. Group(5, "Author", "Ada")];
+        byte[] summary = [.. Group(17, "Descriptive Name", Wp("Report")), .. Group(5, "Author", Wp("Ada")),
+            .. createdYear is { } year ? Group(0x0E, "Creation Date", [.. BitConverter.GetBytes(year), 1, 1, 9, 30, 0]) : []];
         var documentOffset = 44 + summary.Length;
         var file = new byte[documentOffset];
         byte[] header = [0xFF, (byte)'W', (byte)'P', (byte)'C', .. BitConverter.GetBytes(documentOffset), 1, 10, 2, 0, 0, 0, 16, 0];
@@ -228,6 +230,15 @@ public sealed class FormatTests : IDisposable
         var csv = Path.Combine(_dir, "meta.csv");
         await JalmeTra.Core.Metadata.WpdMetadataExtractor.ExtractToCsvAsync([wpd], csv);
         Assert.Contains($"{wpd},Report,,Ada,", File.ReadAllText(csv));
+    }
+
+    [Fact]
+    public async Task WordPerfect_summary_date_past_year_9999_leaves_its_csv_cell_empty()
+    {
+        var wpd = WriteWp6WithSummary(createdYear: 10000);
+        var csv = Path.Combine(_dir, "meta.csv");
+        await JalmeTra.Core.Metadata.WpdMetadataExtractor.ExtractToCsvAsync([wpd], csv);
+        Assert.EndsWith($"\r\n{wpd},Report,,Ada,,,,,\r\n", File.ReadAllText(csv));
     }
 
     [Fact]

@@ -38,6 +38,19 @@ public class LicensingTests
     }
 
     [Fact]
+    public void Unreadable_trial_file_counts_as_a_trial_used_up()
+    {
+        var product = FreshProduct();
+        var trialFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), product.StorageBaseName, "trial.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(trialFile)!);
+        File.WriteAllText(trialFile, "not json");
+
+        var status = new LicenseManager(product).GetStatus();
+        Assert.Equal(LicenseState.TrialExpired, status.State);
+        Assert.Equal(0, status.TrialFilesRemaining);
+    }
+
+    [Fact]
     public void Remote_trial_limit_is_taken_only_within_its_bounds()
     {
         var manager = new LicenseManager(FreshProduct());

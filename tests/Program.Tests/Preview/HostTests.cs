@@ -78,6 +78,18 @@ public class HostTests
     }
 
     [Fact]
+    public void Unreadable_search_trial_file_leaves_no_searches()
+    {
+        var storage = "GalroVikPreviewTests-" + Guid.NewGuid().ToString("N");
+        var trialFile = SearchTrialStore.GetStorePath(storage);
+        Directory.CreateDirectory(Path.GetDirectoryName(trialFile)!);
+        File.WriteAllText(trialFile, "not json");
+
+        Assert.Equal(SearchTrialDecision.Block,
+            SearchTrialRules.Decide(SearchTrialStore.LoadUsed(storage), PreviewTestHost.TrialLimit, null, "budget"));
+    }
+
+    [Fact]
     public void Query_key_tells_filters_and_modes_apart()
     {
         var plain = SearchTrialRules.NormalizeQueryKey(new LibrarySearchQuery { Text = "Budget" });

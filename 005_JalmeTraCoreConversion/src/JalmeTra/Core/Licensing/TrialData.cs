@@ -17,7 +17,10 @@ public sealed class TrialData
     private static string GetPath(ProductConfiguration product) =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), product.StorageBaseName, "trial.json");
 
-    /// <summary>The stored trial, or null when none is stored or it cannot be read.</summary>
+    /// <summary>
+    /// The stored trial, or null when none is stored. A file that is there but cannot be read
+    /// counts as a trial used up.
+    /// </summary>
     public static TrialData? Load(ProductConfiguration product)
     {
         var path = GetPath(product);
@@ -25,14 +28,14 @@ public sealed class TrialData
         {
             if (!File.Exists(path))
                 return null;
-            var data = JsonSerializer.Deserialize<TrialData>(File.ReadAllText(path));
-            if (data != null)
-                data._path = path;
+            var data = JsonSerializer.Deserialize<TrialData>(File.ReadAllText(path)) ?? throw new JsonException();
+            data._path = path;
             return data;
         }
         catch
         {
-            return null;
+            // More than any trial allows, with room left to count on without overflowing.
+            return new TrialData { FilesConverted = int.MaxValue / 2, _path = path };
         }
     }
 

@@ -56,7 +56,7 @@ public static class WpdMetadataExtractor
                 ReadWpString(data, ref pos, end); // the tag's name
                 if (tag == TagCreationDate)
                 {
-                    if (pos + 7 <= end && data[pos + 2] is >= 1 and <= 12 && data[pos + 3] is >= 1 and <= 31)
+                    if (pos + 7 <= end && BitConverter.ToUInt16(data, pos) <= 9999 && data[pos + 2] is >= 1 and <= 12 && data[pos + 3] is >= 1 and <= 31)
                         created = new DateTime(Math.Max(1900, (int)BitConverter.ToUInt16(data, pos)), data[pos + 2], Math.Min((int)data[pos + 3], 28),
                             Math.Min((int)data[pos + 4], 23), Math.Min((int)data[pos + 5], 59), Math.Min((int)data[pos + 6], 59));
                 }
