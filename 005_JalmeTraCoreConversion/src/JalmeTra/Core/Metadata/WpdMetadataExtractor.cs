@@ -56,9 +56,15 @@ public static class WpdMetadataExtractor
                 ReadWpString(data, ref pos, end); // the tag's name
                 if (tag == TagCreationDate)
                 {
-                    if (pos + 7 <= end && BitConverter.ToUInt16(data, pos) <= 9999 && data[pos + 2] is >= 1 and <= 12 && data[pos + 3] is >= 1 and <= 31)
-                        created = new DateTime(Math.Max(1900, (int)BitConverter.ToUInt16(data, pos)), data[pos + 2], Math.Min((int)data[pos + 3], 28),
-                            Math.Min((int)data[pos + 4], 23), Math.Min((int)data[pos + 5], 59), Math.Min((int)data[pos + 6], 59));
+                    try
+                    {
+                        if (pos + 7 <= end)
+                            created = new DateTime(BitConverter.ToUInt16(data, pos), data[pos + 2], data[pos + 3], data[pos + 4], data[pos + 5], data[pos + 6]);
+                    }
+                    catch (ArgumentOutOfRangeException)
+                    {
+                        // A date that cannot be a date leaves the cell empty, as a missing one does.
+                    }
                 }
                 else
                 {
