@@ -61,8 +61,9 @@ namespace JalmeTra.Core.Conversion
             // concurrent engine processes never share one user profile.
             var profileFileUrl = "file:///" + lease.ProfilePath.Replace('\\', '/');
             // Input names are relative to the lease's work directory. Each one is double-quoted so
-            // names with spaces stay a single argument.
-            var inputArgsSb = string.Join(" ", relativeInputNames.Select(n => "\"" + n + "\""));
+            // names with spaces stay a single argument, and starts with "./" so a name such as
+            // "-x.xlsx" is not read as an option.
+            var inputArgsSb = string.Join(" ", relativeInputNames.Select(n => "\"" + Path.Combine(".", n) + "\""));
 
             var args = $"--headless --invisible --nofirststartwizard --norestore --nolockcheck " +
                        $"-env:UserInstallation={profileFileUrl} " +

@@ -48,17 +48,17 @@ public partial class ConversionService
                 for (var i = 0; i < chunk.Count; i++)
                 {
                     var item = chunk[i];
-                    // Staged names are built from the chunk index, which keeps them unique inside
-                    // the shared work directory even when two inputs have the same file name.
-                    var stagedName = LibreOfficeBatchPlanner.MakeStagedFileName(i, item.StagingExtension);
+                    // Staged names keep the input's own stem, in a folder named from the chunk
+                    // index; a stem that two inputs share is staged under the index instead.
+                    var stagedName = LibreOfficeBatchPlanner.MakeStagedFileName(i, item.InputPath, item.StagingExtension, stagedNames);
                     var stagedPath = Path.Combine(lease.WorkDir, stagedName);
                     LibreOfficeJobStaging.StageWithRetry(item.InputPath, stagedPath, LogDebug);
                     // Companion files are staged under the same stem as the main file, so
-                    // LibreOffice finds them beside the renamed input.
+                    // LibreOffice finds them beside the staged input.
                     SpreadsheetCompanionFiles.StageFormattingCompanions(
                         item.InputPath,
                         Path.GetFileNameWithoutExtension(stagedName),
-                        lease.WorkDir,
+                        Path.GetDirectoryName(stagedPath)!,
                         LogDebug);
                     stagedNames.Add(stagedName);
                 }

@@ -370,9 +370,9 @@ internal static class DocumentFormatContentSniffer
         try
         {
             using var fs = File.OpenRead(path);
-            // Only the first 256 KB is searched for the stream name, as raw Latin-1 text. A
-            // directory entry stored further in is missed, and the name may also match by chance
-            // in data.
+            // Only the first 256 KB is searched for the stream name, as raw Latin-1 text and in
+            // the UTF-16LE form that directory entries store it in. A directory entry stored
+            // further in is missed, and the name may also match by chance in data.
             var len = (int)Math.Min(fs.Length, 256 * 1024);
             if (len == 0)
             {
@@ -384,7 +384,8 @@ internal static class DocumentFormatContentSniffer
             // Latin-1 maps each byte to one char, so byte offsets carry over and no input fails to
             // decode.
             var text = Encoding.Latin1.GetString(buffer);
-            return text.Contains(marker, StringComparison.Ordinal);
+            return text.Contains(marker, StringComparison.Ordinal)
+                || text.Contains(Encoding.Latin1.GetString(Encoding.Unicode.GetBytes(marker)), StringComparison.Ordinal);
         }
         catch
         {

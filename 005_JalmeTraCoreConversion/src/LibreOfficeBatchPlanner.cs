@@ -68,9 +68,19 @@ public static class LibreOfficeBatchPlanner
             .SelectMany(g => g.Chunk(ConversionService.LibreOfficeBatchChunkSize).Select(c => c.ToList()))
             .ToList();
 
-    /// <summary>A work-directory name unique within a chunk: "in003.wpd".</summary>
-    public static string MakeStagedFileName(int index, string stagingExtension) =>
-        $"in{index:D3}{stagingExtension}";
+    /// <summary>
+    /// A work-directory name unique within a chunk: the source's own stem, since LibreOffice names a
+    /// CSV's sheet after the file, in a folder of its own, apart from the outputs LibreOffice writes
+    /// under that stem into the work directory: "in003/budget.csv". A stem that is empty or already
+    /// staged in the chunk becomes "in003".
+    /// </summary>
+    public static string MakeStagedFileName(int index, string sourcePath, string stagingExtension, IReadOnlyCollection<string> stagedNames)
+    {
+        var stem = Path.GetFileNameWithoutExtension(sourcePath);
+        for (var n = index; stem.Length == 0 || stagedNames.Any(s => Path.GetFileNameWithoutExtension(s).Equals(stem, StringComparison.OrdinalIgnoreCase)); n++)
+            stem = $"in{n:D3}";
+        return Path.Combine($"in{index:D3}", stem + stagingExtension);
+    }
 }
 
 /// <summary>Copies inputs into a LibreOffice job directory.</summary>
@@ -85,6 +95,7 @@ public static class LibreOfficeJobStaging
         {
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(stagedPath)!);
                 CloudFileStaging.CopyIntoJob(sourcePath, stagedPath, log, null);
                 return;
             }

@@ -52,10 +52,13 @@ public static class LibreOfficeProfileWriter
         {
             sb.AppendLine("""
               <item oor:path="/org.openoffice.Office.Common/Font/Substitution">
-                <prop oor:name="IsEnabled" oor:op="fuse"><value>true</value></prop>
+                <prop oor:name="Replacement" oor:op="fuse"><value>true</value></prop>
               </item>
               """);
 
+            // Each rule is one FontReplacement node of the FontPairs set, named "_0", "_1", ...
+            // as LibreOffice names them itself.
+            var node = 0;
             foreach (var mapping in fontMappings)
             {
                 // Blank rows are skipped here too, since the list passed in may not have gone
@@ -63,16 +66,17 @@ public static class LibreOfficeProfileWriter
                 if (string.IsNullOrWhiteSpace(mapping.SourceFont) || string.IsNullOrWhiteSpace(mapping.TargetFont))
                     continue;
 
-                // Names are escaped because they go both into the oor:path attribute and into
-                // element text; "A&B" becomes "A&amp;B".
+                // Names are escaped because they go into element text; "A&B" becomes "A&amp;B".
                 var source = EscapeXml(mapping.SourceFont.Trim());
                 var target = EscapeXml(mapping.TargetFont.Trim());
                 sb.AppendLine($"""
-              <item oor:path="/org.openoffice.Office.Common/Font/Substitution/{source}">
-                <prop oor:name="SubstituteFont" oor:op="fuse"><value>{target}</value></prop>
-                <prop oor:name="SubstituteFontStyleName" oor:op="fuse"><value></value></prop>
-                <prop oor:name="IsFontsize" oor:op="fuse"><value>false</value></prop>
-                <prop oor:name="FontHeight" oor:op="fuse"><value>0</value></prop>
+              <item oor:path="/org.openoffice.Office.Common/Font/Substitution/FontPairs">
+                <node oor:name="_{node++}" oor:op="replace">
+                  <prop oor:name="ReplaceFont" oor:op="fuse"><value>{source}</value></prop>
+                  <prop oor:name="SubstituteFont" oor:op="fuse"><value>{target}</value></prop>
+                  <prop oor:name="Always" oor:op="fuse"><value>true</value></prop>
+                  <prop oor:name="OnScreenOnly" oor:op="fuse"><value>false</value></prop>
+                </node>
               </item>
               """);
             }

@@ -185,8 +185,8 @@ public sealed class FormatTests : IDisposable
 
         Assert.Equal(3, result.SuccessCount);
         var stock = Path.Combine(_dir, "stock.sqlite");
-        var sheet = ReadSqlite(stock, "SELECT name FROM sqlite_master WHERE type = 'table'").Single();
-        Assert.Equal(["pens|4", "ink|12"], ReadSqlite(stock, $"SELECT item, qty FROM \"{sheet}\""));
+        Assert.Equal(["stock"], ReadSqlite(stock, "SELECT name FROM sqlite_master WHERE type = 'table'"));
+        Assert.Equal(["pens|4", "ink|12"], ReadSqlite(stock, "SELECT item, qty FROM stock"));
         Assert.Equal(["Ada", "Bob"], ReadSqlite(Path.Combine(_dir, "PEOPLE.sqlite"), "SELECT Name FROM Persons"));
         Assert.Equal(["Ann|555-1234"], ReadSqlite(Path.Combine(_dir, "contacts.sqlite"), "SELECT * FROM contacts"));
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using JalmeTra.Core.Conversion;
@@ -69,6 +70,48 @@ public class PipelineTests
         Assert.Equal(1, result.SuccessCount);
         Assert.Contains("Managed fallback text", DocxText(Path.Combine(dir, "memo.docx")));
         Assert.False(File.Exists(wpd));
+    }
+
+    [Fact]
+    public async Task A_font_mapping_sets_the_font_in_the_pdf()
+    {
+        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        var dir = NewDir();
+        var rtf = Path.Combine(dir, "mapped.rtf");
+        File.WriteAllText(rtf, @"{\rtf1\ansi{\fonttbl{\f0 Zyx Nowhere;}}\f0 Mapped text\par}");
+        var service = new ConversionService(ProductConfigurations.LegacyFileConverter);
+        Assert.True(await service.InitializeAsync());
+        var options = new ConversionOptions { FontMappings = [new FontMappingEntry { SourceFont = "Zyx Nowhere", TargetFont = "DejaVu Serif" }] };
+
+        var result = await service.ConvertParallelAsync([new WpdFileInfo { FullPath = rtf, FileName = "mapped.rtf", RelativePath = "mapped.rtf", Directory = dir }],
+            OutputFormat.Pdf, OutputMode.Alongside, null, dir, true, ConflictResolution.Overwrite, options: options);
+
+        Assert.Equal(1, result.SuccessCount);
+        using var pdf = PdfDocument.Open(Path.Combine(dir, "mapped.pdf"));
+        Assert.Equal(["DejaVuSerif"], pdf.GetPage(1).Letters.Select(l => l.FontName.Split('+')[^1]).Distinct());
+    }
+
+    [Fact]
+    public async Task A_Word_97_doc_converts_to_docx()
+    {
+        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        var dir = NewDir();
+        File.WriteAllText(Path.Combine(dir, "memo.rtf"), @"{\rtf1\ansi Word 97 text\par}");
+        var toDoc = new ProcessStartInfo(soffice, ["--headless", $"-env:UserInstallation=file://{dir}/profile", "--convert-to", "doc", "--outdir", dir, Path.Combine(dir, "memo.rtf")]);
+        toDoc.Environment.Remove("URE_BOOTSTRAP"); // InitializeAsync sets it process-wide to where a Windows install keeps fundamental.ini
+        using (var lo = Process.Start(toDoc)!)
+            lo.WaitForExit();
+        var doc = Path.Combine(dir, "memo.doc");
+        var service = new ConversionService(ProductConfigurations.LegacyFileConverter);
+        Assert.True(await service.InitializeAsync());
+
+        var result = await service.ConvertParallelAsync([new WpdFileInfo { FullPath = doc, FileName = "memo.doc", RelativePath = "memo.doc", Directory = dir }],
+            OutputFormat.Docx, OutputMode.Alongside, null, dir, true, ConflictResolution.Overwrite);
+
+        Assert.Equal(1, result.SuccessCount);
+        Assert.Contains("Word 97 text", DocxText(Path.Combine(dir, "memo.docx")));
     }
 
     private static string NewDir()
