@@ -22,6 +22,14 @@ internal static class TestEnvironment
         // so it is configured before any test, not halfway through another's save and load.
         Preview.PreviewTestHost.Ensure();
     }
+
+    /// <summary>Points ConversionService at Debian's LibreOffice through a LibreOffice.path file beside the tests.</summary>
+    internal static string UseLibreOffice()
+    {
+        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        return soffice;
+    }
 }
 
 /// <summary>Tests that change process-wide settings such as PATH run alone, after the others.</summary>

@@ -173,8 +173,7 @@ public sealed class FormatTests : IDisposable
     [Fact]
     public async Task Databases_and_a_spreadsheet_reach_sqlite_through_the_pipeline()
     {
-        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        TestEnvironment.UseLibreOffice();
         var csv = Write("stock.csv", "item,qty\r\npens,4\r\nink,12\r\n"u8.ToArray());
         var str = WriteDataPerfect();
         var nb = WriteNotebook("Name|Phone|#Ann|555-1234|#");

@@ -22,8 +22,7 @@ public class PipelineTests
     [Fact]
     public async Task LibreOffice_converts_found_inputs_and_reports_skips_and_failures()
     {
-        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        TestEnvironment.UseLibreOffice();
         var dir = NewDir();
         File.WriteAllText(Path.Combine(dir, "letter.rtf"), @"{\rtf1\ansi Hello from the pipeline\par}");
         File.WriteAllText(Path.Combine(dir, "broken.docx"), "PK\u0003\u0004 truncated");
@@ -75,8 +74,7 @@ public class PipelineTests
     [Fact]
     public async Task A_font_mapping_sets_the_font_in_the_pdf()
     {
-        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        TestEnvironment.UseLibreOffice();
         var dir = NewDir();
         var rtf = Path.Combine(dir, "mapped.rtf");
         File.WriteAllText(rtf, @"{\rtf1\ansi{\fonttbl{\f0 Zyx Nowhere;}}\f0 Mapped text\par}");
@@ -95,8 +93,7 @@ public class PipelineTests
     [Fact]
     public async Task A_Word_97_doc_converts_to_docx()
     {
-        var soffice = new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" }.First(File.Exists);
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibreOffice.path"), soffice);
+        var soffice = TestEnvironment.UseLibreOffice();
         var dir = NewDir();
         File.WriteAllText(Path.Combine(dir, "memo.rtf"), @"{\rtf1\ansi Word 97 text\par}");
         var toDoc = new ProcessStartInfo(soffice, ["--headless", $"-env:UserInstallation=file://{dir}/profile", "--convert-to", "doc", "--outdir", dir, Path.Combine(dir, "memo.rtf")]);
