@@ -1004,13 +1004,15 @@ public partial class MainWindow : Window
             if (string.IsNullOrWhiteSpace(CustomPatternBox.Text))
                 CustomPatternBox.Text = "{name}";  // sensible default; user replaces
             UpdateNamingPreview(CustomPatternBox.Text);
+            Settings.Default.NamingPattern = CustomPatternBox.Text;
+            Settings.Default.Save();
             return;
         }
 
         CustomPatternPanel.Visibility = Visibility.Collapsed;
         UpdateNamingPreview(selected);
-        // Presets are saved here. Custom patterns are saved from CustomPatternBox_TextChanged on
-        // every edit.
+        // Presets are saved here. Custom patterns are saved when Custom is picked and from
+        // CustomPatternBox_TextChanged on every edit.
         Settings.Default.NamingPattern = selected;
         Settings.Default.Save();
     }

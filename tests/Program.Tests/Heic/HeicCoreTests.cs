@@ -124,6 +124,25 @@ public class HeicCoreTests : IDisposable
     }
 
     [Fact]
+    public async Task Replace_renames_a_clash_within_the_batch_even_under_Overwrite()
+    {
+        MakeHeic("IMG_0001.heic", 800, 600);
+        MakeHeic("IMG_0002.HEIC", 1200, 400);
+        var files = new DirectoryScanner().ScanDirectory(_dir, false).OrderBy(f => f.FileName).ToList();
+        var service = new ConversionService();
+        Assert.True(await service.InitializeAsync());
+
+        var result = await Task.Run(() => service.ConvertParallelAsync(files, OutputFormat.Jpg, OutputMode.Replace, null, _dir, false,
+            ConflictResolution.Overwrite, new Progress<ParallelConversionProgress>(), CancellationToken.None, false, "{date}"));
+
+        var date = DateTime.Now.ToString("yyyy-MM-dd");
+        Assert.Equal(2, result.SuccessCount);
+        Assert.Equal(new[] { $"{date} (1).jpg", $"{date}.jpg" }, Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal((800, 600), SizeOf(Path.Combine(_dir, $"{date}.jpg")));
+        Assert.Equal((1200, 400), SizeOf(Path.Combine(_dir, $"{date} (1).jpg")));
+    }
+
+    [Fact]
     public async Task Preview_fits_the_longest_side_into_max_size()
     {
         var path = MakeHeic("big.heic", 300, 120);

@@ -34,19 +34,21 @@ public sealed class ConversionService
 
         var options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount, CancellationToken = cancellationToken };
         var date = DateTime.Now.ToString("yyyy-MM-dd");
-        await Parallel.ForEachAsync(files.Select((file, index) => (file, index)), options, async (item, ct) =>
+        // Output paths are resolved in batch order before any conversion starts. A clash within the batch
+        // is renamed even under Overwrite or Skip; a path that only exists on disk follows the chosen resolution.
+        var jobs = files.Select((file, index) =>
         {
-            var file = item.file;
-            var outputPath = ResolveOutputPath(file, format, mode, outputDirectory, rootPath, keepFolderStructure, namingPattern, date, item.index + 1);
-            bool skip;
-            lock (reserved)
-            {
-                skip = (File.Exists(outputPath) || reserved.Contains(outputPath)) && conflictResolution == ConflictResolution.Skip;
-                if (!skip && conflictResolution == ConflictResolution.AutoRename)
-                    outputPath = FreeName(outputPath, reserved);
+            var outputPath = ResolveOutputPath(file, format, mode, outputDirectory, rootPath, keepFolderStructure, namingPattern, date, index + 1);
+            var skip = !reserved.Contains(outputPath) && File.Exists(outputPath) && conflictResolution == ConflictResolution.Skip;
+            if (!skip && (reserved.Contains(outputPath) || conflictResolution == ConflictResolution.AutoRename))
+                outputPath = FreeName(outputPath, reserved);
+            if (!skip)
                 reserved.Add(outputPath);
-            }
-
+            return (file, outputPath, skip);
+        }).ToList();
+        await Parallel.ForEachAsync(jobs, options, async (item, ct) =>
+        {
+            var (file, outputPath, skip) = item;
             if (skip)
             {
                 lock (result) result.SkippedFiles.Add((file, "Output file already exists"));
