@@ -39,11 +39,14 @@ public sealed class ConversionService
         var jobs = files.Select((file, index) =>
         {
             var outputPath = ResolveOutputPath(file, format, mode, outputDirectory, rootPath, keepFolderStructure, namingPattern, date, index + 1);
-            var skip = !reserved.Contains(outputPath) && File.Exists(outputPath) && conflictResolution == ConflictResolution.Skip;
-            if (!skip && (reserved.Contains(outputPath) || conflictResolution == ConflictResolution.AutoRename))
-                outputPath = FreeName(outputPath, reserved);
+            var taken = reserved.Contains(outputPath);
+            var skip = !taken && File.Exists(outputPath) && conflictResolution == ConflictResolution.Skip;
             if (!skip)
+            {
+                if (taken || conflictResolution == ConflictResolution.AutoRename)
+                    outputPath = FreeName(outputPath, reserved);
                 reserved.Add(outputPath);
+            }
             return (file, outputPath, skip);
         }).ToList();
         await Parallel.ForEachAsync(jobs, options, async (item, ct) =>
