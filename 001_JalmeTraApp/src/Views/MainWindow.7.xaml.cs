@@ -95,7 +95,9 @@ namespace JalmeTra.App.Views
             // or was cancelled before starting.
             if (folderInfos.Count == 0)
             {
+                _rootFolder = null;
                 UpdateSourceFileCount(0);
+                RefreshOutputPlan();
                 FileCountText.Text = Strings.Status_NoWpdFound;
                 SetIdleStatus(Strings.Main_Ready);
                 return;
