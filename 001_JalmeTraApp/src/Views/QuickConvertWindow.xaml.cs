@@ -314,7 +314,7 @@ public partial class QuickConvertWindow : Window
         ProgressText.Text = Strings.Quick_ScanningFiles;
         var scanner = new DirectoryScanner();
         var files = new List<WpdFileInfo>();
-        // Default to the first input's parent as base path; a scanned folder replaces it.
+        // Default to the first input's parent as base path; the first input replaces it when it is a scanned folder.
         var rootPath = Path.GetDirectoryName(_inputPaths[0]) ?? _inputPaths[0];
 
         foreach (var inputPath in _inputPaths)
@@ -325,7 +325,8 @@ public partial class QuickConvertWindow : Window
                 if (scanResult.Success && scanResult.RootFolder != null)
                 {
                     files.AddRange(scanner.GetSelectedFiles(scanResult.RootFolder));
-                    rootPath = inputPath;
+                    if (string.Equals(inputPath, _inputPaths[0], StringComparison.OrdinalIgnoreCase))
+                        rootPath = inputPath;
                 }
             }
             else if (File.Exists(inputPath))
