@@ -170,7 +170,7 @@ public partial class WatchFolderWindow : Window
 
     /// <summary>
     /// This is async void, so exceptions outside the per-format try reach the dispatcher, not the
-    /// caller; for example, FileInfo.Length throws if a detected file vanished.
+    /// caller; a detected file that vanished before conversion is logged and skipped.
     /// </summary>
     private async void ConvertDetectedFiles(List<string> filePaths)
     {
@@ -207,13 +207,24 @@ public partial class WatchFolderWindow : Window
         // ConvertParallelAsync call, so three files with two formats make six calls.
         foreach (var filePath in filePaths)
         {
+            long fileSize;
+            try
+            {
+                fileSize = new FileInfo(filePath).Length;
+            }
+            catch (IOException ex)
+            {
+                AppendLog($"  {string.Format(Strings.Watch_LogExceptionFormat, ex.Message)}");
+                continue;
+            }
+
             var fileInfo = new JalmeTra.Core.Conversion.WpdFileInfo
             {
                 FullPath = filePath,
                 FileName = Path.GetFileName(filePath),
                 RelativePath = Path.GetFileName(filePath),
                 Directory = Path.GetDirectoryName(filePath) ?? "",
-                FileSize = new FileInfo(filePath).Length,
+                FileSize = fileSize,
                 IsSelected = true
             };
 
