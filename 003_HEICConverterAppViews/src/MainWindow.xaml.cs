@@ -501,6 +501,7 @@ public partial class MainWindow : Window
         {
             _filesByFolder.Clear();
             _fileCheckboxes.Clear();
+            _rootPath = null;
         }
 
         foreach (var file in files)
@@ -773,6 +774,7 @@ public partial class MainWindow : Window
     {
         _filesByFolder.Clear();
         _fileCheckboxes.Clear();
+        _rootPath = null;
         UpdateFileTree();
     }
 
@@ -1421,6 +1423,11 @@ public partial class MainWindow : Window
     internal void ApplyOnboardingAnswers(OnboardingAnswers answers)
     {
         IncludeSubfolders.IsChecked = answers.IncludeSubfolders;
+        // Chosen formats are checked first, so unchecking the others never leaves the selection empty.
+        if (answers.Formats.Contains(OutputFormat.Jpg)) FormatJpgCheck.IsChecked = true;
+        if (answers.Formats.Contains(OutputFormat.Png)) FormatPngCheck.IsChecked = true;
+        if (answers.Formats.Contains(OutputFormat.Webp)) FormatWebpCheck.IsChecked = true;
+        if (answers.Formats.Contains(OutputFormat.Pdf)) FormatPdfCheck.IsChecked = true;
         FormatJpgCheck.IsChecked = answers.Formats.Contains(OutputFormat.Jpg);
         FormatPngCheck.IsChecked = answers.Formats.Contains(OutputFormat.Png);
         FormatWebpCheck.IsChecked = answers.Formats.Contains(OutputFormat.Webp);
