@@ -506,7 +506,7 @@ namespace HEICConverter.App.Views
 
                     Directory.CreateDirectory(newFolderPath);
 
-                    if (FolderTreeView.SelectedItem is TreeViewItem selectedItem)
+                    if (FolderTreeView.SelectedItem is TreeViewItem selectedItem && selectedItem.Tag is string)
                     {
                         // The selected folder is reloaded from disk so the new folder appears; the
                         // reload also adds it even when the selected folder had been empty and had
