@@ -552,7 +552,7 @@ public static class LibraryRagHost
                     KickWorker();
                 }
             }
-        }, ct);
+        });
     }
 
     private static async Task WorkerLoopAsync(CancellationToken cancellationToken)
@@ -887,6 +887,11 @@ public static class LibraryRagHost
         if (!string.IsNullOrEmpty(prefix) && joined.StartsWith(trimmedPrefix, StringComparison.OrdinalIgnoreCase))
         {
             var rest = joined.Substring(trimmedPrefix.Length).TrimStart('\\', '/');
+            if (rest.Length == 0)
+            {
+                return null;
+            }
+
             return Path.GetFullPath(Path.Combine(prefix, rest)).TrimEnd('\\', '/');
         }
 
