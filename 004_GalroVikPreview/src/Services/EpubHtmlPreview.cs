@@ -84,7 +84,7 @@ public static class EpubHtmlPreview
                 sb.AppendLine();
             }
 
-            foreach (var chapter in package.Chapters.Take(1))
+            foreach (var chapter in package.Chapters)
             {
                 if (sb.Length >= MaxPlainExtractChars)
                     break;
@@ -337,6 +337,7 @@ public static class EpubHtmlPreview
         var bodyHtml = ExtractBodyInnerHtml(xhtml);
         var chapterDir = GetDirectoryName(chapter.Href);
         bodyHtml = InlineImages(zip, chapterDir, bodyHtml);
+        bodyHtml = StripActiveAttributes(bodyHtml);
 
         return bodyHtml;
     }
@@ -500,6 +501,17 @@ public static class EpubHtmlPreview
                "main.scrollTop=0;" +
                "});})();</script></body></html>";
     }
+
+    private static string StripActiveAttributes(string html) =>
+        HtmlTags.Replace(html, tag => TagAttr.Replace(tag.Value, a =>
+        {
+            var value = Regex.Replace(
+                WebUtility.HtmlDecode(a.Groups[2].Value.Trim('"', '\'')), "[\\s\\x00-\\x1f]", "");
+            return a.Groups[1].Value.StartsWith("on", StringComparison.OrdinalIgnoreCase) ||
+                   Regex.IsMatch(value, "^(javascript|vbscript):", RegexOptions.IgnoreCase)
+                ? ""
+                : a.Value;
+        }));
 
     private static string TruncateIfNeeded(string html)
     {
@@ -671,6 +683,10 @@ public static class EpubHtmlPreview
     private static readonly Regex HtmlTags = new(
         "<[^>]+>",
         RegexOptions.Compiled);
+
+    private static readonly Regex TagAttr = new(
+        "\\s([\\w:.-]+)\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s\"'>]+)",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex ImgSrc = new(
         "<img\\b([^>]*?)\\bsrc\\s*=\\s*([\"'])([^\"']+)\\2([^>]*)>",
