@@ -80,7 +80,11 @@ internal static class LibraryArchiveGroupStore
 
         // Read-modify-write of the whole file; two callers saving at once can lose one of the
         // updates.
-        var groups = LoadAll().ToList();
+        var groups = TryLoadForUpdate();
+        if (groups is null)
+        {
+            return stored;
+        }
         var index = groups.FindIndex(g => string.Equals(g.Id, stored.Id, StringComparison.OrdinalIgnoreCase));
         if (index >= 0)
         {
@@ -100,7 +104,11 @@ internal static class LibraryArchiveGroupStore
     /// </summary>
     public static bool TryRemove(string id)
     {
-        var groups = LoadAll().ToList();
+        var groups = TryLoadForUpdate();
+        if (groups is null)
+        {
+            return false;
+        }
         var removed = groups.RemoveAll(g =>
             string.Equals(g.Id, id, StringComparison.OrdinalIgnoreCase)) > 0;
         if (removed)
@@ -109,6 +117,36 @@ internal static class LibraryArchiveGroupStore
         }
 
         return removed;
+    }
+
+    /// <summary>
+    /// Loads the groups before a write; null when the file exists but cannot be read, so callers
+    /// do not overwrite it. A file that cannot be parsed is treated as empty.
+    /// </summary>
+    private static List<ArchiveGroupEntry>? TryLoadForUpdate()
+    {
+        try
+        {
+            var path = GetStorePath();
+            if (!File.Exists(path))
+            {
+                return new List<ArchiveGroupEntry>();
+            }
+
+            var json = File.ReadAllText(path);
+            try
+            {
+                return JsonSerializer.Deserialize<List<ArchiveGroupEntry>>(json, JsonOptions) ?? new List<ArchiveGroupEntry>();
+            }
+            catch (JsonException)
+            {
+                return new List<ArchiveGroupEntry>();
+            }
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     /// <summary>
