@@ -204,7 +204,7 @@ internal static class LibraryImageTagWriter
     /// </summary>
     internal static bool TryEmbedJpegXmp(string absolutePath, string xmpXml)
     {
-        var ext = NormalizeExtension(Path.GetExtension(absolutePath));
+        var ext = NormalizeExtension(Path.GetExtension(absolutePath)).ToLowerInvariant();
         if (ext != ".jpg" && ext != ".jpeg" && ext != ".jfif")
         {
             return false;
