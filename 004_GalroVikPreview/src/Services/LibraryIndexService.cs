@@ -428,6 +428,8 @@ internal sealed class LibraryIndexService : IDisposable
                 Percent: 0));
         }
 
+        using var gateHold = new GateHold(_gate);
+
         // Deleting the file is the preferred reset. If it is locked or the delete fails, the known
         // tables are dropped after opening instead, so the CREATE statements below, which have no
         // IF NOT EXISTS, do not hit existing tables.
@@ -1680,6 +1682,20 @@ internal sealed class LibraryIndexService : IDisposable
         => value.Replace("\\", "\\\\", StringComparison.Ordinal)
             .Replace("%", "\\%", StringComparison.Ordinal)
             .Replace("_", "\\_", StringComparison.Ordinal);
+
+    /// <summary>Holds _gate until disposed, on the thread that created it.</summary>
+    private sealed class GateHold : IDisposable
+    {
+        private readonly object _target;
+
+        public GateHold(object target)
+        {
+            _target = target;
+            Monitor.Enter(_target);
+        }
+
+        public void Dispose() => Monitor.Exit(_target);
+    }
 
     private void DisposeConnection()
     {
