@@ -93,10 +93,9 @@ internal static class LibraryHistoryStore
         IEnumerable<LibraryHistoryEntry> q = LoadAll().OrderByDescending(e => e.TimestampUtc);
         if (!string.IsNullOrWhiteSpace(folderPathFilter))
         {
-            // Both sides are compared in lowercase with trailing slashes trimmed from the stored
-            // path, so "C:\Docs\" and "c:\docs" match; the filter value relies on
-            // NormalizeFolderPath for its own trimming.
-            string key = LibrarySavedLibraryStore.NormalizeFolderPath(folderPathFilter).ToLowerInvariant();
+            // Both sides are compared in lowercase with trailing slashes trimmed, so "C:\Docs\"
+            // and "c:\docs" match, and so do "C:\" and "c:".
+            string key = LibrarySavedLibraryStore.NormalizeFolderPath(folderPathFilter).TrimEnd('\\', '/').ToLowerInvariant();
             q = q.Where(e => string.Equals(e.FolderPath.TrimEnd('\\', '/').ToLowerInvariant(), key, StringComparison.Ordinal));
         }
 

@@ -20,8 +20,11 @@ internal static class LibrarySavedLibraryStore
     internal static string NormalizeFolderPath(string? folderPath)
     {
         // Throws on null, empty or invalid input. Trailing separators are trimmed so "C:\Lib\" and
-        // "C:\Lib" match.
-        return Path.GetFullPath(folderPath!).TrimEnd('\\', '/');
+        // "C:\Lib" match. A root such as "C:\" keeps its separator.
+        var full = Path.GetFullPath(folderPath!);
+        var root = Path.GetPathRoot(full) ?? string.Empty;
+        var trimmed = full.TrimEnd('\\', '/');
+        return trimmed.Length < root.Length ? root : trimmed;
     }
 
     private static string NormalizeKey(string? folderPath)
