@@ -159,7 +159,7 @@ internal static class LibraryTextExtractor
         }
 
         var sb = new StringBuilder();
-        foreach (var para in body.Elements<Paragraph>())
+        foreach (var para in body.Descendants<Paragraph>())
         {
             foreach (var text in para.Descendants<Text>())
             {
