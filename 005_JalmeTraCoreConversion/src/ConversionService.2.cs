@@ -59,7 +59,7 @@ namespace JalmeTra.Core.Conversion
 
             // UserInstallation takes a file URL. Each lease has its own profile directory, so
             // concurrent engine processes never share one user profile.
-            var profileFileUrl = "file:///" + lease.ProfilePath.Replace('\\', '/');
+            var profileFileUrl = new Uri(lease.ProfilePath).AbsoluteUri;
             // Input names are relative to the lease's work directory. Each one is double-quoted so
             // names with spaces stay a single argument, and starts with "./" so a name such as
             // "-x.xlsx" is not read as an option.

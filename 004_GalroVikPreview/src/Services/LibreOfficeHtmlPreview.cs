@@ -78,7 +78,7 @@ internal static class LibreOfficeHtmlPreview
                 File.Copy(absolutePath, copyPath, overwrite: true);
 
                 // UserInstallation inside workDir avoids "user profile locked".
-                var userProfile = "file:///" + workDir.Replace('\\', '/');
+                var userProfile = new Uri(workDir).AbsoluteUri;
                 var args =
                     "--headless --invisible --nofirststartwizard --norestore --nolockcheck " +
                     $"-env:UserInstallation={userProfile} " +
