@@ -168,7 +168,7 @@ public static class OfficeHtmlPreview
         if (isSvg)
             html = WrapSvgAsHtmlDocument(html);
 
-        // The theme goes in before the base tag; each step checks its own marker, so running this
+        // The theme is added first, then the base tag; each step checks its own marker, so running this
         // twice on its output changes nothing.
         html = ApplyTheme(html, dark);
 
@@ -189,7 +189,18 @@ public static class OfficeHtmlPreview
         // Encoding keeps quotes or angle brackets in the path from closing the href attribute
         // early.
         var href = System.Net.WebUtility.HtmlEncode(baseHref.Trim());
-        return InjectIntoHead(html, $"<base id=\"evtarel-preview-base\" href=\"{href}\"/>");
+        var baseTag = $"<base id=\"evtarel-preview-base\" href=\"{href}\"/>";
+        // The base goes first in the head so it precedes relative links and any existing base.
+        var headOpen = html.IndexOf("<head", StringComparison.OrdinalIgnoreCase);
+        while (headOpen >= 0 && headOpen + 5 < html.Length && html[headOpen + 5] != '>' && !char.IsWhiteSpace(html[headOpen + 5]))
+            headOpen = html.IndexOf("<head", headOpen + 5, StringComparison.OrdinalIgnoreCase);
+        if (headOpen >= 0)
+        {
+            var headTagEnd = html.IndexOf('>', headOpen) + 1;
+            if (headTagEnd > 0)
+                return html.Insert(headTagEnd, baseTag);
+        }
+        return InjectIntoHead(html, baseTag);
     }
 
     public static string WrapSvgAsHtmlDocument(string svgOrHtml)
