@@ -450,8 +450,11 @@ internal static class SearchResultLayout
             lineEnd,
             start + Math.Max(length, 1) + ContextAfter);
 
-        // Widen left to a space so the window never starts mid-word.
-        while (from > lineStart && !char.IsWhiteSpace(text[from]))
+        // Widen left to a space so the window does not start mid-word, unless that would grow it
+        // past LineChars.
+        while (from > lineStart
+            && to - from < LineChars
+            && !char.IsWhiteSpace(text[from]))
         {
             from--;
         }
