@@ -38,13 +38,14 @@ public partial class ConversionLibraryWindow
         // change to the library's file set moves the key.
         var fingerprint = LibraryIndexService.ComputeFingerprint(files);
         // If no index matches the current fingerprint, any stored index is reused and only the
-        // files it lacks are indexed, instead of rebuilding everything.
+        // files it lacks, or that were written after it was built, are indexed, instead of
+        // rebuilding everything.
         var cachedIndex = LibraryTagIndexStore.TryLoad(libraryRoot, fingerprint)
                           ?? LibraryTagIndexStore.TryLoadAny(libraryRoot);
         if (cachedIndex != null)
         {
             var missing = indexable
-                .Where(f => !cachedIndex.FilesById.ContainsKey(NormalizeId(f.RelativePath)))
+                .Where(f => !cachedIndex.FilesById.ContainsKey(NormalizeId(f.RelativePath)) || f.LastWriteUtc > cachedIndex.BuiltAt)
                 .ToList();
             if (missing.Count == 0)
             {
