@@ -174,6 +174,7 @@ public partial class SearchResultSnippet : UserControl
 
         HeaderChrome.Visibility = showPassages ? Visibility.Visible : Visibility.Collapsed;
         CountText.Text = body.CountLabel;
+        CountText.Visibility = Visibility.Visible;
 
         var pager = showPassages && SearchResultLayout.ShowsPager(passages.Count, lines);
         PagerSeparator.Visibility = pager ? Visibility.Visible : Visibility.Collapsed;
