@@ -136,7 +136,8 @@ public sealed class ArchiveExtractor
                     break;
                 }
 
-                // The budget uses the size the entry reports, not the bytes actually written.
+                // The size the entry reports is checked first; the bytes actually written are held
+                // to the same budget.
                 var size = entry.Size > 0 ? entry.Size : 0L;
                 // Example: with 3.9 GiB used and a 0.2 GiB entry, the 4 GiB limit is passed and
                 // extraction stops rather than skipping to smaller later entries.
@@ -151,11 +152,23 @@ public sealed class ArchiveExtractor
                 // skipped.
                 if (destPath == null) continue;
 
+                var overLimit = false;
                 try
                 {
-                    entry.WriteToFile(destPath, new ExtractionOptions { Overwrite = true });
-                    totalBytes += size;
-                    result.FileCount++;
+                    long written;
+                    using (var src = entry.OpenEntryStream())
+                    using (var dst = File.Create(destPath))
+                        written = CopyWithLimit(src, dst, options.MaxTotalUncompressedBytes - totalBytes);
+                    if (written < 0)
+                    {
+                        overLimit = true;
+                        File.Delete(destPath);
+                    }
+                    else
+                    {
+                        totalBytes += written;
+                        result.FileCount++;
+                    }
                 }
                 catch (CryptographicException)
                 {
@@ -165,6 +178,7 @@ public sealed class ArchiveExtractor
                 {
                     // Corrupt member — skip, continue with siblings.
                 }
+                if (overLimit) { result.Truncated = true; break; }
             }
         }
 
@@ -277,11 +291,23 @@ public sealed class ArchiveExtractor
             var destPath = ResolveDestPath(extractRoot, entry.Key, archivePath);
             if (destPath == null) continue;
 
+            var overLimit = false;
             try
             {
-                reader.WriteEntryToFile(destPath, new ExtractionOptions { Overwrite = true });
-                totalBytes += size;
-                result.FileCount++;
+                long written;
+                using (var src = reader.OpenEntryStream())
+                using (var dst = File.Create(destPath))
+                    written = CopyWithLimit(src, dst, options.MaxTotalUncompressedBytes - totalBytes);
+                if (written < 0)
+                {
+                    overLimit = true;
+                    File.Delete(destPath);
+                }
+                else
+                {
+                    totalBytes += written;
+                    result.FileCount++;
+                }
             }
             catch (CryptographicException)
             {
@@ -291,7 +317,22 @@ public sealed class ArchiveExtractor
             {
                 // Skip corrupt member.
             }
+            if (overLimit) { result.Truncated = true; break; }
         }
+    }
+
+    private static long CopyWithLimit(Stream src, Stream dst, long limit)
+    {
+        var buffer = new byte[81920];
+        long copied = 0;
+        int read;
+        while ((read = src.Read(buffer, 0, buffer.Length)) > 0)
+        {
+            copied += read;
+            if (copied > limit) return -1;
+            dst.Write(buffer, 0, read);
+        }
+        return copied;
     }
 
     /// <summary>Register the extract tree for an input archive.</summary>
