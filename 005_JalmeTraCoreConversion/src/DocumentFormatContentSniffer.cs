@@ -578,6 +578,23 @@ internal static class DocumentFormatContentSniffer
             {
                 textLikeCount++;
             }
+            else if (b >= 0xC2 && b <= 0xF4)
+            {
+                // A well-formed UTF-8 multi-byte sequence counts as text; one cut off by the end of
+                // the sample still counts.
+                var seqLen = b < 0xE0 ? 2 : b < 0xF0 ? 3 : 4;
+                var j = i + 1;
+                while (j < read && j < i + seqLen && head[j] >= 0x80 && head[j] <= 0xBF)
+                {
+                    j++;
+                }
+
+                if (j == i + seqLen || j == read)
+                {
+                    textLikeCount += j - i;
+                    i = j - 1;
+                }
+            }
         }
 
         // Require most of the sampled bytes to look like text.
