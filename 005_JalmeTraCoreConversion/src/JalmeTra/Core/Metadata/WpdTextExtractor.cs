@@ -306,7 +306,9 @@ public static class WpdTextExtractor
         if (pos + 1 >= data.Length)
             return pos + 1;
 
-        var charSet = prefix - 0xC0;
+        // 0xC0 is a 4-byte extended character: 0xC0 code charSet 0xC0
+        var isExtended = prefix == 0xC0 && pos + 3 < data.Length;
+        var charSet = isExtended ? data[pos + 2] : prefix - 0xC0;
         var decoderByte = data[pos + 1];
 
         // Try to decode the character
@@ -324,7 +326,7 @@ public static class WpdTextExtractor
             consecutiveNewlines = 0;
         }
 
-        return pos + 2; // Skip both bytes
+        return isExtended ? pos + 4 : pos + 2; // Skip the whole sequence
     }
 
     /// <summary>
