@@ -375,16 +375,16 @@ public static class LatexDocumentConverter
             var baseName = "document";
             var workPdf = System.IO.Path.Combine(workDir, baseName + ".pdf");
             // Only the normalized main file is copied into workDir; other project files are not.
-            // Inputs are reached because pdflatex's cwd is workDir, so anything else referenced
-            // relative to the source folder may not be found there.
+            // pdflatex runs with the source folder as cwd, so files referenced relative to it
+            // are still found, while all output goes to workDir.
             var workTex = System.IO.Path.Combine(workDir, System.IO.Path.GetFileName(inputPath));
             var sourceText = File.ReadAllText(inputPath);
             File.WriteAllText(workTex, NormalizeLegacyLatexPackages(sourceText));
 
-            var pdflatexWorkDir = workDir;
+            var pdflatexWorkDir = texDir;
             var pdflatexArgs =
                 $"-interaction=nonstopmode -halt-on-error -output-directory=\"{workDir}\" " +
-                $"-jobname={baseName} \"{System.IO.Path.GetFileName(inputPath)}\"";
+                $"-jobname={baseName} \"{workTex}\"";
 
             // Passes share the same aux files in workDir, so a later pass sees labels and TOC
             // entries written by an earlier one. Each run may take up to 180 seconds, so a full
