@@ -163,7 +163,7 @@ public static class OutputFormatExtensions
             OutputFormat.Pptx      => "Impress MS PowerPoint 2007 XML",
             OutputFormat.Jpg or OutputFormat.Png or OutputFormat.Gif or OutputFormat.Bmp or OutputFormat.Tiff or OutputFormat.Webp =>
                 family == OutputFamily.Drawing
-                    ? $"draw_{format.GetExtension().TrimStart('.')}_Export"
+                    ? $"draw_{(format == OutputFormat.Tiff ? "tif" : format.GetExtension().TrimStart('.'))}_Export"
                     : format.GetExtension().TrimStart('.'),
             OutputFormat.Mp4 or OutputFormat.M4a or OutputFormat.Mp3 or OutputFormat.Flac or OutputFormat.Wav or OutputFormat.Ogg or OutputFormat.Webm or OutputFormat.Mkv or OutputFormat.Mov =>
                 format.GetExtension().TrimStart('.'),
