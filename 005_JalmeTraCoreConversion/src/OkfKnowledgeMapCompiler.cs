@@ -42,6 +42,7 @@ public static class OkfKnowledgeMapCompiler
 
         var result = new CompileResult { BundleRoot = bundleRoot };
         var index = new List<(string RelativePath, string Title, string Type)>();
+        var usedConceptPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "index.md", "log.md" };
 
         foreach (var input in inputs)
         {
@@ -59,12 +60,12 @@ public static class OkfKnowledgeMapCompiler
             try
             {
                 var body = File.ReadAllText(input.MarkdownPath);
-                // If the source lies outside sourceRootPath, the relative path can begin with
-                // "..", and the concept is then written outside the bundle folder.
+                // If the source lies outside sourceRootPath, only its file name is used, which
+                // puts the concept at the bundle root.
                 var relativeSource = GetRelativePathSafe(sourceRootPath, input.SourcePath);
-                // Two sources that differ only by extension, such as a.doc and a.wpd, map to the
-                // same a.md, so the later one overwrites the earlier.
-                var conceptRelative = ToConceptRelativePath(relativeSource);
+                // Two sources that map to the same concept path, such as a.doc and a.wpd, or a
+                // source that maps to index.md or log.md, get a numbered suffix.
+                var conceptRelative = MakeUniqueConceptPath(ToConceptRelativePath(relativeSource), usedConceptPaths);
                 var conceptFull = Path.Combine(bundleRoot, conceptRelative.Replace('/', Path.DirectorySeparatorChar));
 
                 var dir = Path.GetDirectoryName(conceptFull);
@@ -194,6 +195,7 @@ public static class OkfKnowledgeMapCompiler
             // Relative links must not start with "/", or readers resolve them from the filesystem
             // root instead of the bundle.
             var linkTarget = c.RelativePath.StartsWith('/') ? c.RelativePath[1..] : c.RelativePath;
+            linkTarget = string.Join("/", linkTarget.Split('/').Select(s => Uri.EscapeDataString(s)));
             sb.AppendLine($"- [{EscapeMarkdownLinkText(c.Title)}]({linkTarget}) `{c.Type}`");
         }
 
@@ -271,6 +273,15 @@ public static class OkfKnowledgeMapCompiler
         return string.IsNullOrEmpty(dir) ? mdName : dir + "/" + mdName;
     }
 
+    private static string MakeUniqueConceptPath(string conceptRelative, HashSet<string> used)
+    {
+        var candidate = conceptRelative;
+        var stem = conceptRelative[..^3];
+        for (var n = 2; !used.Add(candidate); n++)
+            candidate = $"{stem}-{n}.md";
+        return candidate;
+    }
+
     private static string SanitizeFileName(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
@@ -286,7 +297,11 @@ public static class OkfKnowledgeMapCompiler
     {
         try
         {
-            return Path.GetRelativePath(root, fullPath);
+            var relative = Path.GetRelativePath(root, fullPath);
+            // A path outside the root also falls back to the file name alone.
+            if (Path.IsPathRooted(relative) || relative.Split('/', '\\').Contains(".."))
+                return Path.GetFileName(fullPath);
+            return relative;
         }
         catch
         {
