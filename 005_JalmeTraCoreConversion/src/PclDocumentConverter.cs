@@ -243,11 +243,10 @@ public static class PclDocumentConverter
                 };
 
                 process.Start();
-                // Stderr is read to the end before stdout; both are drained before waiting so the
-                // pipes are emptied, but the 120-second limit only starts once both streams have
-                // closed.
-                var stderr = process.StandardError.ReadToEnd();
-                var stdout = process.StandardOutput.ReadToEnd();
+                // Stderr and stdout are drained concurrently while waiting so neither pipe can
+                // fill, and the 120-second limit applies from process start.
+                var stderrTask = process.StandardError.ReadToEndAsync();
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
                 // Waits 120 seconds; on timeout the whole process tree is killed.
                 if (!process.WaitForExit(120_000))
                 {
@@ -255,6 +254,9 @@ public static class PclDocumentConverter
                     error = "GhostPCL timed out while rendering the PCL print stream.";
                     return false;
                 }
+
+                var stderr = stderrTask.Result;
+                var stdout = stdoutTask.Result;
 
                 if (indirectPage && File.Exists(renderOutput))
                 {
