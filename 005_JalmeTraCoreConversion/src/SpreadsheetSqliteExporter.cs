@@ -207,9 +207,11 @@ internal static class SpreadsheetSqliteExporter
         {
             try
             {
-                // Only the date part is kept, so a time-of-day value shows as its calendar day;
-                // for example 45000.5 becomes "2023-03-15".
-                return DateTime.FromOADate(number).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                // A whole number shows as its calendar day, e.g. 45000 becomes "2023-03-15"; a time
+                // of day is kept, e.g. 45000.5 becomes "2023-03-15 12:00:00" and 0.5 becomes "12:00:00".
+                var format = number == Math.Floor(number) ? "yyyy-MM-dd"
+                    : number >= 0 && number < 1 ? "HH:mm:ss" : "yyyy-MM-dd HH:mm:ss";
+                return DateTime.FromOADate(number).ToString(format, CultureInfo.InvariantCulture);
             }
             catch (ArgumentException)
             {
