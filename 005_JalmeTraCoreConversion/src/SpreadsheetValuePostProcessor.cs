@@ -46,9 +46,10 @@ public static class SpreadsheetValuePostProcessor
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // A run of cell references joined by + that is not part of a longer expression
-    // on its left; it is rewritten as a SUM over the same cells.
+    // on its left or right, nor tied to a sheet name or range; it is rewritten as a
+    // SUM over the same cells.
     private static readonly Regex CellAddition = new(
-        @"(?<![\w)])\+?\s*((?:\$?[A-Z]{1,3}\$?\d+)(?:\s*\+\s*\$?[A-Z]{1,3}\$?\d+)+)",
+        @"(?<![\w)!:*/^-]\s*)\+?\s*((?:\$?[A-Z]{1,3}\$?\d+)(?:\s*\+\s*\$?[A-Z]{1,3}\$?\d+)+)(?!\s*[\w(:!*/^%])",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
