@@ -110,6 +110,7 @@ public static class WorksOleDocxImagePatcher
         var nextRelId = NextRelationshipId(relRoot);
         var nextMediaIndex = NextMediaIndex(relRoot);
         var addedParts = new List<(string Path, byte[] Bytes, string RelId)>();
+        var mediaTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var patchedDoc = documentXml;
         var replaced = 0;
 
@@ -130,6 +131,7 @@ public static class WorksOleDocxImagePatcher
                 new XAttribute("Type", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image"),
                 new XAttribute("Target", $"media/{mediaTarget}")));
             addedParts.Add((mediaPath, image.ImageBytes, relId));
+            mediaTypes[image.Extension.TrimStart('.')] = image.ContentType;
 
             // Replaces the whole original blip element, with any attributes it had, by a
             // self-closing embed. This relies on the r prefix already being declared in
@@ -152,6 +154,8 @@ public static class WorksOleDocxImagePatcher
 
             foreach (var (path, bytes, _) in addedParts)
                 ReplaceEntry(zip, path, bytes);
+
+            EnsureContentTypeDefaults(zip, mediaTypes);
         }
 
         log?.Invoke($"OLE DOCX patch: wrote {replaced} image part(s)");
@@ -423,6 +427,37 @@ public static class WorksOleDocxImagePatcher
 
         using var stream = zip.CreateEntry(entryName, CompressionLevel.Optimal).Open();
         stream.Write(bytes, 0, bytes.Length);
+    }
+
+    private static void EnsureContentTypeDefaults(ZipArchive zip, IReadOnlyDictionary<string, string> mediaTypes)
+    {
+        var entry = zip.GetEntry("[Content_Types].xml");
+        if (entry is null)
+            return;
+
+        XDocument doc;
+        using (var stream = entry.Open())
+            doc = XDocument.Load(stream);
+        var root = doc.Root;
+        if (root is null)
+            return;
+
+        var changed = false;
+        foreach (var (ext, contentType) in mediaTypes)
+        {
+            if (root.Elements(root.Name.Namespace + "Default").Any(d =>
+                    string.Equals((string?)d.Attribute("Extension"), ext, StringComparison.OrdinalIgnoreCase)))
+                continue;
+
+            root.Add(new XElement(
+                root.Name.Namespace + "Default",
+                new XAttribute("Extension", ext),
+                new XAttribute("ContentType", contentType)));
+            changed = true;
+        }
+
+        if (changed)
+            ReplaceEntry(zip, "[Content_Types].xml", Encoding.UTF8.GetBytes(doc.ToString(SaveOptions.DisableFormatting)));
     }
 
     private readonly struct EmptyFrame
