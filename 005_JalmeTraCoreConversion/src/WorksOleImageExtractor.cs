@@ -173,9 +173,8 @@ public static class WorksOleImageExtractor
             var nameLen = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset));
             offset += 4;
             var nameBytes = (int)nameLen * 2;
-            // A zero-length name is rejected. A huge count can overflow the int, and the bounds
-            // check then fails in the span read.
-            if (nameLen == 0 || offset + nameBytes > data.Length)
+            // A zero-length name is rejected, as is a count longer than the remaining bytes.
+            if (nameLen == 0 || nameLen > (uint)(data.Length - offset) / 2)
                 return null;
             formatName = Encoding.Unicode.GetString(data, offset, nameBytes).TrimEnd('\0');
             offset += nameBytes;
@@ -222,7 +221,7 @@ public static class WorksOleImageExtractor
 
         // When the declared length is zero, negative or too long, all remaining bytes are used
         // instead.
-        if (payloadLength <= 0 || offset + payloadLength > data.Length)
+        if (payloadLength <= 0 || payloadLength > data.Length - offset)
         {
             payloadLength = data.Length - offset;
             if (payloadLength <= 0)
@@ -375,8 +374,27 @@ public static class WorksOleImageExtractor
         bmp[0] = (byte)'B';
         bmp[1] = (byte)'M';
         BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(2), fileSize);
-        // This assumes pixel data directly follows the header, with no colour table in between.
-        BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(10), 14 + headerSize);
+        // Pixel data follows the header, any bitfield masks and the colour table.
+        long pixelOffset = 14 + headerSize;
+        if (headerSize == 12)
+        {
+            var coreBits = BinaryPrimitives.ReadUInt16LittleEndian(dib.AsSpan(10));
+            if (coreBits is > 0 and <= 8)
+                pixelOffset += 3L * (1 << coreBits);
+        }
+        else
+        {
+            var bitCount = BinaryPrimitives.ReadUInt16LittleEndian(dib.AsSpan(14));
+            var compression = BinaryPrimitives.ReadUInt32LittleEndian(dib.AsSpan(16));
+            var clrUsed = BinaryPrimitives.ReadUInt32LittleEndian(dib.AsSpan(32));
+            if (headerSize == 40 && compression == 3)
+                pixelOffset += 12;
+            if (clrUsed > 0)
+                pixelOffset += 4L * clrUsed;
+            else if (bitCount is > 0 and <= 8)
+                pixelOffset += 4L * (1 << bitCount);
+        }
+        BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(10), (int)Math.Min(pixelOffset, fileSize));
         Buffer.BlockCopy(dib, 0, bmp, 14, dib.Length);
         return bmp;
     }
