@@ -77,7 +77,7 @@ public static partial class WpdWriterLayoutPostProcessor
             var footer = master.Element(StyleNs + "header");
             if (footer is not null && footer.Descendants(TextNs + "page-number").Any())
             {
-                numberedFooter = footer;
+                numberedFooter = new System.Xml.Linq.XElement(footer);
                 break;
             }
         }
@@ -512,8 +512,6 @@ public static partial class WpdWriterLayoutPostProcessor
                 }
 
                 charsOnUpcomingOddPage += charLength;
-
-                upcomingOdd = true;
             }
         }
 
