@@ -818,12 +818,12 @@ public static partial class WpdWriterLayoutPostProcessor
         }
         else
         {
-            // A paragraph without a known style gets a fresh paragraph style derived from Standard
-            // carrying only the break.
+            // A paragraph without a known automatic style gets a fresh paragraph style derived from
+            // its own style, or from Standard when it has none, carrying only the break.
             parent = new System.Xml.Linq.XElement(
                 StyleNs + "style",
                 new System.Xml.Linq.XAttribute(StyleNs + "family", "paragraph"),
-                new System.Xml.Linq.XAttribute(StyleNs + "parent-style-name", "Standard"),
+                new System.Xml.Linq.XAttribute(StyleNs + "parent-style-name", parentName ?? "Standard"),
                 new System.Xml.Linq.XElement(StyleNs + "paragraph-properties"));
         }
 

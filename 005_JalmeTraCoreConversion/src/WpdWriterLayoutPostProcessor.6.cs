@@ -235,12 +235,12 @@ public static partial class WpdWriterLayoutPostProcessor
         }
         else
         {
-            // A paragraph with no style, or one not among the automatic styles, gets a fresh
-            // paragraph style based on "Standard".
+            // A paragraph with no style gets a fresh paragraph style based on "Standard"; one not
+            // among the automatic styles gets a fresh paragraph style based on its own style.
             clone = new XElement(
                 StyleNs + "style",
                 new XAttribute(StyleNs + "family", "paragraph"),
-                new XAttribute(StyleNs + "parent-style-name", "Standard"),
+                new XAttribute(StyleNs + "parent-style-name", currentName ?? "Standard"),
                 new XElement(StyleNs + "paragraph-properties"));
         }
 

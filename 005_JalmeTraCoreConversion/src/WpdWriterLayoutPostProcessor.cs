@@ -779,7 +779,8 @@ public static partial class WpdWriterLayoutPostProcessor
 
         var original = (string?)paragraph.Attribute(TextNs + "style-name");
         // The paragraph's current style is copied so that its formatting survives the change. If
-        // it has no automatic style, a bare paragraph style based on Standard is built instead.
+        // it has no automatic style, a bare paragraph style based on its own style, or on
+        // Standard when it has none, is built instead.
         XElement fix;
         if (original != null && styleMap.TryGetValue(original, out var source))
         {
@@ -790,7 +791,7 @@ public static partial class WpdWriterLayoutPostProcessor
             fix = new XElement(
                 StyleNs + "style",
                 new XAttribute(StyleNs + "family", "paragraph"),
-                new XAttribute(StyleNs + "parent-style-name", "Standard"),
+                new XAttribute(StyleNs + "parent-style-name", original ?? "Standard"),
                 new XElement(StyleNs + "paragraph-properties"));
         }
 
