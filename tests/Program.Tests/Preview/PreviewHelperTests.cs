@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using GalroVik.Preview.Services;
@@ -148,7 +149,10 @@ public class PreviewHelperTests : IDisposable
 
         Assert.Contains("Quarterly harvest figures", LibraryTextExtractor.TryExtract(pdf, out var error));
         Assert.Null(error);
-        Assert.Contains("Strong words then plain", LibraryTextExtractor.TryExtract(WriteDocx("report.docx"), out _));
+        var docx = LibraryTextExtractor.TryExtract(WriteDocx("report.docx"), out _);
+        Assert.Contains("Strong words then plain", docx);
+        Assert.Contains("Cell B1", docx);
+        Assert.Contains("Second chapter text", LibraryTextExtractor.TryExtract(WriteEpub("book.epub", "First chapter text", "Second chapter text"), out _));
         Assert.Contains("Duration: 0:03", LibraryTextExtractor.TryExtract(WriteWav("tone.wav", seconds: 3), out _));
     }
 
@@ -163,6 +167,26 @@ public class PreviewHelperTests : IDisposable
             new W.Table(new W.TableRow(
                 new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell A1")))),
                 new W.TableCell(new W.Paragraph(new W.Run(new W.Text("Cell B1"))))))));
+        return path;
+    }
+
+    private string WriteEpub(string name, params string[] chapters)
+    {
+        var path = Path.Combine(_dir, name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Add(string entry, string text)
+        {
+            using var writer = new StreamWriter(zip.CreateEntry(entry).Open());
+            writer.Write(text);
+        }
+
+        Add("mimetype", "application/epub+zip");
+        Add("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"book.opf\"/></rootfiles></container>");
+        var ids = Enumerable.Range(1, chapters.Length).ToList();
+        Add("book.opf", "<package><manifest>" + string.Concat(ids.Select(i => $"<item id=\"c{i}\" href=\"c{i}.xhtml\" media-type=\"application/xhtml+xml\"/>"))
+            + "</manifest><spine>" + string.Concat(ids.Select(i => $"<itemref idref=\"c{i}\"/>")) + "</spine></package>");
+        foreach (var i in ids)
+            Add($"c{i}.xhtml", $"<html><body><p>{chapters[i - 1]}</p></body></html>");
         return path;
     }
 
