@@ -15,16 +15,23 @@ public class KnowledgeMapTests
         Directory.CreateDirectory(Path.Combine(src, "letters"));
         var md = Path.Combine(dir, "memo.md");
         File.WriteAllText(md, "# Memo\nQuarterly figures.");
+        var draft = Path.Combine(dir, "draft.md");
+        File.WriteAllText(draft, "# Draft\nEarly figures.");
 
         var result = CoreCompiler.Compile(Path.Combine(dir, "out"), src,
         [
             new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "letters", "memo.wpd"), MarkdownPath = md, DetectedFormatLabel = "WordPerfect" },
-            new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "gone.wpd"), MarkdownPath = Path.Combine(dir, "gone.md") }
+            new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "gone.wpd"), MarkdownPath = Path.Combine(dir, "gone.md") },
+            new CoreCompiler.ConceptInput { SourcePath = Path.Combine(src, "letters", "memo.doc"), MarkdownPath = draft }
         ], keepMarkdownCopies: true);
 
-        Assert.Equal(1, result.ConceptCount);
+        Assert.Equal(2, result.ConceptCount);
         Assert.Single(result.Errors);
-        var concept = Assert.Single(LibraryCompiler.LoadBundle(result.BundleRoot));
+        var concepts = LibraryCompiler.LoadBundle(result.BundleRoot).OrderBy(c => c.RelativePath, StringComparer.Ordinal).ToList();
+        Assert.Equal(2, concepts.Count);
+        Assert.Equal("letters/memo-2.md", concepts[0].RelativePath.Replace('\\', '/'));
+        Assert.Contains("Early figures.", concepts[0].Body);
+        var concept = concepts[1];
         Assert.Equal("memo", concept.Title);
         Assert.Equal("letters/memo.md", concept.RelativePath.Replace('\\', '/'));
         Assert.Contains("Quarterly figures.", concept.Body);
