@@ -8,6 +8,7 @@ using JalmeTra.Core.Native.Sam;
 using JalmeTra.Core.Notebook;
 using Microsoft.Data.Sqlite;
 using Xunit;
+using S = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace Program.Tests.Core;
 
@@ -65,6 +66,20 @@ public sealed class FormatTests : IDisposable
         File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.D01"), data);
         File.WriteAllBytes(Path.Combine(_dir, "PEOPLE.TXX"), text);
         return Write("PEOPLE.STR", str);
+    }
+
+    /// <summary>Sheet "times": 45000.5 in a cell styled as a date and time.</summary>
+    private string WriteTimesXlsx()
+    {
+        var path = Path.Combine(_dir, "times.xlsx");
+        using var doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
+        var wb = doc.AddWorkbookPart();
+        wb.Workbook = new S.Workbook(new S.Sheets(new S.Sheet { Id = "rId1", SheetId = 1, Name = "times" }));
+        wb.AddNewPart<WorkbookStylesPart>().Stylesheet = new S.Stylesheet(
+            new S.CellFormats(new S.CellFormat(), new S.CellFormat { NumberFormatId = 22, ApplyNumberFormat = true }));
+        wb.AddNewPart<WorksheetPart>("rId1").Worksheet = new S.Worksheet(new S.SheetData(
+            new S.Row(new S.Cell { CellReference = "A1", CellValue = new S.CellValue(45000.5), StyleIndex = 1 }) { RowIndex = 1 }));
+        return path;
     }
 
     /// <summary>A WPC header, then field names and two records with ^R / ^E merge codes.</summary>
@@ -180,14 +195,15 @@ public sealed class FormatTests : IDisposable
         var service = new ConversionService(ProductConfigurations.LegacyFileConverter);
         Assert.True(await service.InitializeAsync());
 
-        var result = await ConvertAsync(service, OutputFormat.Sqlite, csv, str, nb);
+        var result = await ConvertAsync(service, OutputFormat.Sqlite, csv, str, nb, WriteTimesXlsx());
 
-        Assert.Equal(3, result.SuccessCount);
+        Assert.Equal(4, result.SuccessCount);
         var stock = Path.Combine(_dir, "stock.sqlite");
         Assert.Equal(["stock"], ReadSqlite(stock, "SELECT name FROM sqlite_master WHERE type = 'table'"));
         Assert.Equal(["pens|4", "ink|12"], ReadSqlite(stock, "SELECT item, qty FROM stock"));
         Assert.Equal(["Ada", "Bob"], ReadSqlite(Path.Combine(_dir, "PEOPLE.sqlite"), "SELECT Name FROM Persons"));
         Assert.Equal(["Ann|555-1234"], ReadSqlite(Path.Combine(_dir, "contacts.sqlite"), "SELECT * FROM contacts"));
+        Assert.Equal(["2023-03-15 12:00:00"], ReadSqlite(Path.Combine(_dir, "times.sqlite"), "SELECT * FROM times"));
     }
 
     /// <summary>A WordPerfect 6 file whose prefix holds a document summary: title "Report", author "Ada",
