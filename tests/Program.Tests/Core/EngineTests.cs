@@ -94,7 +94,8 @@ public class EngineTests : IDisposable
     [Fact]
     public async Task Tex_pcl_and_xps_documents_convert_to_pdf_with_their_text()
     {
-        File.WriteAllText(P("paper.tex"), "\\documentclass{article}\\begin{document}Hello from \\LaTeX{} $E=mc^2$\\end{document}\n");
+        File.WriteAllText(P("paper.tex"), "\\documentclass{article}\\begin{document}Hello from \\LaTeX{} $E=mc^2$ \\input{part}\\end{document}\n");
+        File.WriteAllText(P("part.tex"), "Text from the part beside it\n");
         File.WriteAllBytes(P("job.pcl"), System.Text.Encoding.ASCII.GetBytes(
             "\x1b%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1bE\x1b&l0O\x1b(s0p12h10v0s0b3THello from PCL\r\nSecond line\f\x1bE"));
         using (var zip = ZipFile.Open(P("doc.xps"), ZipArchiveMode.Create))
@@ -110,6 +111,7 @@ public class EngineTests : IDisposable
         await Convert(OutputFormat.Pdf, "paper.tex", "job.pcl", "doc.xps");
 
         Assert.Contains("Hello from", PdfText(P("paper.pdf")));
+        Assert.Contains("Text from the part beside it", PdfText(P("paper.pdf")));
         Assert.Contains("Hello from PCL", PdfText(P("job.pdf")));
         Assert.DoesNotContain("PJL", PdfText(P("job.pdf")));
         Assert.Equal("Hello from XPS", PdfText(P("doc.pdf")));

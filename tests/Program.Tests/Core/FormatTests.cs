@@ -263,6 +263,7 @@ public sealed class FormatTests : IDisposable
         Assert.True(ImageFormatSniffer.TrySniff(png, out var image));
         Assert.Equal(".png", ImageFormatSniffer.ToStagingExtension(image));
         Assert.False(ImageFormatSniffer.TrySniff(Write("note.gif", "GIF but text"u8.ToArray()), out _));
+        Assert.Null(ScanExclusions.GetExclusionReason(Write("notes.txt", "Привет, мир! Это обычный текст на русском языке."u8.ToArray())));
 
         Assert.True(MediaFormatSniffer.TrySniff(Write("a", [.. "RIFF\0\0\0\0WAVEfmt "u8]), out var wav));
         Assert.Equal(SniffedMediaKind.Audio, wav);

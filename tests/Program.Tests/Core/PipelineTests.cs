@@ -59,7 +59,8 @@ public class PipelineTests
         var dir = NewDir();
         var wpd = Path.Combine(dir, "memo.wpd");
         byte[] header = [0xFF, (byte)'W', (byte)'P', (byte)'C', 16, 0, 0, 0, 1, 10, 0, 0, 0, 0, 0, 0];
-        File.WriteAllBytes(wpd, [.. header, .. Encoding.ASCII.GetBytes("Managed fallback text\nSecond line")]);
+        // C0 45 01 C0: WP5.1 extended character 0x45 of set 1, an e acute.
+        File.WriteAllBytes(wpd, [.. header, .. Encoding.ASCII.GetBytes("Managed fallback text\nCaf"), 0xC0, 0x45, 0x01, 0xC0, .. Encoding.ASCII.GetBytes("s line")]);
         var file = new WpdFileInfo { FullPath = wpd, FileName = "memo.wpd", RelativePath = "memo.wpd", Directory = dir };
 
         // No InitializeAsync: no LibreOffice is configured.
@@ -68,6 +69,7 @@ public class PipelineTests
 
         Assert.Equal(1, result.SuccessCount);
         Assert.Contains("Managed fallback text", DocxText(Path.Combine(dir, "memo.docx")));
+        Assert.Contains("Cafés line", DocxText(Path.Combine(dir, "memo.docx")));
         Assert.False(File.Exists(wpd));
     }
 
