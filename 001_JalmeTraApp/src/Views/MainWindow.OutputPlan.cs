@@ -20,7 +20,7 @@ namespace JalmeTra.App.Views
         private async Task LoadMultipleItemsAsync(List<string> wpdFiles, List<string> folders)
         {
             SetIdleStatus(Strings.Status_LoadingDropped);
-            ((UIElement)ConvertButton).IsEnabled = false;
+            ConvertButton.IsEnabled = false;
             FileTreeView.Items.Clear();
 
             // Combine all files and folders into one root
@@ -78,7 +78,7 @@ namespace JalmeTra.App.Views
                     }
                     // The subfolder checkbox is read fresh for each folder, so toggling it
                     // mid-scan changes how the remaining folders are scanned.
-                    ScanResult scanResult = await ScanSourceAsync(folder, ((System.Windows.Controls.Primitives.ToggleButton)IncludeSubfoldersCheckBox).IsChecked == true, scanProgress, ct);
+                    ScanResult scanResult = await ScanSourceAsync(folder, IncludeSubfoldersCheckBox.IsChecked == true, scanProgress, ct);
                     // A failed or empty scan is skipped silently; only folders that produced a
                     // root node join the combined list.
                     if (scanResult.Success && scanResult.RootFolder is not null)
@@ -127,7 +127,7 @@ namespace JalmeTra.App.Views
                     SubFolders = folderInfos
                 };
             }
-            ((System.Configuration.SettingsBase)Settings.Default).Save();
+            Settings.Default.Save();
 
             // Counts span the whole combined tree, including every scanned subfolder, so the
             // convert button is enabled only when at least one file was found anywhere.
@@ -136,7 +136,7 @@ namespace JalmeTra.App.Views
             UpdateSourceFileCount(c);
             FileCountText.Text = string.Format(Strings.Main_FilesFoundFormat, c, d);
             PopulateTreeView(_rootFolder);
-            ((UIElement)ConvertButton).IsEnabled = c > 0;
+            ConvertButton.IsEnabled = c > 0;
             SetIdleStatus(Strings.Main_Ready);
         }
 
@@ -158,7 +158,7 @@ namespace JalmeTra.App.Views
             {
                 UpdateSourceFileCount(0);
                 FileCountText.Text = Strings.Main_NoFilesFound;
-                ((UIElement)ConvertButton).IsEnabled = false;
+                ConvertButton.IsEnabled = false;
                 _sourceExpanded = false;
                 UpdateStackedCollapse();
                 return;
@@ -176,7 +176,7 @@ namespace JalmeTra.App.Views
             // The wording depends on the counts: "N files selected" when all are checked, "X of N"
             // otherwise. For example, 3 of 10 checked gives the "of" form.
             FileCountText.Text = ((totalFiles == 0) ? Strings.Main_NoFilesFound : ((selectedCount == totalFiles) ? string.Format(Strings.Main_FilesSelectedFormat, totalFiles) : string.Format(Strings.Main_FilesSelectedOfFormat, selectedCount, totalFiles)));
-            ((UIElement)ConvertButton).IsEnabled = selectedCount > 0;
+            ConvertButton.IsEnabled = selectedCount > 0;
             UpdateFilePreview();
             UpdateStackedCollapse();
         }
@@ -185,8 +185,8 @@ namespace JalmeTra.App.Views
         {
             if (_rootFolder is null)
             {
-                ((UIElement)DropZoneDefault).Visibility = Visibility.Visible;
-                ((UIElement)FilePreviewPanel).Visibility = Visibility.Collapsed;
+                DropZoneDefault.Visibility = Visibility.Visible;
+                FilePreviewPanel.Visibility = Visibility.Collapsed;
                 return;
             }
             System.Collections.Generic.List<WpdFileInfo> allFiles = new System.Collections.Generic.List<WpdFileInfo>();
@@ -196,12 +196,12 @@ namespace JalmeTra.App.Views
             CollectAllFiles(_rootFolder, allFiles);
             if (allFiles.Count == 0)
             {
-                ((UIElement)DropZoneDefault).Visibility = Visibility.Visible;
-                ((UIElement)FilePreviewPanel).Visibility = Visibility.Collapsed;
+                DropZoneDefault.Visibility = Visibility.Visible;
+                FilePreviewPanel.Visibility = Visibility.Collapsed;
                 return;
             }
-            ((UIElement)DropZoneDefault).Visibility = Visibility.Collapsed;
-            ((UIElement)FilePreviewPanel).Visibility = Visibility.Visible;
+            DropZoneDefault.Visibility = Visibility.Collapsed;
+            FilePreviewPanel.Visibility = Visibility.Visible;
             System.Collections.Generic.List<WpdFileInfo> selectedFiles = allFiles.Where((WpdFileInfo f) => f.IsSelected).ToList();
             PreviewFileCount.Text = selectedFiles.Count.ToString();
             long totalBytes = selectedFiles.Sum((WpdFileInfo f) => f.FileSize);
@@ -569,8 +569,7 @@ namespace JalmeTra.App.Views
             // One row per extension, most frequent first.
             foreach (IGrouping<string, WpdFileInfo> extGroup in from g in typed.GroupBy(delegate (WpdFileInfo f)
             {
-                string extension = Path.GetExtension(f.FileName);
-                return (extension ?? string.Empty).ToLowerInvariant();
+                return (Path.GetExtension(f.FileName) ?? string.Empty).ToLowerInvariant();
             })
                                                                 orderby g.Count() descending
                                                                 select g)
