@@ -289,9 +289,9 @@ namespace JalmeTra.App.Views
 
             // At most six type rows show while collapsed. For example, with 9 types the toggle
             // reads "3 more file types".
-            bool hasHidden = typeRows.Count > 6;
+            bool hasHidden = typeRows.Count > OutputPlanTypeCap;
             IEnumerable<OutputPlanTypeRow> visibleRows = hasHidden && !_outputPlanExpanded
-                ? typeRows.Take(6)
+                ? typeRows.Take(OutputPlanTypeCap)
                 : typeRows;
 
             // Adding rows sets the initial IsChecked on each new checkbox. The flag keeps those
@@ -360,7 +360,7 @@ namespace JalmeTra.App.Views
                 OutputPlanToggle.Visibility = Visibility.Visible;
                 OutputPlanToggle.Text = _outputPlanExpanded
                     ? Strings.Main_ShowFewerFileTypes
-                    : string.Format(Strings.Main_MoreFileTypesFormat, typeRows.Count - 6);
+                    : string.Format(Strings.Main_MoreFileTypesFormat, typeRows.Count - OutputPlanTypeCap);
             }
             else
             {
