@@ -189,17 +189,17 @@ public partial class MainWindow : Window
             {
                 // Missing or unreadable files add nothing to this total, so it can be lower than
                 // the real input size.
-                long index_runTotalSourceBytes = 0;
+                long totalSourceBytes = 0;
                 foreach (var f in selectedFiles)
                 {
-                    try { if (File.Exists(f.FullPath)) index_runTotalSourceBytes += new FileInfo(f.FullPath).Length; }
+                    try { if (File.Exists(f.FullPath)) totalSourceBytes += new FileInfo(f.FullPath).Length; }
                     catch { /* skip */ }
                 }
                 var passChartLabels = formats.Select(f => f.GetChartLabel()).ToList();
                 var progressMapper = new MultiFormatProgressMapper(
                     selectedFiles.Count,
                     passChartLabels,
-                    index_runTotalSourceBytes);
+                    totalSourceBytes);
                 // Single-format runs show a determinate bar that fills 0..100%
                 // based on completed job count.
                 ConversionProgressBar.IsIndeterminate = false;

@@ -25,7 +25,7 @@ namespace JalmeTra.App.Views
 
             // Combine all files and folders into one root
             List<WpdFolderInfo> folderInfos = new List<WpdFolderInfo>();
-            int c, d;
+            int fileCount, folderCount;
 
             // Add loose files, one folder per directory
             if (wpdFiles.Count > 0)
@@ -131,12 +131,12 @@ namespace JalmeTra.App.Views
 
             // Counts span the whole combined tree, including every scanned subfolder, so the
             // convert button is enabled only when at least one file was found anywhere.
-            c = CountFilesInFolder(_rootFolder);
-            d = CountFoldersInFolder(_rootFolder);
-            UpdateSourceFileCount(c);
-            FileCountText.Text = string.Format(Strings.Main_FilesFoundFormat, c, d);
+            fileCount = CountFilesInFolder(_rootFolder);
+            folderCount = CountFoldersInFolder(_rootFolder);
+            UpdateSourceFileCount(fileCount);
+            FileCountText.Text = string.Format(Strings.Main_FilesFoundFormat, fileCount, folderCount);
             PopulateTreeView(_rootFolder);
-            ConvertButton.IsEnabled = c > 0;
+            ConvertButton.IsEnabled = fileCount > 0;
             SetIdleStatus(Strings.Main_Ready);
         }
 
