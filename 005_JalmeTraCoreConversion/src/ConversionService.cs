@@ -247,10 +247,9 @@ public partial class ConversionService : IDisposable
                 // started observe the same token.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var capturedWork = work;
                 tasks.Add(Task.Run(async () =>
                 {
-                    await ProcessFileMultiFormatParallelAsync(capturedWork, mode,
+                    await ProcessFileMultiFormatParallelAsync(work, mode,
                         semaphore, result, resultLock, progressTracker,
                         progress, cancellationToken, preserveMetadata).ConfigureAwait(false);
                 }, cancellationToken));

@@ -146,8 +146,7 @@ public static class EmbeddedSubtitleCoordinator
 
         // Reached when extraction failed or no text stream exists. A .srt or .vtt next to the
         // input is then copied instead.
-        var sourceSidecar = TryCopySourceSidecar(inputPath, outputPath, log);
-        return sourceSidecar;
+        return TryCopySourceSidecar(inputPath, outputPath, log);
     }
 
     /// <summary>Copies a non-empty <c>.srt</c>/<c>.vtt</c> next to the media input to the output name.</summary>

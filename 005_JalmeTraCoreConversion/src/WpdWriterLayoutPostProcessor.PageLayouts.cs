@@ -758,10 +758,9 @@ public static partial class WpdWriterLayoutPostProcessor
                 continue;
             }
 
-            var hardBreakBlock = block;
             // The break goes on the paragraph that starts the page, found from the heading, rather
             // than on the heading itself.
-            var pageStart = FindPageStartForForcedBreak(hardBreakBlock, styleMap);
+            var pageStart = FindPageStartForForcedBreak(block, styleMap);
             changed |= EnsureOddPageSectionBreak(pageStart, auto, styleMap, ref fixId);
         }
 
@@ -849,8 +848,7 @@ public static partial class WpdWriterLayoutPostProcessor
     private static bool IsPageBreak(string breakBefore)
     {
         // Page, odd-page and even-page all count as page breaks; column and auto do not.
-        var isPageBreak = breakBefore == "page" || breakBefore == "odd-page" || breakBefore == "even-page";
-        return isPageBreak;
+        return breakBefore == "page" || breakBefore == "odd-page" || breakBefore == "even-page";
     }
 
     /// <summary>
