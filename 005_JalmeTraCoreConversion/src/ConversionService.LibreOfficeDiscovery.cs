@@ -366,11 +366,11 @@ public partial class ConversionService : IDisposable
                     {
                         var fullPath = Path.GetFullPath(candidatePath);
                         
-                        var programDir2 = Path.GetDirectoryName(fullPath);
-                        var installRoot2 = Path.GetDirectoryName(programDir2);
+                        var programDir = Path.GetDirectoryName(fullPath);
+                        var installRoot = Path.GetDirectoryName(programDir);
                         
-                        Environment.SetEnvironmentVariable("URE_BOOTSTRAP", $"file:///{programDir2?.Replace('\\', '/')}/fundamental.ini");
-                        Environment.SetEnvironmentVariable("SOFFICE_HOME", installRoot2);
+                        Environment.SetEnvironmentVariable("URE_BOOTSTRAP", $"file:///{programDir?.Replace('\\', '/')}/fundamental.ini");
+                        Environment.SetEnvironmentVariable("SOFFICE_HOME", installRoot);
                         LogDebug($"FindLibreOfficeAsync: Found bundled LibreOffice (versioned) at: {fullPath}");
                         return fullPath;
                     }

@@ -13,10 +13,10 @@ public static partial class WpdWriterLayoutPostProcessor
 {
     private static bool AssignBlankPagesToLeftLayout(XDocument styles)
     {
-        XElement? wpd = styles.Descendants(StyleNs + "master-page")
+        XElement? blankMaster = styles.Descendants(StyleNs + "master-page")
             .FirstOrDefault(e => (string?)e.Attribute(StyleNs + "name") == "WpdBlankPage");
-        if (wpd == null) return false;
-        string? layout = (string?)wpd.Attribute(StyleNs + "page-layout-name");
+        if (blankMaster == null) return false;
+        string? layout = (string?)blankMaster.Attribute(StyleNs + "page-layout-name");
         // A layout already ending in "_Left" is left alone, and so is a master whose left layout
         // does not exist, so the master never points at a layout that is missing.
         if (string.IsNullOrEmpty(layout) || layout.EndsWith("_Left", StringComparison.Ordinal)) return false;
@@ -25,8 +25,8 @@ public static partial class WpdWriterLayoutPostProcessor
 
         // Only the layout changes; the master keeps its name, so paragraphs that already refer to
         // WpdBlankPage follow it without edits.
-        wpd.SetAttributeValue(StyleNs + "page-layout-name", leftName);
-        string? nextStyle = (string?)wpd.Attribute(StyleNs + "next-style-name");
+        blankMaster.SetAttributeValue(StyleNs + "page-layout-name", leftName);
+        string? nextStyle = (string?)blankMaster.Attribute(StyleNs + "next-style-name");
         // If the blank page would continue onto a left master, it is pointed at the matching right
         // master instead. For example, "Body_Left" becomes "Body", but only when "Body" exists and
         // is not itself a blank master.
@@ -35,7 +35,7 @@ public static partial class WpdWriterLayoutPostProcessor
             string rightNext = nextStyle[..^"_Left".Length];
             if (!IsBlankMasterName(rightNext) && styles.Descendants(StyleNs + "master-page")
                 .Any(e => (string?)e.Attribute(StyleNs + "name") == rightNext))
-                wpd.SetAttributeValue(StyleNs + "next-style-name", rightNext);
+                blankMaster.SetAttributeValue(StyleNs + "next-style-name", rightNext);
         }
         return true;
     }
