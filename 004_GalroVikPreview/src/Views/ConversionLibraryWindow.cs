@@ -94,7 +94,7 @@ public partial class ConversionLibraryWindow : Window
     {
         try
         {
-            ((HwndHost)tab.Surface.PreviewWebView).Dispose();
+            tab.Surface.PreviewWebView.Dispose();
         }
         catch
         {
