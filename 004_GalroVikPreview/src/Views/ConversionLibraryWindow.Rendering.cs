@@ -264,7 +264,7 @@ public partial class ConversionLibraryWindow : Window
         {
             // On a read failure this falls back to the body held in memory, or to an empty string,
             // which renders as the empty-document note.
-            md = OkfKnowledgeMapCompiler.ReadBodyForPreview(concept.AbsolutePath, -1, out truncated);
+            md = OkfKnowledgeMapCompiler.ReadBodyForPreview(concept.AbsolutePath, PreviewBodyChars, out truncated);
         }
         catch
         {

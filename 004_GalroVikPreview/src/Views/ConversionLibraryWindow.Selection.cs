@@ -490,7 +490,7 @@ public partial class ConversionLibraryWindow : Window {
             bool truncated;
             // -1 is passed as the length limit. A read failure is shown as the body text instead
             // of an error page.
-            body = OkfKnowledgeMapCompiler.ReadBodyForPreview(file.AbsolutePath, -1, out truncated);
+            body = OkfKnowledgeMapCompiler.ReadBodyForPreview(file.AbsolutePath, PreviewBodyChars, out truncated);
         } catch (Exception ex) {
             body = GalroVik.Preview.Localization.LibraryStrings.Format(GalroVik.Preview.Localization.LibraryStrings.Preview_CouldNotReadFileError, ex.Message);
         }
@@ -563,7 +563,7 @@ public partial class ConversionLibraryWindow : Window {
         ShowExternalOpenBar(file);
         LibraryDocumentTab? tab = FindTab(file);
         try {
-            string raw = OkfKnowledgeMapCompiler.ReadBodyForPreview(file.AbsolutePath, -1, out _);
+            string raw = OkfKnowledgeMapCompiler.ReadBodyForPreview(file.AbsolutePath, PreviewBodyChars, out _);
             string html = CsvSpreadsheetPreview.BuildDocument(
                 raw, file.Title, file.RelativePath, IsDarkTheme(), 500, 48);
             if (tab != null)
