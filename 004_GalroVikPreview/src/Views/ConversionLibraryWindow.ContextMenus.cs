@@ -46,7 +46,7 @@ public partial class ConversionLibraryWindow : Window
         // Multi-select commands are inserted above the shared file items.
         var menuItemStyle = TryFindResource("ModernMenuItem") as Style
                             ?? (Style)FindResource("ModernMenuItem");
-        var menuSepRed = TryFindResource("ModernMenuSeparator") as Style;
+        var menuSep = TryFindResource("ModernMenuSeparator") as Style;
 
         var tagSelected = new MenuItem
         {
@@ -63,7 +63,7 @@ public partial class ConversionLibraryWindow : Window
         untagSelected.Click += (_, _) => PromptBulkUntagSelectedFiles();
 
         var sep = new Separator();
-        if (menuSepRed is not null) sep.Style = menuSepRed;
+        if (menuSep is not null) sep.Style = menuSep;
 
         // Index inserts 0, 1, 2 put the two bulk commands and their separator above the shared
         // open/explorer/tab/bookmark items, in that order.
