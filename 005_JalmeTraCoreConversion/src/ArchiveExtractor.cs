@@ -155,14 +155,10 @@ public sealed class ArchiveExtractor
                 var overLimit = false;
                 try
                 {
-                    long written;
-                    using (var src = entry.OpenEntryStream())
-                    using (var dst = File.Create(destPath))
-                        written = CopyWithLimit(src, dst, options.MaxTotalUncompressedBytes - totalBytes);
+                    var written = WriteWithinBudget(entry.OpenEntryStream(), destPath, options.MaxTotalUncompressedBytes - totalBytes);
                     if (written < 0)
                     {
                         overLimit = true;
-                        File.Delete(destPath);
                     }
                     else
                     {
@@ -294,14 +290,10 @@ public sealed class ArchiveExtractor
             var overLimit = false;
             try
             {
-                long written;
-                using (var src = reader.OpenEntryStream())
-                using (var dst = File.Create(destPath))
-                    written = CopyWithLimit(src, dst, options.MaxTotalUncompressedBytes - totalBytes);
+                var written = WriteWithinBudget(reader.OpenEntryStream(), destPath, options.MaxTotalUncompressedBytes - totalBytes);
                 if (written < 0)
                 {
                     overLimit = true;
-                    File.Delete(destPath);
                 }
                 else
                 {
@@ -321,18 +313,29 @@ public sealed class ArchiveExtractor
         }
     }
 
-    private static long CopyWithLimit(Stream src, Stream dst, long limit)
+    /// <summary>
+    /// Writes an entry's stream to destPath and returns the bytes written; when it would pass the
+    /// limit, the partial file is deleted and -1 is returned.
+    /// </summary>
+    private static long WriteWithinBudget(Stream entryStream, string destPath, long limit)
     {
         var buffer = new byte[81920];
         long copied = 0;
-        int read;
-        while ((read = src.Read(buffer, 0, buffer.Length)) > 0)
+        using (entryStream)
+        using (var dst = File.Create(destPath))
         {
-            copied += read;
-            if (copied > limit) return -1;
-            dst.Write(buffer, 0, read);
+            int read;
+            while ((read = entryStream.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                copied += read;
+                if (copied > limit) break;
+                dst.Write(buffer, 0, read);
+            }
         }
-        return copied;
+
+        if (copied <= limit) return copied;
+        File.Delete(destPath);
+        return -1;
     }
 
     /// <summary>Register the extract tree for an input archive.</summary>
