@@ -896,17 +896,17 @@ public static partial class WpdWriterLayoutPostProcessor
     {
         for (var i = index - 1; i >= 0; i--)
         {
-            // Reaching an earlier break before any visible body means the previous page held no
-            // text, so this opening does not prove a real page.
-            if (hadBreak[i])
-            {
-                return false;
-            }
-
             if (!IsBlankPageStyle((string?)blocks[i].Attribute(TextNs + "style-name")) &&
                 !IsVisuallyEmpty(blocks[i]))
             {
                 return true;
+            }
+
+            // An empty paragraph carrying an earlier break opens the previous page, so reaching it
+            // before any visible body means that page held no text and proves nothing.
+            if (hadBreak[i])
+            {
+                return false;
             }
         }
 
