@@ -49,7 +49,7 @@ public static class SpreadsheetValuePostProcessor
     // on its left or right, nor tied to a sheet name or range; it is rewritten as a
     // SUM over the same cells.
     private static readonly Regex CellAddition = new(
-        @"(?<![\w)!:*/^-]\s*)\+?\s*((?:\$?[A-Z]{1,3}\$?\d+)(?:\s*\+\s*\$?[A-Z]{1,3}\$?\d+)+)(?!\s*[\w(:!*/^%])",
+        @"(?<![\w)!:*/^$-]\s*)\+?\s*((?:\$?[A-Z]{1,3}\$?\d+)(?:\s*\+\s*\$?[A-Z]{1,3}\$?\d+)+)(?!\s*[\w(:!*/^%])",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
