@@ -140,6 +140,20 @@ internal static class LibreOfficeHtmlPreview
                 }
 
                 var html = File.ReadAllText(produced, Encoding.UTF8);
+                // Pictures and charts are written beside the page; they go into it as data URIs,
+                // because the work directory is deleted below and the page is shown from elsewhere.
+                foreach (var extra in Directory.GetFiles(workDir).Where(f => f != produced && f != copyPath))
+                {
+                    var mime = Path.GetExtension(extra).ToLowerInvariant() switch
+                    {
+                        ".gif" => "image/gif",
+                        ".jpg" or ".jpeg" => "image/jpeg",
+                        ".svg" => "image/svg+xml",
+                        _ => "image/png",
+                    };
+                    html = html.Replace($"\"{Path.GetFileName(extra)}\"",
+                        $"\"data:{mime};base64,{Convert.ToBase64String(File.ReadAllBytes(extra))}\"");
+                }
                 // A failed cache write is ignored, and the call still returns the converted HTML.
                 try { File.WriteAllText(cachePath, html, Encoding.UTF8); } catch { /* ignore */ }
                 return WrapIfNeeded(html, pageTitle);

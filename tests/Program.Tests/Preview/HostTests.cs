@@ -20,6 +20,7 @@ internal static class PreviewTestHost
             WebView2UserDataFolderName = "GalroVikPreviewTests.WebView2",
             SettingsStore = new InMemoryPreviewSettingsStore(),
             Entitlement = ViewerEntitlement.Denied("Buy Plus"),
+            SofficePath = "/usr/bin/soffice",
         };
         PreviewBootstrap.Configure(options);
         return options;

@@ -226,3 +226,32 @@ public class PreviewHelperTests : IDisposable
         return path;
     }
 }
+
+/// <summary>
+/// Runs alone: ConversionService sets URE_BOOTSTRAP process-wide to a fundamental.ini beside soffice,
+/// which Debian's LibreOffice lacks, and the preview's soffice would inherit it.
+/// </summary>
+[Collection("Environment")]
+public class LibreOfficePreviewTests
+{
+    [Fact]
+    public void Ods_with_a_picture_previews_through_LibreOffice_with_the_picture_inline()
+    {
+        Environment.SetEnvironmentVariable("URE_BOOTSTRAP", null);
+        // A flat ODF sheet, which LibreOffice reads by its content, with a PNG anchored over its cells.
+        var path = Path.Combine(PreviewTestHost.NewFolder(), "pictures.ods");
+        File.WriteAllText(path, """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <office:document xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:draw="urn:oasis:names:tc:opendocument:xmlns:drawing:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" xmlns:svg="urn:oasis:names:tc:opendocument:xmlns:svg-compatible:1.0" xmlns:table="urn:oasis:names:tc:opendocument:xmlns:table:1.0" office:version="1.2" office:mimetype="application/vnd.oasis.opendocument.spreadsheet">
+            <office:body><office:spreadsheet><table:table table:name="S1"><table:shapes>
+            <draw:frame table:end-cell-address="S1.C4" svg:x="1cm" svg:y="1cm" svg:width="2cm" svg:height="2cm"><draw:image><office:binary-data>iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==</office:binary-data></draw:image></draw:frame>
+            </table:shapes><table:table-row><table:table-cell office:value-type="string"><text:p>Harvest</text:p></table:table-cell></table:table-row></table:table></office:spreadsheet></office:body></office:document>
+            """);
+
+        var html = LibreOfficeHtmlPreview.TryConvert(path, "Pictures", out var error);
+
+        Assert.Null(error);
+        Assert.Contains("Harvest", html);
+        Assert.Contains("<img src=\"data:image/png;base64,", html);
+    }
+}
