@@ -652,7 +652,7 @@ public static class EpubHtmlPreview
         return normalized.StartsWith('.') ? normalized : "." + normalized;
     }
 
-    private static string? ImageMime(string ext) => ext.ToLowerInvariant() switch
+    internal static string? ImageMime(string ext) => ext.ToLowerInvariant() switch
     {
         ".png" => "image/png",
         ".jpg" or ".jpeg" => "image/jpeg",

@@ -144,13 +144,7 @@ internal static class LibreOfficeHtmlPreview
                 // because the work directory is deleted below and the page is shown from elsewhere.
                 foreach (var extra in Directory.GetFiles(workDir).Where(f => f != produced && f != copyPath))
                 {
-                    var mime = Path.GetExtension(extra).ToLowerInvariant() switch
-                    {
-                        ".gif" => "image/gif",
-                        ".jpg" or ".jpeg" => "image/jpeg",
-                        ".svg" => "image/svg+xml",
-                        _ => "image/png",
-                    };
+                    var mime = EpubHtmlPreview.ImageMime(Path.GetExtension(extra)) ?? "image/png";
                     html = html.Replace($"\"{Path.GetFileName(extra)}\"",
                         $"\"data:{mime};base64,{Convert.ToBase64String(File.ReadAllBytes(extra))}\"");
                 }
